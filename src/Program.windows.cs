@@ -1,0 +1,994 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+internal sealed partial class Planner : Form
+{
+    private sealed partial class dr
+    {
+        internal partial struct dt : IAsyncStateMachine
+        {
+            // Methods
+            
+            void IAsyncStateMachine.MoveNext()
+            {
+                try
+                {
+                    int state = this.afb;
+                    TaskAwaiter<Dictionary<string, Object>> markAwaiter;
+                    switch (state)
+                    {
+                        default:
+                            this.afg = null;
+                            this.afh = new Planner.dr.ds();
+                            this.afh.aev = this.afd;
+                            this.afh.aew = this.afd.aer;
+                            this.afh.aex = this.afd.aes;
+                            this.afh.aey = this.afd.aet;
+                            this.afh.id = Convert.ToInt32(this.afd.aer.item["task_id"]);
+                            // Read entries skip the mark-as-read call and the inbox reload and go
+                            // straight to finding the task.
+                            if (!this.afd.unread)
+                            {
+                                goto L2;
+                            }
+                            Planner planner = this.afd.aet.aeq;
+                            string endpoint = "inbox";
+                            this.afe = new Dictionary<string, Object>();
+                            this.afe.Add("task_id", this.afh.id);
+                            this.afe.Add("event", this.afd.type);
+                            this.afe.Add("event_key", this.afd.aer.item["event_key"]);
+                            // The entry is marked read through the inbox endpoint using its task
+                            // id, event type and event key before the inbox is read again.
+                            markAwaiter = planner.Api(endpoint, this.afe).GetAwaiter();
+                            if (!markAwaiter.IsCompleted)
+                            {
+                                this.afb = 0;
+                                this.afi = markAwaiter;
+                                this.afc.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.dr.dt>(ref markAwaiter, ref this);
+                                return;
+                            }
+                            
+                            break;
+                        case 0:
+                            markAwaiter = this.afi;
+                            this.afi = default(TaskAwaiter<Dictionary<string, Object>>);
+                            this.afb = -1;
+                            
+                            break;
+                        case 1:
+                            goto L0;
+                        case 2:
+                            goto L3;
+                    }
+                    
+                    markAwaiter.GetResult();
+                    markAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                    TaskAwaiter<Dictionary<string, Object>> inboxAwaiter = this.afd.aet.aeq.ReadInbox().GetAwaiter();
+                    if (inboxAwaiter.IsCompleted)
+                    {
+                        goto L1;
+                    }
+                    
+                    this.afb = 1;
+                    this.afi = inboxAwaiter;
+                    this.afc.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.dr.dt>(ref inboxAwaiter, ref this);
+                    return;
+                    L0:
+                    inboxAwaiter = this.afi;
+                    this.afi = default(TaskAwaiter<Dictionary<string, Object>>);
+                    this.afb = -1;
+                    L1:
+                    inboxAwaiter.GetResult();
+                    inboxAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                    L2:
+                    this.afd.aet.selectedTask = this.afd.aet.aeq.tasks.FirstOrDefault<Dictionary<string, Object>>(this.afh.aez);
+                    if (this.afd.aet.selectedTask != null)
+                    {
+                        goto L5;
+                    }
+                    
+                    TaskAwaiter boardAwaiter = this.afd.aet.aeq.LoadBoard().GetAwaiter();
+                    if (boardAwaiter.IsCompleted)
+                    {
+                        goto L4;
+                    }
+                    
+                    this.afb = 2;
+                    this.afk = boardAwaiter;
+                    this.afc.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.dr.dt>(ref boardAwaiter, ref this);
+                    return;
+                    L3:
+                    boardAwaiter = this.afk;
+                    this.afk = default(TaskAwaiter);
+                    this.afb = -1;
+                    L4:
+                    boardAwaiter.GetResult();
+                    boardAwaiter = default(TaskAwaiter);
+                    var selection = this.afd.aet;
+                    Dictionary<string, Object>[] tasks = this.afd.aet.aeq.tasks;
+                    // The lookup delegate is created once and kept in a field, so resuming this
+                    // state machine reuses it.
+                    if (this.afg == null)
+                    {
+                        this.afg = new Func<Dictionary<string, Object>, bool>(this.afh.afa);
+                    }
+                    
+                    selection.selectedTask = tasks.FirstOrDefault<Dictionary<string, Object>>(this.afg);
+                    L5:
+                    if (this.afd.aet.selectedTask == null)
+                    {
+                        throw new InvalidOperationException("Задача недоступна.");
+                    }
+                    
+                    // Only mention entries jump to a comment, and only when the event key parses
+                    // as an integer; otherwise commentId stays as it was cleared to when the inbox
+                    // opened.
+                    if (this.afd.type == "mention" && int.TryParse(Planner.TextOf(this.afd.aer.item, "event_key"), out this.aff))
+                    {
+                        this.afd.aet.commentId = new int?(this.aff);
+                    }
+                    
+                    // Closing the inbox dialog lets the caller open the selected task after
+                    // ShowDialog returns.
+                    this.afd.aes.modal.Close();
+                }
+                catch (Exception e)
+                {
+                    this.afb = -2;
+                    this.afc.SetException(e);
+                    return;
+                }
+                this.afb = -2;
+                this.afc.SetResult();
+            }
+            
+            [System.Diagnostics.DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            {
+                this.afc.SetStateMachine(param0);
+            }
+        }
+    }
+    
+    [StructLayout(LayoutKind.Auto)]
+    private struct du : IAsyncStateMachine
+    {
+        // Fields
+        public int afl;
+        public AsyncTaskMethodBuilder afm;
+        public Planner afn;
+        public Dictionary<string, Object> afo;
+        public FlowLayoutPanel afp;
+        public Planner.dn afq;
+        private TaskAwaiter<Dictionary<string, Object>> afr;
+        private object afs;
+        private TaskAwaiter aft;
+        // Methods
+        
+        void IAsyncStateMachine.MoveNext()
+        {
+            try
+            {
+                // disposeDialog is cleared before each suspending return so the finally block does
+                // not dispose the dialog while the method is still awaiting.
+                bool disposeDialog = true;
+                int state = this.afl;
+                TaskAwaiter<Dictionary<string, Object>> inboxAwaiter;
+                switch (state)
+                {
+                    default:
+                        this.afq = new Planner.dn();
+                        this.afq.aeq = this.afn;
+                        inboxAwaiter = this.afn.ReadInbox().GetAwaiter();
+                        if (!inboxAwaiter.IsCompleted)
+                        {
+                            this.afl = 0;
+                            this.afr = inboxAwaiter;
+                            this.afm.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.du>(ref inboxAwaiter, ref this);
+                            disposeDialog = false;
+                            return;
+                        }
+                        
+                        break;
+                    case 0:
+                        inboxAwaiter = this.afr;
+                        this.afr = default(TaskAwaiter<Dictionary<string, Object>>);
+                        this.afl = -1;
+                        
+                        break;
+                    case 1:
+                        goto L1;
+                }
+                
+                Dictionary<string, Object> inbox = inboxAwaiter.GetResult();
+                inboxAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                this.afo = inbox;
+                // A null inbox response ends the method without showing a dialog.
+                if (this.afo == null)
+                {
+                    goto L4;
+                }
+                
+                // Selection is cleared before the dialog opens so a previous run cannot cause a
+                // task to be opened when the user closes the inbox without choosing an entry.
+                this.afq.selectedTask = null;
+                this.afq.commentId = null;
+                
+                var dialog = new Planner.dp();
+                dialog.modal = this.afn.Dialog("Уведомления", out this.afp, 510);
+                try
+                {
+                    this.afp.Controls.Add(Planner.LabelFor("Уведомления", true));
+                    Dictionary<string, Object>[] messages = Planner.Items(this.afo, "messages");
+                    if (messages.Length == 0)
+                    {
+                        this.afp.Controls.Add(Planner.LabelFor("Новых событий пока нет.", false));
+                    }
+
+                    foreach (Dictionary<string, Object> message in messages)
+                    {
+                        var entry = new Planner.dq();
+                        entry.item = message;
+                        var notice = new Planner.dr();
+                        notice.aer = entry;
+                        notice.aes = dialog;
+                        notice.aet = this.afq;
+                        notice.type = Planner.TextOf(entry.item, "event");
+                        string caption;
+                        switch (notice.type)
+                        {
+                            case "assigned":
+                                caption = "Вам назначена задача";
+                                break;
+                            case "due":
+                                caption = "Срок задачи";
+                                break;
+                            case "review":
+                                caption = "Отправлено на проверку";
+                                break;
+                            case "mention":
+                                caption = "Вас упомянули";
+                                break;
+                            case "returned":
+                                caption = "Возвращено на доработку";
+                                break;
+                            // Any event type not listed here, including a missing one, is shown as
+                            // accepted.
+                            default:
+                                caption = "Задача принята";
+                                break;
+                        }
+
+                        // An entry is unread only when is_read converts to 0; unread entries get a
+                        // dot before their caption.
+                        notice.unread = Convert.ToInt32(entry.item["is_read"]) == 0;
+                        var button = Planner.QuietButton(this.afp, (notice.unread ? "● " : "") + caption + " · " + Planner.TextOf(entry.item, "title"));
+                        button.MaximumSize = new Size(510, 42);
+                        button.AccessibleDescription = Planner.TextOf(entry.item, "title");
+                        this.afn.BindAction(button, new Func<Task>(notice.aeu));
+                    }
+
+                    dialog.modal.ShowDialog(this.afn);
+                }
+                finally
+                {
+                    if (disposeDialog && dialog.modal != null)
+                    {
+                        ((IDisposable)dialog.modal).Dispose();
+                    }
+                }
+                
+                // The task opens only after the inbox dialog has closed and been disposed, and
+                // only if an entry set a selection.
+                if (this.afq.selectedTask == null)
+                {
+                    goto L3;
+                }
+                
+                TaskAwaiter openAwaiter = this.afn.OpenTask(this.afq.selectedTask, this.afq.commentId).GetAwaiter();
+                if (openAwaiter.IsCompleted)
+                {
+                    goto L2;
+                }
+                
+                this.afl = 1;
+                this.aft = openAwaiter;
+                this.afm.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.du>(ref openAwaiter, ref this);
+                disposeDialog = false;
+                return;
+                L1:
+                openAwaiter = this.aft;
+                this.aft = default(TaskAwaiter);
+                this.afl = -1;
+                L2:
+                openAwaiter.GetResult();
+                openAwaiter = default(TaskAwaiter);
+                L3:
+                ;
+            }
+            catch (Exception e)
+            {
+                this.afl = -2;
+                this.afm.SetException(e);
+                return;
+            }
+            
+            L4:
+            this.afl = -2;
+            this.afm.SetResult();
+        }
+        
+        [System.Diagnostics.DebuggerHidden]
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+        {
+            this.afm.SetStateMachine(param0);
+        }
+    }
+    
+    private sealed class dv
+    {
+        // Fields
+        public Dictionary<string, Object> result;
+        public List<Dictionary<string, Object>> steps;
+        public Planner afu;
+        public string path;
+        public bool editable;
+        // Constructors
+        
+        public dv()
+        {
+        }
+    }
+    
+    private sealed class dw
+    {
+        // Fields
+        public dv afv;
+        public Form modal;
+        // Constructors
+        
+        public dw()
+        {
+        }
+        // Methods
+
+        [AsyncStateMachine(typeof(Planner.dw.dz))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public Task afw()
+        {
+            Planner.dw.dz stateMachine = default(Planner.dw.dz);
+            stateMachine.agm = this;
+            stateMachine.agl = AsyncTaskMethodBuilder.Create();
+            stateMachine.agk = -1;
+            AsyncTaskMethodBuilder builder = stateMachine.agl;
+            builder.Start<Planner.dw.dz>(ref stateMachine);
+            return stateMachine.agl.Task;
+        }
+
+        [StructLayout(LayoutKind.Auto)]
+        internal struct dz : IAsyncStateMachine
+        {
+            // Fields
+            public int agk;
+            public AsyncTaskMethodBuilder agl;
+            public Planner.dw agm;
+            public Dictionary<string, Object> agn;
+            private TaskAwaiter<Dictionary<string, Object>> ago;
+            private Object agp;
+            // Methods
+            
+            void IAsyncStateMachine.MoveNext()
+            {
+                try
+                {
+                    int state = this.agk;
+                    TaskAwaiter<Dictionary<string, Object>> saveAwaiter;
+                    if (state != 0)
+                    {
+                        Planner planner = this.agm.afv.afu;
+                        string endpoint = this.agm.afv.path + "/checklist";
+                        this.agn = new Dictionary<string, Object>();
+                        // Revision comes from the result loaded when the dialog opened, not from
+                        // the latest save, so a second save in the same dialog sends the same
+                        // revision again.
+                        this.agn.Add("revision", this.agm.afv.result["revision"]);
+                        this.agn.Add("steps", this.agm.afv.steps.ToArray());
+                        saveAwaiter = planner.Api(endpoint, this.agn).GetAwaiter();
+                        if (!saveAwaiter.IsCompleted)
+                        {
+                            this.agk = 0;
+                            this.ago = saveAwaiter;
+                            this.agl.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.dw.dz>(ref saveAwaiter, ref this);
+                            return;
+                        }
+                        
+                    }
+                    else
+                    {
+                        saveAwaiter = this.ago;
+                        this.ago = default(TaskAwaiter<Dictionary<string, Object>>);
+                        this.agk = -1;
+                    }
+                    
+                    saveAwaiter.GetResult();
+                    saveAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                    // The dialog closes only after the save call returns without throwing; a
+                    // failed save faults the task and leaves the dialog open with the edits
+                    // intact.
+                    this.agm.modal.Close();
+                }
+                catch (Exception e)
+                {
+                    this.agk = -2;
+                    this.agl.SetException(e);
+                    return;
+                }
+                this.agk = -2;
+                this.agl.SetResult();
+            }
+            
+            [System.Diagnostics.DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            {
+                this.agl.SetStateMachine(param0);
+            }
+        }
+    }
+    
+    private sealed class dx
+    {
+        // Fields
+        public dw afx;
+        public dv afy;
+        public Label progress;
+        public CheckedListBox items;
+        public Action update;
+        public Action render;
+        // Methods
+        public void aga()
+        {
+            // Example: three steps with one done gives "1 из 3 выполнено"; an empty list gives "0
+            // из 0 выполнено".
+            progress.Text = afy.steps.Count<Dictionary<string, Object>>(step =>
+            {
+                return Convert.ToBoolean(step["done"]);
+            }) + " из " + afy.steps.Count + " выполнено";
+        }
+        
+        public void agb()
+        {
+            // Rebuilds every row from steps; adding a row with a checked state does not raise
+            // ItemCheck, so the done flags are not rewritten during render.
+            items.Items.Clear();
+            foreach (var step in afy.steps)
+            {
+                items.Items.Add(Planner.TextOf(step, "title"), Convert.ToBoolean(step["done"]));
+            }
+            
+            update();
+        }
+        
+        public void agc(object sender, ItemCheckEventArgs args)
+        {
+            if (!afy.editable)
+            {
+                // When the checklist is read-only, the requested check state is replaced by the
+                // stored done flag, so clicks never change what is shown or saved.
+                args.NewValue = Convert.ToBoolean(afy.steps[args.Index]["done"]) ? CheckState.Checked : CheckState.Unchecked;
+                return;
+            }
+            
+            // ItemCheck fires before the box updates its own state, so the step is written from
+            // NewValue rather than from the control.
+            afy.steps[args.Index]["done"] = args.NewValue == CheckState.Checked;
+            update();
+        }
+        
+        public void agd(object sender, EventArgs args)
+        {
+            if (items.SelectedIndex < 0)
+            {
+                return;
+            }
+            
+            // The selected index matches the step index because render rebuilds the list in the
+            // same order as steps.
+            afy.steps.RemoveAt(items.SelectedIndex);
+            render();
+        }
+    }
+    
+    private sealed class dy
+    {
+        // Constructors
+        public dy()
+        {
+        }
+        
+        // Fields
+        public dx agf;
+        public dw agg;
+        public dv agh;
+        public TextBox input;
+        // Methods
+        public void agi(object sender, EventArgs args)
+        {
+            // Blank or whitespace-only text is ignored, and adding stops at 30 steps; rename and
+            // remove do not check this limit, so the count can only grow through this handler.
+            if (input.Text.Trim().Length == 0 || agh.steps.Count >= 30)
+            {
+                return;
+            }
+            
+            agh.steps.Add(new Dictionary<string, Object>
+            {{ "title", input.Text.Trim() }, { "done", false }});
+            input.Clear();
+            agf.render();
+        }
+        
+        public void agj(object sender, EventArgs args)
+        {
+            if (agf.items.SelectedIndex < 0 || input.Text.Trim().Length == 0)
+            {
+                return;
+            }
+            
+            // Rename needs both a selected row and non-blank text; the title is stored trimmed,
+            // and the done flag of the step is kept.
+            agh.steps[agf.items.SelectedIndex]["title"] = input.Text.Trim();
+            input.Clear();
+            agf.render();
+        }
+    }
+    
+    [StructLayout(LayoutKind.Auto)]
+    private struct ea : IAsyncStateMachine
+    {
+        // Fields
+        public int agq;
+        public AsyncTaskMethodBuilder agr;
+        public Planner ags;
+        public Form owner;
+        public string path;
+        public bool editable;
+        public FlowLayoutPanel agt;
+        public Planner.dv agu;
+        private TaskAwaiter<Dictionary<string, Object>> agv;
+        private object agw;
+        // Methods
+        
+        void IAsyncStateMachine.MoveNext()
+        {
+            try
+            {
+                bool disposeDialog = true;
+                int state = this.agq;
+                TaskAwaiter<Dictionary<string, Object>> loadAwaiter;
+                Planner.dv checklist;
+                if (state != 0)
+                {
+                    this.agu = new Planner.dv();
+                    this.agu.path = this.path;
+                    this.agu.editable = this.editable;
+                    this.agu.afu = this.ags;
+                    checklist = this.agu;
+                    loadAwaiter = this.ags.Api(this.agu.path + "/checklist", null).GetAwaiter();
+                    if (!loadAwaiter.IsCompleted)
+                    {
+                        this.agw = checklist;
+                        this.agq = 0;
+                        this.agv = loadAwaiter;
+                        this.agr.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ea>(ref loadAwaiter, ref this);
+                        disposeDialog = false;
+                        return;
+                    }
+                    
+                }
+                else
+                {
+                    checklist = (Planner.dv)this.agw;
+                    this.agw = null;
+                    loadAwaiter = this.agv;
+                    this.agv = default(TaskAwaiter<Dictionary<string, Object>>);
+                    this.agq = -1;
+                }
+                
+                Dictionary<string, Object> result = loadAwaiter.GetResult();
+                loadAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                checklist.result = result;
+                // If the owner form was closed while the checklist was loading, no dialog is shown
+                // and the method completes normally.
+                if (this.owner.IsDisposed)
+                {
+                    goto L1;
+                }
+                
+                // Steps are copied into a new list so edits change only this dialog's copy until
+                // it is saved.
+                this.agu.steps = Planner.Items(this.agu.result, "steps").ToList<Dictionary<string, Object>>();
+                
+                var dialog = new Planner.dw();
+                dialog.afv = this.agu;
+                dialog.modal = this.ags.Dialog("Чек-лист", out this.agt, 535);
+                try
+                {
+                    var view = new Planner.dx();
+                    view.afx = dialog;
+                    view.afy = this.agu;
+                    this.agt.Controls.Add(Planner.LabelFor("Чек-лист", true));
+                    view.progress = Planner.LabelFor("", false);
+                    this.agt.Controls.Add(view.progress);
+                    view.items = new CheckedListBox
+                    {Width = 510, Height = 260, CheckOnClick = this.agu.editable, IntegralHeight = false, BackColor = Palette.White, ForeColor = Palette.Ink, HorizontalScrollbar = true};
+                    
+                    this.agt.Controls.Add(view.items);
+                    view.update = view.aga;
+                    view.render = view.agb;
+                    view.items.ItemCheck += view.agc;
+                    view.render();
+                    // Editing controls and the save action exist only for an editable checklist;
+                    // otherwise the dialog only displays steps.
+                    if (this.agu.editable)
+                    {
+                        var editor = new Planner.dy();
+                        editor.agf = view;
+                        editor.agg = dialog;
+                        editor.agh = this.agu;
+                        editor.input = Planner.Field(this.agt, "Новый пункт или новое название выбранного", 510, 140, false, false);
+                        
+                        FlowLayoutPanel buttons = Planner.Row(new Padding(0));
+                        this.agt.Controls.Add(buttons);
+                        var addButton = Planner.QuietButton(buttons, "Добавить");
+                        var renameButton = Planner.QuietButton(buttons, "Переименовать");
+                        var removeButton = Planner.QuietButton(buttons, "Удалить");
+                        addButton.Click += editor.agi;
+                        renameButton.Click += editor.agj;
+                        removeButton.Click += view.agd;
+                        this.ags.Action(this.agt, "Сохранить чек-лист", new Func<Task>(dialog.afw));
+                    }
+                    
+                    dialog.modal.ShowDialog(this.owner);
+                }
+                finally
+                {
+                    if (disposeDialog && dialog.modal != null)
+                    {
+                        ((IDisposable)dialog.modal).Dispose();
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                this.agq = -2;
+                this.agr.SetException(e);
+                return;
+            }
+            
+            L1:
+            this.agq = -2;
+            this.agr.SetResult();
+        }
+        
+        [System.Diagnostics.DebuggerHidden]
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+        {
+            this.agr.SetStateMachine(param0);
+        }
+    }
+    
+    [StructLayout(LayoutKind.Auto)]
+    private struct ed : IAsyncStateMachine
+    {
+        // Fields
+        public int aht;
+        public AsyncTaskMethodBuilder ahu;
+        public Planner ahv;
+        private TaskAwaiter ahw;
+        private Object ahx;
+        // Methods
+        
+        void IAsyncStateMachine.MoveNext()
+        {
+            try
+            {
+                int state = this.aht;
+                TaskAwaiter refreshAwaiter;
+                if (state != 0)
+                {
+                    // The board is refreshed only when EditTask returns true.
+                    if (!this.ahv.EditTask(null, new int[0]))
+                    {
+                        goto L1;
+                    }
+                    
+                    refreshAwaiter = this.ahv.RefreshBoard().GetAwaiter();
+                    if (!refreshAwaiter.IsCompleted)
+                    {
+                        this.aht = 0;
+                        this.ahw = refreshAwaiter;
+                        this.ahu.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.ed>(ref refreshAwaiter, ref this);
+                        return;
+                    }
+                    
+                }
+                else
+                {
+                    refreshAwaiter = this.ahw;
+                    this.ahw = default(TaskAwaiter);
+                    this.aht = -1;
+                }
+                
+                refreshAwaiter.GetResult();
+                refreshAwaiter = default(TaskAwaiter);
+                L1:
+                ;
+            }
+            catch (Exception e)
+            {
+                this.aht = -2;
+                this.ahu.SetException(e);
+                return;
+            }
+            
+            this.aht = -2;
+            this.ahu.SetResult();
+        }
+        
+        [System.Diagnostics.DebuggerHidden]
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+        {
+            this.ahu.SetStateMachine(param0);
+        }
+    }
+    
+    private sealed class eh
+    {
+        // Fields
+        public Panel scroll;
+        public TableLayoutPanel board;
+        public Action sizeBoard;
+        // Methods
+        public void aid()
+        {
+            // The board is at least 758 wide and fills the scroll panel when it is wider; when the
+            // panel is narrower, a horizontal scrollbar will appear, so its height is taken from
+            // the board height, which never goes below 90.
+            int width = Math.Max(758, scroll.ClientSize.Width);
+            int scrollBar = width > scroll.ClientSize.Width ? SystemInformation.HorizontalScrollBarHeight : 0;
+            board.Size = new Size(width, Math.Max(90, scroll.ClientSize.Height - scrollBar));
+        }
+        
+        public void aie(object sender, EventArgs args)
+        {
+            sizeBoard();
+        }
+    }
+    
+    private sealed class ei
+    {
+        // Fields
+        public eh aif;
+        
+        public int i;
+        // Constructors
+        
+        public ei()
+        {
+        }
+        // Methods
+        
+        public bool aig(Dictionary<string, Object> task)
+        {
+            // Matches tasks whose status index equals this column's index.
+            return Planner.StatusIndex(task) == i;
+        }
+    }
+    
+    private sealed class ej
+    {
+        // Fields
+        public FlowLayoutPanel cards;
+        public List<TaskTile> taskCards;
+        public Action fit;
+        public Planner aih;
+        // Methods
+        public void aij()
+        {
+            int total = taskCards.Sum<TaskTile>(card =>
+            {
+                return card.Height + card.Margin.Vertical;
+            });
+            
+            // Cards narrow by the scrollbar width plus 2 only when their total height, margins
+            // included, exceeds the column's visible height. Example: column 300 wide with
+            // overflow and a 17-pixel bar gives cards 281 wide.
+            int scrollBar = total > cards.ClientSize.Height ? SystemInformation.VerticalScrollBarWidth + 2 : 0;
+            // Width never goes below 1, even for a collapsed column.
+            int width = Math.Max(1, cards.Width - scrollBar);
+            foreach (var card in taskCards)
+            {
+                // Width is set only when it differs, to avoid extra layout passes on unchanged
+                // cards.
+                if (card.Width != width)
+                {
+                    card.Width = width;
+                }
+            }
+        }
+        
+        public void aik(object sender, EventArgs args)
+        {
+            fit();
+        }
+    }
+
+    private sealed class ek
+    {
+        // Fields
+        public ej aim;
+        public Dictionary<string, Object> task;
+        // Constructors
+        public ek()
+        {
+        }
+        // Methods
+        [AsyncStateMachine(typeof(Planner.ek.em))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public void ain(object sender, EventArgs args)
+        {
+            Planner.ek.em stateMachine = default(Planner.ek.em);
+            stateMachine.ait = this;
+            stateMachine.ais = AsyncVoidMethodBuilder.Create();
+            stateMachine.air = -1;
+            AsyncVoidMethodBuilder builder = stateMachine.ais;
+            builder.Start<Planner.ek.em>(ref stateMachine);
+        }
+
+        [StructLayout(LayoutKind.Auto)]
+        internal struct em : IAsyncStateMachine
+        {
+            // Fields
+            public int air;
+            public AsyncVoidMethodBuilder ais;
+            public ek ait;
+            private TaskAwaiter aiu;
+            private object aiv;
+            // Methods
+            
+            void IAsyncStateMachine.MoveNext()
+            {
+                try
+                {
+                    int state = this.air;
+                    TaskAwaiter openAwaiter;
+                    if (state != 0)
+                    {
+                        openAwaiter = this.ait.aim.aih.OpenTask(this.ait.task, null).GetAwaiter();
+                        if (!openAwaiter.IsCompleted)
+                        {
+                            this.air = 0;
+                            this.aiu = openAwaiter;
+                            this.ais.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.ek.em>(ref openAwaiter, ref this);
+                            return;
+                        }
+                        
+                    }
+                    else
+                    {
+                        openAwaiter = this.aiu;
+                        this.aiu = default(TaskAwaiter);
+                        this.air = -1;
+                    }
+                    
+                    openAwaiter.GetResult();
+                    openAwaiter = default(TaskAwaiter);
+                }
+                catch (Exception e)
+                {
+                    this.air = -2;
+                    this.ais.SetException(e);
+                    return;
+                }
+                this.air = -2;
+                this.ais.SetResult();
+            }
+            
+            [System.Diagnostics.DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            {
+                this.ais.SetStateMachine(param0);
+            }
+        }
+    }
+    
+    private sealed class el
+    {
+        // Fields
+        public ek aio;
+        public ej aip;
+        public TaskTile tile;
+        // Constructors
+        public el()
+        {
+        }
+        // Methods
+        
+        public void aiq(object sender, EventArgs args)
+        {
+            // No drag starts while a move or an open is in progress, or when the task cannot be
+            // updated.
+            if (aip.aih.movingTask || aip.aih.openingTask || !aip.aih.CanUpdateTask(aio.task))
+            {
+                return;
+            }
+            
+            // draggedTask is set for the duration of DoDragDrop, which blocks until the drop
+            // finishes, and is cleared in finally even if the drop throws.
+            aip.aih.draggedTask = aio.task;
+            try
+            {
+                // The data object carries only a marker string; the drop side reads the task from
+                // draggedTask.
+                tile.DoDragDrop(new DataObject(Planner.TaskDragFormat, "task"), DragDropEffects.Move);
+            }
+            finally
+            {
+                aip.aih.draggedTask = null;
+            }
+        }
+    }
+    
+    private sealed partial class en
+    {
+        // Constructors
+        public en()
+        {
+        }
+        // Fields
+        public Planner aiw;
+        public int status;
+        
+        // Methods
+        
+        public void aix(object sender, DragEventArgs args)
+        {
+            // Move is allowed only where CanDropTask accepts this column's status; otherwise the
+            // cursor shows no drop.
+            args.Effect = aiw.CanDropTask(args, status) ? DragDropEffects.Move : DragDropEffects.None;
+        }
+
+        [AsyncStateMachine(typeof(Planner.en.eo))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public void aiy(object sender, DragEventArgs args)
+        {
+            Planner.en.eo stateMachine = default(Planner.en.eo);
+            stateMachine.ajb = this;
+            stateMachine.args = args;
+            stateMachine.aja = AsyncVoidMethodBuilder.Create();
+            stateMachine.aiz = -1;
+            AsyncVoidMethodBuilder builder = stateMachine.aja;
+            builder.Start<Planner.en.eo>(ref stateMachine);
+        }
+        
+        [StructLayout(LayoutKind.Auto)]
+        internal partial struct eo : IAsyncStateMachine
+        {
+            // Fields
+            public int aiz;
+            public AsyncVoidMethodBuilder aja;
+            public en ajb;
+            public DragEventArgs args;
+            public Dictionary<string, Object> ajc;
+            public Dictionary<string, Object> ajd;
+            private TaskAwaiter<Dictionary<string, Object>> aje;
+            private Object ajf;
+            private TaskAwaiter ajg;
+        }
+    }
+}

@@ -14,8 +14,12 @@ internal class PlannerButton : Button
     protected bool DropdownArrow { get; set; }
     public string IconGlyph { get; set; }
     public bool CurrentPage { get; set; }
+    /// <summary>
+    /// A hex colour such as "#D9771F" that outlines the button in place of its own outline.
+    /// </summary>
+    public string Style { get; set; }
 
-    public PlannerButton(Color fill, Color hover, Color text, Color outline, bool leftAligned = false)
+    public PlannerButton(Color fill, Color hover, Color text, Color outline = default(Color), bool leftAligned = false)
     {
         this.leftAligned = leftAligned;
         FlatStyle = FlatStyle.Flat;
@@ -30,7 +34,7 @@ internal class PlannerButton : Button
         SetColors(fill, hover, text, outline);
     }
 
-    public void SetColors(Color background, Color hoverBackground, Color text, Color border)
+    public void SetColors(Color background, Color hoverBackground, Color text, Color border = default(Color))
     {
         fill = background;
         hover = hoverBackground;
@@ -47,7 +51,8 @@ internal class PlannerButton : Button
         Rectangle bounds = new Rectangle(0, 0, Width - 1, Height - 1);
         // Hover colour applies only while enabled; the accent border marks keyboard focus when
         // focus cues are shown.
-        Palette.Shape(e.Graphics, bounds, 10, pointer && Enabled ? hover : fill, Focused && ShowFocusCues ? Palette.Accent : outline);
+        Color edge = Style == null ? outline : ColorTranslator.FromHtml(Style);
+        Palette.Shape(e.Graphics, bounds, 10, pointer && Enabled ? hover : fill, Focused && ShowFocusCues ? Palette.Accent : edge);
 
         // The dropdown variant reserves 14 pixels on the right for the arrow and uses a fixed 9
         // pixel left inset instead of Padding.
@@ -135,6 +140,15 @@ internal sealed class TaskTile : Button
             (byline.Length == 0 ? "" : ", " + byline) + (repeatLine.Length == 0 ? "" : ", " + repeatLine);
         AccessibleDescription = "Открыть карточку или перетащить её в другой статус";
         Cursor = Cursors.Hand;
+        FitContents();
+        Margin = new Padding(0, 0, 0, 8);
+    }
+
+    /// <summary>
+    /// Sets the height again after a width change; the lines never wrap, so it stays the same.
+    /// </summary>
+    public void FitContents()
+    {
         // CreateGraphics is used only to read the device DPI for scaling the fixed layout height.
         using (Graphics graphics = CreateGraphics())
         {
@@ -142,7 +156,6 @@ internal sealed class TaskTile : Button
             // footer line adds 19, so a card with both lines is 175 before DPI scaling.
             Height = Palette.Px(graphics, 137 + (byline.Length == 0 ? 0 : 19) + (repeatLine.Length == 0 ? 0 : 19));
         }
-        Margin = new Padding(0, 0, 0, 8);
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -461,7 +474,7 @@ internal sealed class NotebookHeader : Panel
         e.Graphics.Clear(Palette.Canvas);
         Rectangle bounds = new Rectangle(0, 0, Width - 1, Height - 1);
         Palette.Shape(e.Graphics, bounds, 16, BackColor, Palette.Border);
-        if (Palette.Theme == ThemeMode.Notebook)
+        if (Palette.Theme == PlannerTheme.Garden)
         {
             using (SolidBrush highlight = new SolidBrush(Color.FromArgb(98, Color.FromArgb(197, 130, 150))))
             {

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 internal sealed partial class Planner : Form
 {
-    private async Task ProfileAction(Dictionary<string, object> row)
+    private async Task ShowTask(Dictionary<string, object> row)
     {
         var path = "tasks/" + Id(row);
         var result = await Api(path, null);
@@ -19,6 +19,9 @@ internal sealed partial class Planner : Form
         // gets a read-only status line.
         var canEdit = Manager || assigned.Contains(Id(profile));
         var dialog = Dialog(TextOf(task, "title"), out var panel, 650);
+        // The card's actions run through these scopes, as the compiler would build them.
+        var taskScope = new TaskScope { owner = this, path = path, result = result, task = task, assigned = assigned, canUpdate = canEdit, panel = panel };
+        var dialogScope = new TaskDialogScope { taskScope = taskScope, modal = dialog };
         try
         {
             var header = LabelFor(TextOf(task, "title"), true);
@@ -42,14 +45,7 @@ internal sealed partial class Planner : Form
                 if (active && (Manager || (task.TryGetValue("repeat_owner", out var owner) && owner != null && Convert.ToInt32(owner) == Id(profile))))
                 {
                     var stop = QuietButton(panel, "Остановить повторы");
-                    BindAction(stop, async () =>
-                    {
-                        // Stop, delete, review and status requests send the version the card was
-                        // loaded with, so the server can compare it with the current one.
-                        var stopResult = await Api("tasks/" + Id(task) + "/repeat-stop", new Dictionary<string, object> { { "version", task["version"] } });
-                        task = Dictionary(stopResult, "task");
-                        dialog.Close();
-                    });
+                    BindAction(stop, dialogScope.StopRepeat);
                 }
             }
             var overview = Field(panel, "Описание и исполнители", 510, 5500, false, true);
@@ -59,52 +55,20 @@ internal sealed partial class Planner : Form
             {
                 var remove = QuietButton(panel, "Удалить задачу");
                 remove.SetColors(Palette.White, Palette.RedWash, Palette.Red, Palette.Border);
-                BindAction(remove, async () =>
-                {
-                    await Api("tasks/" + Id(task) + "/delete", new Dictionary<string, object> { { "version", task["version"] } });
-                    dialog.Close();
-                });
+                BindAction(remove, dialogScope.Delete);
             }
             // Participants are the assignees plus the creator, with duplicates removed; the chat
             // button appears only with at least two distinct people including the current user.
             var participants = new HashSet<int>(assigned);
             if (task.TryGetValue("created_by", out var creator) && creator != null) participants.Add(Convert.ToInt32(creator));
-            if (participants.Count >= 2 && participants.Contains(Id(profile))) QuietButton(panel, "Чат задачи").Click += (sender, args) => dialog.Close();
-            BindAction(QuietButton(panel, "Чек-лист"), async () =>
-            {
-                // The dialog is closed and the whole card reopened with the fresh checklist,
-                // rather than updated in place.
-                dialog.Close();
-                checklists[Id(task)] = Items(await Api(path + "/checklist", null), "items");
-                // This call re-fetches the task from the same row, so the reopened card shows
-                // current data.
-                await ProfileAction(row);
-            });
-            BindAction(QuietButton(panel, "История изменений"), async () =>
-            {
-                dialog.Close();
-                history[Id(task)] = Items(await Api(path + "/history", null), "events");
-                await ProfileAction(row);
-            });
+            if (participants.Count >= 2 && participants.Contains(Id(profile))) QuietButton(panel, "Чат задачи").Click += dialogScope.OpenChats;
+            BindAction(QuietButton(panel, "Чек-лист"), dialogScope.ShowChecklist);
+            BindAction(QuietButton(panel, "История изменений"), dialogScope.ShowHistory);
             if (canEdit)
             {
-                BindAction(QuietButton(panel, "Сохранить как шаблон"), async () =>
-                {
-                    var saved = await Api("tasks/" + Id(task) + "/save-template", null);
-                    // A template already in the list under the same id is not added again.
-                    if (!templates.Any(item => Id(item) == Id(Dictionary(saved, "template"))))
-                    {
-                        templates.Add(Dictionary(saved, "template"));
-                    }
-                    dialog.Close();
-                    await ProfilesPage();
-                });
+                BindAction(QuietButton(panel, "Сохранить как шаблон"), dialogScope.SaveTemplate);
             }
-            if (Manager || CreatedByMe(task)) Action(panel, "Редактировать задачу", async () =>
-            {
-                dialog.Close();
-                await TaskEditor(task);
-            });
+            if (Manager || CreatedByMe(task)) Action(panel, "Редактировать задачу", dialogScope.Edit);
             // Read-only viewers see the status and the dialog opens here, so the attachment,
             // review, status and comment controls below are never built for them.
             if (!canEdit)
@@ -114,7 +78,7 @@ internal sealed partial class Planner : Form
                 return;
             }
             var existingAttachment = result.ContainsKey("attachment") ? result["attachment"] as Dictionary<string, object> : null;
-            if (existingAttachment != null) Action(panel, "Скачать вложение · " + Path.GetFileName(TextOf(existingAttachment, "name")), () => DownloadAttachment(path)).MaximumSize = new Size(510, 42);
+            if (existingAttachment != null) Action(panel, "Скачать вложение · " + Path.GetFileName(TextOf(existingAttachment, "name")), dialogScope.DownloadAttachment).MaximumSize = new Size(510, 42);
             // Index 2 means awaiting review: members cannot change the status then, and only
             // managers get the accept and return buttons.
             var awaitingReview = StatusIndex(task) == 2;
@@ -123,16 +87,13 @@ internal sealed partial class Planner : Form
                 panel.Controls.Add(LabelFor("На проверке", false));
                 if (Manager)
                 {
-                    var note = Field(panel, "Комментарий к решению", 510, 3000, false, true);
+                    var review = new cl { dialogScope = dialogScope, taskScope = taskScope };
+                    review.note = Field(panel, "Комментарий к решению", 510, 3000, false, true);
+                    review.decide = review.Decide;
                     var buttons = Row(new Padding(0, 4, 0, 8));
                     panel.Controls.Add(buttons);
-                    Func<string, Task> decide = async decision =>
-                    {
-                        await Api(path + "/review", new Dictionary<string, object> { { "decision", decision }, { "note", note.Text }, { "version", task["version"] } });
-                        dialog.Close();
-                    };
-                    Action(buttons, "Принять", () => decide("accept")).Margin = new Padding(0, 0, 8, 0);
-                    BindAction(QuietButton(buttons, "Вернуть на доработку"), () => decide("return"));
+                    Action(buttons, "Принять", review.Accept).Margin = new Padding(0, 0, 8, 0);
+                    BindAction(QuietButton(buttons, "Вернуть на доработку"), review.Return);
                 }
             }
             if (!awaitingReview)
@@ -214,33 +175,17 @@ internal sealed partial class Planner : Form
                     dialog.Close();
                 });
             }
+            var commentsScope = new CommentsScope { dialogScope = dialogScope, taskScope = taskScope };
             var comments = Field(panel, "Комментарии", 510, 0, false, true);
             comments.ReadOnly = true;
             comments.Parent.Height = 113;
-            Action update = () =>
-            {
-                var local = comments.Text;
-                var remote = String.Join("\r\n", 
-                    Items(result, "comments").Select(item => TextOf(Dictionary(item), "body")));
-                if (local == comments.Text) comments.Text = remote;
-            };
-            update();
+            commentsScope.comments = comments;
+            commentsScope.update = commentsScope.RenderComments;
+            commentsScope.update();
             var comment = Field(panel, "Новый комментарий", 510, 3000, false, true);
-            BindAction(QuietButton(panel, "Упомянуть коллегу"), async () =>
-            {
-                // The first colleague whose assigned list contains this task id is appended as a
-                // mention; if none match, nothing is inserted.
-                var selected = Items(result, "colleagues").Select(Dictionary).Where(item => ((IEnumerable)item["assigned"]).Cast<object>().Any(assignedId => Convert.ToInt32(assignedId) == Id(task))).FirstOrDefault();
-                if (selected != null) comment.AppendText("@" + TextOf(Dictionary(selected["employee"]), "full_name"));
-            });
-            Action(panel, "Отправить комментарий", async () =>
-            {
-                // The reply replaces the loaded result, so the comment list redraws from the
-                // server's copy.
-                result = await Api(path + "/comments", new Dictionary<string, object> { { "body", comment.Text } });
-                update();
-                comment.Clear();
-            });
+            commentsScope.comment = comment;
+            BindAction(QuietButton(panel, "Упомянуть коллегу"), commentsScope.Mention);
+            Action(panel, "Отправить комментарий", commentsScope.PostComment);
             dialog.ShowDialog(this);
         }
         finally { if (dialog != null) dialog.Dispose(); }

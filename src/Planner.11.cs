@@ -18,7 +18,7 @@ using System.Windows.Forms;
 
 internal sealed partial class Planner : Form
 {
-    async Task applyReleaseInfo(bool manual)
+    async Task CheckUpdates(bool manual)
     {
         // This guard stops a second check from starting while the first one is still awaiting, for
         // example after a timer tick and a menu click.
@@ -121,7 +121,7 @@ internal sealed partial class Planner : Form
             redraw();
         };
         var prevButton = Control("‹", delegate { shift(-1); });
-        var weekButton = Control("≡", delegate { shift(1); });
+        var weekButton = Control("›", delegate { shift(1); });
         var todayButton = Control("Сегодня", delegate
         {
             // The date for "today" is taken once when the buttons are built, not when the button

@@ -14,7 +14,7 @@ internal sealed partial class Planner : Form {
         }
         finally { openingTask = false; focusedComment = null; }
     }
-    async void DragDone(string status, DragEventArgs args) {
+    async void DragDone(int status, DragEventArgs args) {
         if (CanDropTask(args, status)) {
             // A local copy is kept because draggedTask may change while the request is awaited.
             Dictionary<string, object> moved = draggedTask;

@@ -39,6 +39,7 @@ internal sealed partial class Planner : Form
     {
         Shown += async delegate
         {
+            CheckUpdatesLater();
             rememberedSession = sessionStore.Read(DateTime.UtcNow);
             if (rememberedSession == null)
                 Login();
@@ -52,6 +53,14 @@ internal sealed partial class Planner : Form
 
     internal Planner(string preferences)
     {
+        root = new TableLayoutPanel();
+        json = new JavaScriptSerializer();
+        presenceTimer = new System.Windows.Forms.Timer { Interval = 30000 };
+        chatDrafts = new Dictionary<string, string>();
+        taskOperations = new TaskOperations(this);
+        // Login sets the per-account state again; the remembered-session path starts from these.
+        searchTerm = "";
+        tasks = team = assignable = colleagues = new Dictionary<string, object>[0];
         settingsPath = System.IO.Path.Combine(preferences, "server.txt");
         sessionStore = new SessionStore(System.IO.Path.Combine(preferences, "session.bin"));
         themePath = System.IO.Path.Combine(preferences, "theme.txt");
@@ -76,6 +85,7 @@ internal sealed partial class Planner : Form
         Controls.Add(root);
         FormClosed += delegate { presenceTimer.Dispose(); };
         presenceTimer.Tick += async delegate { await RefreshPresence(); };
+        presenceTimer.Tick += pollInbox;
     }
 
     static string TextOf(Dictionary<string, object> data, string key)
@@ -109,56 +119,6 @@ internal sealed partial class Planner : Form
     static string Display(string key, string[] ids, string[] labels)
     {
         return labels[Array.IndexOf(ids, key)];
-    }
-
-    async Task<Dictionary<string, object>> Api(string path, Dictionary<string, object> data = null)
-    {
-        using (var web = new PlannerWeb(cookies))
-        {
-            var response = data == null
-                ? await web.DownloadStringTaskAsync(new Uri(server, path))
-                : await web.UploadStringTaskAsync(
-                    new Uri(server, path), "POST", json.Serialize(data));
-            var result = json.Deserialize<Dictionary<string, object>>(response);
-            // Only a successful verify call persists the remembered session, since the cookies
-            // then hold a session the server has just confirmed. Only a successful logout deletes
-            // it. If deletion fails, the user is shown both file paths so they can remove them by
-            // hand.
-            if (result.ContainsKey("ok") && Convert.ToBoolean(result["ok"])
-                && path == "/api/auth/verify")
-                SaveRememberedSession();
-            else if (result.ContainsKey("ok") && Convert.ToBoolean(result["ok"])
-                && path == "/api/auth/logout")
-            {
-                if (!ForgetRememberedSession())
-                    MessageBox.Show(
-                        this,
-                        "Не удалось удалить сохранённый вход. Удалите файлы "
-                        + sessionStore.Location + " и " + sessionStore.MachineLocation + ".",
-                        Text,
-                        MessageBoxButtons.OK,
-                        MessageBoxIcon.Information);
-            }
-            else if ((result.ContainsKey("message")
-                && TextOf(result, "message")
-                    == "Войдите в учетную запись."
-                && (data == null
-                    || "/api/auth/verify,/api/auth/test-otp,/api/auth/login,"
-                        .IndexOf(path + ",", StringComparison.Ordinal) < 0))
-                || (result.ContainsKey("disabled")
-                    && Convert.ToBoolean(result["disabled"])))
-                throw new SessionExpiredException(
-                    result.ContainsKey("disabled") && Convert.ToBoolean(result["disabled"])
-                        ? "Администратор удалил доступ этого аккаунта."
-                        : "Сеанс входа закончился. Выполните вход повторно.");
-            // This line runs after the special cases above, so a response with ok=false that was
-            // not turned into SessionExpiredException becomes an InvalidOperationException
-            // carrying the server message. A response without "ok" throws KeyNotFoundException
-            // here.
-            if (!Convert.ToBoolean(result["ok"]))
-                throw new InvalidOperationException(TextOf(result, "message"));
-            return result;
-        }
     }
 
     /// <summary>
@@ -243,7 +203,10 @@ internal sealed partial class Planner : Form
     {
         // The Win32 message 0x1501 sets the grey placeholder text. The Handle access forces the
         // handle to be created.
-        SendMessage(search.Handle, 0x1501, IntPtr.Zero, "Поиск по задачам");
+        try { SendMessage(search.Handle, 0x1501, IntPtr.Zero, "Поиск по задачам"); }
+        // Hosts without user32 (Mono on Linux) show the box without its placeholder.
+        catch (EntryPointNotFoundException) { }
+        catch (DllNotFoundException) { }
     }
 
     Button Action(Control panel, string label, Func<Task> action)
@@ -267,7 +230,7 @@ internal sealed partial class Planner : Form
             // re-enables the button, even when the action throws.
             if (!Run(button, false)) return;
             try { await action(); }
-            catch (Exception ex) { ReportActionError(ex, FindForm()); }
+            catch (Exception ex) { ReportActionError(ex, button.FindForm() ?? this); }
             finally { Run(button, true); }
         };
     }
@@ -371,30 +334,9 @@ internal sealed partial class Planner : Form
             Margin = new Padding(0, 3, 0, 6)
         };
         panel.Controls.Add(remember);
-        AcceptButton = Action(panel, "Войти", async delegate
+        AcceptButton = Action(panel, "Войти", delegate
         {
-            // The address is parsed before it is saved, so an invalid URI throws
-            // UriFormatException and is not written to server.txt.
-            server = new Uri(address.Text.Trim(), UriKind.Absolute);
-            System.IO.File.WriteAllText(settingsPath, address.Text.Trim());
-            var result = await Api("/api/auth/login", new Dictionary<string, object>
-            {
-                {"login", login.Text.Trim()}, {"password", password.Text}
-            });
-            // The login result is checked in order: a forced initial password change first, then a
-            // one-time code, then an expired password, then the role. An absent "password_expired"
-            // counts as false. The other flags must be present, or a KeyNotFoundException is
-            // reported.
-            if (Convert.ToBoolean(result["needs_password_change"]))
-                ChangeInitialPassword();
-            else if (Convert.ToBoolean(result["otp_required"]))
-                Verify(remember.Checked);
-            else if (Convert.ToBoolean(result.ContainsKey("password_expired") ? result["password_expired"] : false))
-                ChangePassword(remember.Checked);
-            else if (TextOf(result, "role") == "admin")
-                await CompleteAdminLogin(remember.Checked);
-            else
-                await EnterBoard(remember.Checked);
+            return Authenticate(address, login, password, remember);
         });
     }
 
@@ -418,50 +360,6 @@ internal sealed partial class Planner : Form
         {
             await SignOut();
         });
-    }
-
-    async Task RestoreSession()
-    {
-        var saved = rememberedSession;
-        if (saved == null)
-        {
-            Login();
-            return;
-        }
-        try
-        {
-            // The cookies are restored and bound to the server they were captured for, never to
-            // the address in the settings file, so a session cannot be replayed against another
-            // server.
-            cookies = saved.Restore(saved.ServerUri);
-            server = saved.ServerUri;
-            var result = await Api("/api/auth/verify",
-                new Dictionary<string, object>());
-            if (Convert.ToBoolean(result["needs_password_change"]))
-                ChangeInitialPassword();
-            else if (TextOf(result, "role") == "admin")
-                await CompleteAdminLogin(true);
-            else
-                await EnterBoard(true);
-        }
-        catch (SessionExpiredException)
-        {
-            ForgetRememberedSession();
-            Login("Вход устарел. Выполните вход заново.");
-        }
-        catch (Exception)
-        {
-            // The saved session is deleted only on this path. In the offline case
-            // rememberedSession is kept, so "Повторить подключение" can call RestoreSession again.
-            if (new NetworkAvailability().LooksAvailable())
-            {
-                ForgetRememberedSession();
-                Login("Вход устарел. Выполните вход заново.");
-                return;
-            }
-            ConnectionPanel(
-                "Не удалось связаться с сервером. Проверьте сеть и нажмите кнопку повторного подключения.");
-        }
     }
 
     void SaveRememberedSession()
@@ -509,7 +407,7 @@ internal sealed partial class Planner : Form
         form.Paint += delegate(object sender, PaintEventArgs args)
         {
             int width = form.ClientSize.Width;
-            if (Palette.Theme == PlannerTheme.Light)
+            if (Palette.Theme == PlannerTheme.Garden)
             {
                 NotebookStickers.Flower(args.Graphics, new Rectangle(width - 81, 14, 22, 22),
                     Palette.Lilac);
@@ -537,45 +435,16 @@ internal sealed partial class Planner : Form
         var panel = AccountPanel("Смена временного пароля");
         var current = Field(panel, "Временный пароль", 365, 128, true);
         var password = Field(panel, "Новый пароль (от 12 символов)", 365, 128, true);
-        AcceptButton = Action(panel, "Сохранить пароль", async delegate
+        AcceptButton = Action(panel, "Сохранить пароль", delegate
         {
-            var result = await Api("/api/auth/change-initial-password", new Dictionary<string, object>
-            {
-                {"current_password", current.Text}, {"new_password", password.Text}
-            });
-            // After the initial password change, the server's next_step and message fields take
-            // priority over the role. An access-denied reply logs out on the server before the
-            // login form is shown.
-            if (TextOf(result, "next_step") == "manager_email")
-                CompleteManagerPassword();
-            else if (TextOf(result, "message") == "ACCESS_DENIED_BY_ADMIN")
-            {
-                await Api("/api/auth/logout");
-                Login("Ваши права были удалены администратором.");
-            }
-            else if (TextOf(result, "role") == "admin")
-                await CompleteAdminLogin(false);
-            else
-                await EnterBoard(false);
+            return SubmitInitialPassword(current, password);
         });
         Action(panel, "Выйти", SignOut);
     }
 
-    async Task SignOut()
-    {
-        await Api("/api/auth/logout");
-        Login();
-    }
-    async Task RefreshBoard()
-    {
-        var scroll = CaptureScroll();
-        await LoadBoard();
-        RestoreScroll(scroll);
-    }
-
     async Task LoadBoard()
     {
-        var result = await Api("/api/profile");
+        var result = await Api("profile");
         profile = (Dictionary<string, object>)result["profile"];
         // In review mode a manager gets empty task lists and the review view, and the rest of the
         // profile response is skipped. A profile that is no longer a manager silently drops out of
@@ -606,7 +475,7 @@ internal sealed partial class Planner : Form
         if (Convert.ToBoolean(result.ContainsKey("disconnected")
             ? result["disconnected"] : false))
         {
-            await Api("/api/auth/logout");
+            await Api("logout", new Dictionary<string, object>());
             Login("Слишком много вкладок используют этот вход. Оставьте одну вкладку и войдите снова.");
             return;
         }
@@ -620,7 +489,7 @@ internal sealed partial class Planner : Form
         // A profile id of 0 means no person has been chosen yet. The board is drawn first, then
         // the chooser is awaited before presence polling starts.
         if (Id(profile) == 0) await ChoosePerson();
-        presenceTimer.Start();
+        RefreshPresenceAction();
     }
 
     Form Dialog(string title, out FlowLayoutPanel panel, int height = 650)
@@ -720,7 +589,7 @@ internal sealed partial class Planner : Form
                 Action(panel, "Пригласить руководителя", async delegate
                 {
                     modal.Close();
-                    await Api("/api/team/reset-manager-invite", new Dictionary<string, object>());
+                    await Api("team/reset-manager-invite", new Dictionary<string, object>());
                     ShowManagerInvite(this);
                 });
             var name = Field(panel, "Имя сотрудника", 510, 80);
@@ -738,7 +607,7 @@ internal sealed partial class Planner : Form
                 if (name.Text.Trim() == "" || login.Text.Trim() == "")
                     throw new InvalidOperationException(
                         "Укажите имя сотрудника и его логин.");
-                await Api("/api/team/create-member", new Dictionary<string, object>
+                await Api("team/create-member", new Dictionary<string, object>
                 {
                     {"name", name.Text.Trim()}, {"login", login.Text.Trim()},
                     {"password", password.Text}
@@ -766,7 +635,7 @@ internal sealed partial class Planner : Form
                     Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning)
                     != DialogResult.OK)
                     return;
-                await Api("/api/team/reset-member-password",
+                await Api("team/reset-member-password",
                     new Dictionary<string, object>
                     {
                         {"member_id", Id(team[list.SelectedIndex])},
@@ -787,7 +656,7 @@ internal sealed partial class Planner : Form
                     if (Id(selected) == 1)
                         throw new InvalidOperationException(
                             "Прежнюю ссылку Веры нельзя удалить.");
-                    await Api("/api/team/remove-member-access",
+                    await Api("team/remove-member-access",
                         new Dictionary<string, object>
                         {
                             {"member_id", Id(selected)}
@@ -818,7 +687,7 @@ internal sealed partial class Planner : Form
                         Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning)
                         != DialogResult.OK)
                         return;
-                    await Api("/api/team/erase-member", new Dictionary<string, object>
+                    await Api("team/erase-member", new Dictionary<string, object>
                     {
                         {"member_id", Id(team[list.SelectedIndex])}
                     });
@@ -852,7 +721,7 @@ internal sealed partial class Planner : Form
             copy.Enabled = false;
             var create = Action(panel, "Создать ссылку", async delegate
             {
-                var result = await Api("/api/team/create-manager-invite",
+                var result = await Api("team/create-manager-invite",
                     new Dictionary<string, object>());
                 link.Text = TextOf(result, "url");
                 copy.Enabled = true;

@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 internal sealed partial class Planner : Form
 {
-    private void BuildBoard()
+    private void DrawBoard()
     {
         Reset(2);
         // The sidebar keeps a fixed 228px width, and the content column takes the rest.
@@ -58,7 +58,7 @@ internal sealed partial class Planner : Form
             PlannerButton invite = QuietButton(headerActions, "Пригласить руководителя");
             BindAction(invite, delegate { ShowManagerInvite(this); return Task.FromResult(0); });
         }
-        Action(headerActions, "+ Новая задача", delegate { return ShowTaskDialog(null); }).Margin = new Padding(0);
+        Action(headerActions, "+ Новая задача", ShowTaskDialog).Margin = new Padding(0);
         heading.Controls.Add(headerActions);
         Action fitHeadline = delegate
         {
@@ -134,7 +134,7 @@ internal sealed partial class Planner : Form
         {
             Dictionary<string, object>[] visible = FilterTasks(today);
             // This is the total before filters, so the label reads "shown of scope".
-            int scopeCount = TaskScope().Length;
+            int scopeCount = TasksInScope().Length;
             matches.Text = visible.Length.ToString(Russian) + " из " + scopeCount.ToString(Russian) + " задач";
             // These controls are hidden in review mode because review ignores the status and
             // overdue filters and always uses the list.
@@ -249,7 +249,7 @@ internal sealed partial class Planner : Form
         return Manager || showTeamTasks ? "Задачи команды" : "Мои задачи";
     }
 
-    Dictionary<string, object>[] TaskScope()
+    Dictionary<string, object>[] TasksInScope()
     {
         if (reviewMode)
         {
@@ -368,7 +368,7 @@ internal sealed partial class Planner : Form
     Dictionary<string, object>[] FilterTasks(DateTime today)
     {
         string query = searchTerm.Trim();
-        return TaskScope().Where(delegate(Dictionary<string, object> task)
+        return TasksInScope().Where(delegate(Dictionary<string, object> task)
         {
             // Filter index 0 is the "all" entry, so every real status sits one position higher. In
             // review mode the status filter is ignored because the scope is already fixed to
@@ -418,7 +418,7 @@ internal sealed partial class Planner : Form
 
     void UpdateSummary(Control summary, DateTime today)
     {
-        Dictionary<string, object>[] scope = TaskScope();
+        Dictionary<string, object>[] scope = TasksInScope();
         // "В процессе" counts statuses 1 and 2 together.
         int[] values = { scope.Length, scope.Count(delegate(Dictionary<string, object> task) { return StatusIndex(task) == 1 || StatusIndex(task) == 2; }),
             scope.Count(delegate(Dictionary<string, object> task) { return Overdue(task, today); }), scope.Count(delegate(Dictionary<string, object> task) { return StatusIndex(task) == 3; }) };

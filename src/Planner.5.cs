@@ -14,7 +14,7 @@ using System.Collections.Concurrent;
 
 internal sealed partial class Planner : Form
 {
-	private sealed partial class a
+	private sealed partial class ChatPage
 	{
 		internal sealed partial class b
 		{
@@ -45,13 +45,13 @@ internal sealed partial class Planner : Form
 				{
 					// The server returns only messages before or after the cursor; a cursor of
 					// zero with "after" asks for the newest page.
-					Dictionary<string, object> result = await ib.Api(request.requested + (request.earlier ? "&before=" : "&after=") + request.cursor, null);
+					Dictionary<string, object> result = await planner.Api(request.requested + (request.earlier ? "&before=" : "&after=") + request.cursor, null);
 					onPage(() =>
 					{
 						// The reply may arrive after the page closed, the session changed or
 						// another chat was selected; drawing it then would mix foreign messages
 						// into the current history.
-						if (page.IsDisposed || !object.ReferenceEquals(session, ib.cookies) || (request.requested != path))
+						if (page.IsDisposed || !object.ReferenceEquals(session, planner.cookies) || (request.requested != path))
 						{
 							return;
 						}
@@ -90,7 +90,7 @@ internal sealed partial class Planner : Form
 							foreach (Dictionary<string, object> message in messages)
 							{
 								Panel row = new Panel() { Margin = new Padding(0, 0, 0, 8), BackColor = Palette.Canvas };
-								bool mine = Convert.ToInt32(message["sender_id"]) == Planner.Id(ib.profile);
+								bool mine = Convert.ToInt32(message["sender_id"]) == Planner.Id(planner.profile);
 								Surface bubble = new Surface(mine ? Palette.AccentWash : Palette.White, Palette.Border, 11) { Tag = mine };
 								// The created value is in Unix seconds and is shown with a fixed
 								// five-hour offset, not the machine's local zone.
@@ -137,7 +137,7 @@ internal sealed partial class Planner : Form
 				}
 				catch (SessionExpiredException error)
 				{
-					onPage(() => ib.ReportActionError(error, ib));
+					onPage(() => planner.ReportActionError(error, planner));
 				}
 				catch (Exception)
 				{
@@ -163,8 +163,8 @@ internal sealed partial class Planner : Form
 				drafts[path] = input.Text;
 			}
 			int index = channels.SelectedIndex;
-			ib.chatSection = section;
-			ib.chatEntry = index < 0 ? 0 : Planner.Id(shown[index]);
+			planner.chatSection = section;
+			planner.chatEntry = index < 0 ? 0 : Planner.Id(shown[index]);
 			path = index < 0 ? null : "chat/thread?kind=" + (section == 0 ? "direct" : "task") + "&id=" + Planner.Id(shown[index]);
 			title.Text = index < 0 ? "Выберите чат" : Planner.TextOf(shown[index], "name");
 			oldest = latest = 0L;
@@ -246,13 +246,13 @@ internal sealed partial class Planner : Form
 					Dictionary<string, object> payload = new Dictionary<string, object>();
 					payload.Add("body", body);
 					payload.Add("nonce", nonce);
-					await ib.Api(channel, payload);
+					await planner.Api(channel, payload);
 					// Stays a completed task unless the sent chat is still open, so the await
 					// below always has something to wait on.
 					Task refreshed = Task.FromResult<int>(0);
 					onPage(() =>
 					{
-						if (!object.ReferenceEquals(session, ib.cookies))
+						if (!object.ReferenceEquals(session, planner.cookies))
 						{
 							return;
 						}
@@ -268,7 +268,7 @@ internal sealed partial class Planner : Form
 				}
 				catch (Exception error)
 				{
-					onPage(() => ib.ReportActionError(error, ib));
+					onPage(() => planner.ReportActionError(error, planner));
 				}
 			}
 			finally

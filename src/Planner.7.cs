@@ -70,7 +70,7 @@ internal sealed partial class Planner : Form
         else { SaveRememberedSession(); await RefreshBoard(); }
     }
 
-    async Task<Dictionary<string, object>> Api(string path, Dictionary<string, object> data)
+    async Task<Dictionary<string, object>> Api(string path, Dictionary<string, object> data = null)
     {
         Uri address = new Uri(server, "api/" + path);
         // The container is captured before the background task so that a later sign-in or sign-out

@@ -184,7 +184,7 @@ internal sealed partial class Planner : Form {
 
   public Task ShowHistory()
   {
-    return this.taskScope.owner.ShowHistory(this.modal, this.taskScope.path);
+    return this.taskScope.owner.History(this.modal, this.taskScope.path);
   }
 
   public async Task SaveTemplate()
@@ -219,7 +219,7 @@ internal sealed partial class Planner : Form {
     {
       if (dialog.ShowDialog(this.modal) == DialogResult.OK)
       {
-        await this.taskScope.owner.SaveAttachment(this.taskScope.path, attachment, dialog.FileName);
+        await this.taskScope.owner.DownloadAttachment(this.taskScope.path, attachment, dialog.FileName);
       }
     }
   }

@@ -128,7 +128,7 @@ internal sealed partial class Planner : Form {
             if (selected) using (Pen border = new Pen(Palette.AccentSoft)) e.Graphics.DrawRectangle(border, bounds.X, bounds.Y + 1, bounds.Width - 1, bounds.Height - 3);
             var entry = channels.Items[e.Index] as Dictionary<string, object>;
             using (SolidBrush textBrush = new SolidBrush(Palette.Ink)) e.Graphics.DrawString(entry == null ? channels.GetItemText(channels.Items[e.Index]) : TextOf(entry, "name"), Palette.SmallStrong, textBrush, new Rectangle(bounds.X + 15, bounds.Y + 8, textWidth, 19));
-            string subtitle = TextOf(entry ?? new Dictionary<string, object>(), "detail");
+            string subtitle = OptionalText(entry ?? new Dictionary<string, object>(), "detail");
             using (SolidBrush brush = new SolidBrush(Palette.Muted)) e.Graphics.DrawString(string.IsNullOrEmpty(subtitle) ? "" : subtitle, Palette.Small, brush, new Rectangle(bounds.X + 15, bounds.Y + 27, textWidth, 14));
         };
         sidebar.Controls.Add(chooser, 0, 0);
@@ -176,6 +176,24 @@ internal sealed partial class Planner : Form {
         long oldest = 0, latest = 0;
         bool filling = false, loading = false, sending = false, archived = false, more = false, initialized = false;
         int pollCount = 0;
+        // The directory's people and task groups become path entries, one per chat, that the
+        // sections filter by prefix.
+        Func<Task> loadDirectory = async () => {
+            var data = await Api("chat");
+            if (page.IsDisposed || !ReferenceEquals(session, cookies)) return;
+            var entries = Items(data, "people").Select(person => new Dictionary<string, object> { { "path", "/planner/finalFrom/person/finalTo/person/" + Id(person) }, { "name", TextOf(person, "name") }, { "detail", "Личный чат" } }).ToList();
+            foreach (var group in Items(data, "groups")) {
+                bool closed = Yes(group, "archived");
+                string kind = closed ? "task-archive" : "task";
+                entries.Add(new Dictionary<string, object> { { "path", "/planner/finalFrom/" + kind + "/finalTo/" + kind + "/" + Id(group) }, { "name", TextOf(group, "name") }, { "detail", closed ? "Архив задачи" : "Чат задачи" }, { "groupId", Id(group) } });
+                // A chat requested from a task card opens the section that holds it.
+                if (Id(group) == requestedChat) section = closed ? 2 : 1;
+            }
+            directory["people"] = entries.ToArray();
+        };
+        // A chat is chosen, and its history has been loaded.
+        Func<int> filled = () => (channelPath != null ? 1 : 0) + (channelPath != null && lastPath == channelPath ? 1 : 0);
+        Func<object, Control[]> rows = messages => ((System.Collections.IEnumerable)messages).Cast<Dictionary<string, object>>().Select(row => Bubble(row, false)).ToArray();
         Action<Action> onPage = action => {
             // Posting without a handle, or after disposal, would throw, so such updates are
             // dropped.
@@ -200,16 +218,14 @@ internal sealed partial class Planner : Form {
                 if (channelPath == null && !initialized) {
                     initialized = true;
                     if (requestedChat != 0) {
-                        string prefix = "/planner/finalFrom/task-archive/finalTo/task-archive/";
+                        string prefix = onlyPath;
                         for (int i = 0; i < filtered.Length; i++) {
                             Dictionary<string, object> item = filtered[i];
                             string itemPath = channelPath ?? TextOf(item, "path");
-                            // A requested task chat is matched only among archive paths longer
-                            // than the bare prefix, by groupId; a match marks the view archived,
-                            // which stops full reloads.
+                            // A requested task chat is matched among the section's task paths
+                            // longer than the bare prefix, by groupId.
                             if (itemPath.StartsWith(prefix, StringComparison.Ordinal) && itemPath.Length > prefix.Length && DotNetDecimal(item["groupId"]) == requestedChat) {
                                 selected = i;
-                                archived = true;
                                 break;
                             }
                         }
@@ -589,7 +605,7 @@ internal sealed partial class Planner : Form {
             if (counter != null) {
                 counter.Text = input.TextLength.ToString() + "/2000";
                 // Turns red from 1900 characters, close to the 2000 limit of the text box.
-                counter.ForeColor = input.TextLength >= 1900 ? Palette.Rose : Palette.Muted;
+                counter.ForeColor = input.TextLength >= 1900 ? Palette.Red : Palette.Muted;
             }
         };
         MarkSelected(tabButtons[section], true);
@@ -599,7 +615,7 @@ internal sealed partial class Planner : Form {
     private bool CreatedByMe(Dictionary<string, object> task) {
         return profile != null && task.ContainsKey("created_by") && task["created_by"] != null && Convert.ToInt32(task["created_by"]) == Id(profile);
     }
-    private async Task ShowTrash() {
+    private async Task ShowRecentlyDeleted() {
         var result = await ApiImmediate("GET", "/api/planner/tasks/recently-deleted?size=100&type=task");
         var items = Items(Map(result), "content");
 
@@ -616,13 +632,13 @@ internal sealed partial class Planner : Form {
                 await Api("POST", "/api/planner/tasks/" + TextOf(row, "id").TrimStart('T') + "/restore");
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();
-                await Refresh();
+                await RefreshBoard();
             };
         }
         try {
             // After a restore the dialog opens again, so the list shows what is still in the
             // trash.
-            if (dialog.ShowDialog((IWin32Window)this) == DialogResult.OK) await ShowTrash();
+            if (dialog.ShowDialog((IWin32Window)this) == DialogResult.OK) await ShowRecentlyDeleted();
         } finally {
             dialog.Dispose();
         }
@@ -729,24 +745,6 @@ internal sealed partial class Planner : Form {
         var picked = result == DialogResult.OK ? (Dictionary<string, object>)dialog.Tag : null;
         return picked;    
     }
-    private async Task InsertMention(Form owner, string path, TextBox comment) {
-        Dictionary<string, object> google = IsGoogleSession();
-        Dictionary<string, object>[] people = Items(Map(await ApiImmediate("GET", "/api/search/persons?size=100", google != null ? null : cookies)), "persons");
-        FlowLayoutPanel list;
-        var dialog = Dialog("Упоминание", out list, 420);
-        foreach (var person in people) {
-            Button button = QuietButton(list, TextOf(person, "fio"));
-            button.Font = Palette.ItemFont;
-            button.Width = 400;
-            button.Click += (sender, args) => { dialog.Tag = person; dialog.DialogResult = DialogResult.OK; dialog.Close(); };
-        }
-        if (dialog.ShowDialog((IWin32Window)owner) != DialogResult.OK) return;
-        var chosen = (Dictionary<string, object>)dialog.Tag;
-        string author = profile != null ? TextOf(profile, "FIO") : TextOf(google, "userName");
-        // The mention carries the person's id as "P" plus the id, together with the author id, the
-        // task id without 'T', and the author's name.
-        comment.AppendText((comment.TextLength == 0 ? "" : " ") + "@[" + TextOf(chosen, "fio") + "](\"PERSON\", \"ФИО: " + TextOf(chosen, "fio") + " | P" + TextOf(chosen, "id") + " | Подразделение: " + TextOf(chosen, "departments") + " | Должность: " + TextOf(chosen, "positions") + "\", \"P" + TextOf(chosen, "id") + "\", " + Id(google != null ? google : profile) + ", \"" + path.TrimStart('T') + "\", \"" + author + "\")");    
-    }
     private static int FileAttachmentSize(long size) {
         // 52428800 bytes is 50 × 1048576, the 50 MB shown in the message; the upper bound also
         // keeps the int cast below from overflowing.
@@ -756,7 +754,7 @@ internal sealed partial class Planner : Form {
         return (int)size;
     }
 
-    private async Task<string> UploadAttachment(string path, string source, object version, Action<int, int> progress) {
+    private async Task<string> UploadPresignedAttachment(string path, string source, object version, Action<int, int> progress) {
         // The size is checked before anything is asked of the server; an empty file or one over 50
         // MB throws.
         int size = FileAttachmentSize(new FileInfo(source).Length);

@@ -41,6 +41,12 @@ internal static class Palette {
     public static Color OnAccent { get { return Tone(0xffffff, 0x172545, 0xffffff); } }
     public static Color CardShadow { get { return Tone(0xEBDFD8, 0x121B2D, 0xE5EAEC); } }
     public static Color AccentEnd { get { return Tone(0xA9426A, 0xB0B7FF, 0x26615D); } }
+    public static Color AccentSoft { get { return Tone(0xE7A9C0, 0x5A78B8, 0x9CC7C2); } }
+
+    /// <summary>
+    /// Today is the UTC date shifted by a fixed five hours, as the board computes it.
+    /// </summary>
+    public static DateTime Today() { return DateTime.UtcNow.AddHours(5).Date; }
 
     /// <summary>
     /// Stages 0 to 2 get their own tone; every other value, including negative or out-of-range
@@ -68,6 +74,7 @@ internal static class Palette {
     public static readonly Font Strong = new Font("Segoe UI", 10, FontStyle.Bold);
     public static readonly Font Small = new Font("Segoe UI", 9);
     public static readonly Font SmallStrong = new Font("Segoe UI", 9, FontStyle.Bold);
+    public static Font ItemFont { get { return Small; } }
 
     /// <summary>
     /// Scales a value given at 96 DPI to the device; at 144 DPI, 10 becomes 15.

@@ -1,0 +1,406 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+internal sealed partial class Planner : Form
+{
+    private sealed class dn
+    {
+        // Fields
+        public Planner aeq;
+        public Dictionary<string, Object> selectedTask;
+        public int? commentId;
+    }
+
+    private sealed class dp
+    {
+        // Fields
+        public Form modal;
+    }
+
+    private sealed class dq
+    {
+        // Fields
+        public Dictionary<string, Object> item;
+    }
+
+    private sealed partial class dr
+    {
+        // Fields
+        public dq aer;
+        public dp aes;
+        public dn aet;
+        public string type;
+        public bool unread;
+        // Methods
+
+        [AsyncStateMachine(typeof(Planner.dr.dt))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public Task aeu()
+        {
+            Planner.dr.dt stateMachine = default(Planner.dr.dt);
+            stateMachine.afd = this;
+            stateMachine.afc = AsyncTaskMethodBuilder.Create();
+            stateMachine.afb = -1;
+            AsyncTaskMethodBuilder builder = stateMachine.afc;
+            builder.Start<Planner.dr.dt>(ref stateMachine);
+            return stateMachine.afc.Task;
+        }
+
+        internal sealed class ds
+        {
+            // Fields
+            public dr aev;
+            public dq aew;
+            public dp aex;
+            public dn aey;
+            public int id;
+            // Methods
+
+            internal bool aez(Dictionary<string, Object> task)
+            {
+                return Planner.Id(task) == id;
+            }
+
+            internal bool afa(Dictionary<string, Object> task)
+            {
+                return Planner.Id(task) == id;
+            }
+        }
+
+        [StructLayout(LayoutKind.Auto)]
+        internal partial struct dt
+        {
+            // Fields
+            public int afb;
+            public AsyncTaskMethodBuilder afc;
+            public dr afd;
+            public Dictionary<string, Object> afe;
+            public int aff;
+            public Func<Dictionary<string, Object>, bool> afg;
+            public ds afh;
+            private TaskAwaiter<Dictionary<string, Object>> afi;
+            private TaskAwaiter afk;
+        }
+    }
+
+    [AsyncStateMachine(typeof(Planner.du))]
+    [System.Diagnostics.DebuggerStepThrough]
+    private Task ShowInbox()
+    {
+        Planner.du stateMachine = default(Planner.du);
+        stateMachine.afn = this;
+        stateMachine.afm = AsyncTaskMethodBuilder.Create();
+        stateMachine.afl = -1;
+        AsyncTaskMethodBuilder builder = stateMachine.afm;
+        builder.Start<Planner.du>(ref stateMachine);
+        return stateMachine.afm.Task;
+    }
+
+    [AsyncStateMachine(typeof(Planner.ea))]
+    [System.Diagnostics.DebuggerStepThrough]
+    private Task ShowChecklist(Form owner, string path, bool editable)
+    {
+        Planner.ea stateMachine = default(Planner.ea);
+        stateMachine.ags = this;
+        stateMachine.owner = owner;
+        stateMachine.path = path;
+        stateMachine.editable = editable;
+        stateMachine.agr = AsyncTaskMethodBuilder.Create();
+        stateMachine.agq = -1;
+        AsyncTaskMethodBuilder builder = stateMachine.agr;
+        builder.Start<Planner.ea>(ref stateMachine);
+        return stateMachine.agr.Task;
+    }
+
+    [AsyncStateMachine(typeof(Planner.ed))]
+    [System.Diagnostics.DebuggerStepThrough]
+    private Task ShowTaskDialog()
+    {
+        Planner.ed stateMachine = default(Planner.ed);
+        stateMachine.ahv = this;
+        stateMachine.ahu = AsyncTaskMethodBuilder.Create();
+        stateMachine.aht = -1;
+        AsyncTaskMethodBuilder builder = stateMachine.ahu;
+        builder.Start<Planner.ed>(ref stateMachine);
+        return stateMachine.ahu.Task;
+    }
+
+    private sealed class bz
+    {
+        // Fields
+        public Planner wl;
+        public Dictionary<string, Object> task;
+        public int[] assigned;
+    }
+
+    private sealed class ca
+    {
+        // Fields
+        public bz wm;
+        public Form modal;
+        public FlowLayoutPanel panel;
+    }
+
+    private sealed partial class cb
+    {
+        // Fields
+        public ca wn;
+        public bz wo;
+        public TextBox title;
+        public TextBox description;
+        public FilterSelector priority;
+        public DateTimePicker due;
+        public FilterSelector repeat;
+        public CheckedListBox people;
+        public Dictionary<string, Object>[] choices;
+        public Dictionary<string, Object> chosenTemplate;
+        // Methods
+
+        internal int wt(int index)
+        {
+            // Rows of people are built from choices in the same order.
+            return Planner.Id(choices[index]);
+        }
+
+        [AsyncStateMachine(typeof(Planner.cb.ce))]
+        [System.Diagnostics.DebuggerStepThrough]
+        public Task wu()
+        {
+            Planner.cb.ce stateMachine = default(Planner.cb.ce);
+            stateMachine.xg = this;
+            stateMachine.xf = AsyncTaskMethodBuilder.Create();
+            stateMachine.xe = -1;
+            AsyncTaskMethodBuilder builder = stateMachine.xf;
+            builder.Start<Planner.cb.ce>(ref stateMachine);
+            return stateMachine.xf.Task;
+        }
+
+        [StructLayout(LayoutKind.Auto)]
+        internal partial struct ce
+        {
+            // Fields
+            public int xe;
+            public AsyncTaskMethodBuilder xf;
+            public cb xg;
+            public string xh;
+            public Dictionary<string, Object> xi;
+            public Dictionary<string, Object> xj;
+            private TaskAwaiter<Dictionary<string, Object>> xk;
+        }
+    }
+
+    /// <summary>
+    /// Returns true when the task was saved; a new task is passed as null with no assignees.
+    /// </summary>
+    private bool EditTask(Dictionary<string, object> task, int[] assigned)
+    {
+        var rootScope = new bz { wl = this, task = task, assigned = assigned };
+        var outerScope = new ca { wm = rootScope };
+        var form = new cb { wn = outerScope, wo = rootScope, choices = assignable };
+        string caption = task == null ? "Новая задача" : "Редактирование задачи";
+        using (outerScope.modal = Dialog(caption, out outerScope.panel, 650))
+        {
+            var panel = outerScope.panel;
+            panel.Controls.Add(LabelFor(caption, true));
+            BindAction(QuietButton(panel, "Из шаблона"), async () =>
+            {
+                var chosen = await ChooseTemplate(outerScope.modal);
+                if (chosen == null || outerScope.modal.IsDisposed) return;
+                form.chosenTemplate = chosen;
+                form.title.Text = TextOf(chosen, "title");
+                form.description.Text = TextOf(chosen, "description");
+                if (chosen.ContainsKey("priority")) form.priority.SelectedIndex = PriorityIndex(chosen);
+            });
+            form.title = Field(panel, "Название", 510, 200);
+            form.description = Field(panel, "Описание", 510, 5000, false, true);
+            panel.Controls.Add(LabelFor("Приоритет"));
+            form.priority = new FilterSelector("Приоритет", PriorityLabels, task == null ? 0 : PriorityIndex(task), 250);
+            panel.Controls.Add(form.priority);
+            panel.Controls.Add(LabelFor("Срок"));
+            form.due = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "dd.MM.yyyy", ShowCheckBox = true, Width = 250 };
+            DateTime? due = task == null ? null : DueDate(task);
+            if (due.HasValue) form.due.Value = due.Value;
+            form.due.Checked = due.HasValue;
+            panel.Controls.Add(form.due);
+            var shortcuts = Row(new Padding(0, 6, 0, 0));
+            panel.Controls.Add(shortcuts);
+            string[] shortcutLabels = { "Сегодня", "Завтра", "Через неделю" };
+            int[] shortcutDays = { 0, 1, 7 };
+            for (int i = 0; i < shortcutLabels.Length; i++)
+            {
+                var shortcut = new DueShortcutScope { form = form, outerScope = outerScope, rootScope = rootScope, days = shortcutDays[i] };
+                QuietButton(shortcuts, shortcutLabels[i]).Click += shortcut.SetDue;
+            }
+            // The repeat rule is chosen only when the task is created.
+            if (task == null)
+            {
+                panel.Controls.Add(LabelFor("Повтор"));
+                form.repeat = new FilterSelector("Повтор", RepeatLabels, 0, 250);
+                panel.Controls.Add(form.repeat);
+            }
+            panel.Controls.Add(LabelFor("Исполнители"));
+            form.people = new CheckedListBox { Width = 510, Height = 150, CheckOnClick = true, IntegralHeight = false, BackColor = Palette.White, ForeColor = Palette.Ink };
+            foreach (var person in form.choices) form.people.Items.Add(TextOf(person, "name"), assigned.Contains(Id(person)));
+            panel.Controls.Add(form.people);
+            if (task != null)
+            {
+                form.title.Text = TextOf(task, "title");
+                form.description.Text = TextOf(task, "description");
+            }
+            Action(panel, "Сохранить задачу", form.wu);
+            return outerScope.modal.ShowDialog(this) == DialogResult.OK;
+        }
+    }
+
+    private sealed partial class cl
+    {
+        internal partial struct cr
+        {
+            void IAsyncStateMachine.MoveNext()
+            {
+                try
+                {
+                    TaskAwaiter<Dictionary<string, object>> reviewAwaiter;
+                    if (state != 0)
+                    {
+                        body = new Dictionary<string, object>();
+                        body.Add("decision", decision);
+                        body.Add("note", owner.note.Text);
+                        // The decision carries the version the card was loaded with.
+                        body.Add("version", owner.taskScope.task["version"]);
+                        reviewAwaiter = owner.taskScope.owner.Api(owner.taskScope.path + "/review", body).GetAwaiter();
+                        if (!reviewAwaiter.IsCompleted)
+                        {
+                            state = 0;
+                            awaiter = reviewAwaiter;
+                            builder.AwaitUnsafeOnCompleted(ref reviewAwaiter, ref this);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        reviewAwaiter = awaiter;
+                        awaiter = default(TaskAwaiter<Dictionary<string, object>>);
+                        state = -1;
+                    }
+                    reviewAwaiter.GetResult();
+                    owner.dialogScope.modal.Close();
+                }
+                catch (Exception e)
+                {
+                    state = -2;
+                    builder.SetException(e);
+                    return;
+                }
+                state = -2;
+                builder.SetResult();
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+            {
+                builder.SetStateMachine(stateMachine);
+            }
+        }
+    }
+
+    private sealed partial class en
+    {
+        internal partial struct eo
+        {
+            void IAsyncStateMachine.MoveNext()
+            {
+                int state = this.aiz;
+                try
+                {
+                    if ((uint)state > 1u)
+                    {
+                        if (!this.ajb.aiw.CanDropTask(this.args, this.ajb.status))
+                        {
+                            goto L2;
+                        }
+                        // A local copy is kept because draggedTask may change while the request is
+                        // awaited.
+                        this.ajc = this.ajb.aiw.draggedTask;
+                        this.ajb.aiw.movingTask = true;
+                    }
+                    try
+                    {
+                        TaskAwaiter<Dictionary<string, Object>> statusAwaiter;
+                        TaskAwaiter refreshAwaiter;
+                        if (state == 1)
+                        {
+                            refreshAwaiter = this.ajg;
+                            this.ajg = default(TaskAwaiter);
+                            this.aiz = state = -1;
+                            goto L1;
+                        }
+                        if (state == 0)
+                        {
+                            statusAwaiter = this.aje;
+                            this.aje = default(TaskAwaiter<Dictionary<string, Object>>);
+                            this.aiz = state = -1;
+                        }
+                        else
+                        {
+                            this.ajd = new Dictionary<string, Object>();
+                            this.ajd.Add("status", Planner.StatusIds[this.ajb.status]);
+                            this.ajd.Add("version", this.ajc["version"]);
+                            statusAwaiter = this.ajb.aiw.Api("tasks/" + Planner.Id(this.ajc) + "/status", this.ajd).GetAwaiter();
+                            if (!statusAwaiter.IsCompleted)
+                            {
+                                this.aiz = state = 0;
+                                this.aje = statusAwaiter;
+                                this.aja.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.en.eo>(ref statusAwaiter, ref this);
+                                return;
+                            }
+                        }
+                        statusAwaiter.GetResult();
+                        refreshAwaiter = this.ajb.aiw.RefreshBoard().GetAwaiter();
+                        if (!refreshAwaiter.IsCompleted)
+                        {
+                            this.aiz = state = 1;
+                            this.ajg = refreshAwaiter;
+                            this.aja.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.en.eo>(ref refreshAwaiter, ref this);
+                            return;
+                        }
+                        L1:
+                        refreshAwaiter.GetResult();
+                    }
+                    catch (Exception exception)
+                    {
+                        this.ajb.aiw.ReportActionError(exception, this.ajb.aiw);
+                    }
+                    finally
+                    {
+                        // A suspended machine keeps the move in flight.
+                        if (state < 0)
+                        {
+                            this.ajb.aiw.movingTask = false;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    this.aiz = -2;
+                    this.aja.SetException(e);
+                    return;
+                }
+                L2:
+                this.aiz = -2;
+                this.aja.SetResult();
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
+            {
+                this.aja.SetStateMachine(param0);
+            }
+        }
+    }
+}

@@ -32,8 +32,8 @@ var sha = Convert.ToHexStringLower(SHA256.HashData(payload));
 using var signer = RSA.Create(3072);
 var manifest = new D
 {
-    ["version"] = "9.9.9", ["length"] = payload.Length, ["sha256"] = sha,
-    ["signature"] = Convert.ToBase64String(signer.SignData(Encoding.UTF8.GetBytes("9.9.9\n" + payload.Length + "\n" + sha), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
+  ["version"] = "9.9.9", ["length"] = payload.Length, ["sha256"] = sha,
+  ["signature"] = Convert.ToBase64String(signer.SignData(Encoding.UTF8.GetBytes("9.9.9\n" + payload.Length + "\n" + sha), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
 };
 
 var builder = WebApplication.CreateBuilder(args);
@@ -43,48 +43,44 @@ var app = builder.Build();
 
 app.Map("/api/{**path}", ctx => Answer(ctx, body =>
 {
-    var path = (string)ctx.Request.RouteValues["path"] ?? "";
-    var method = ctx.Request.Method;
-    if (method != "GET" && method != "POST") throw new Fail(405, "Метод не поддерживается.");
-    if (method == "POST" && ctx.Request.Headers["X-Planner-Request"] != "1") throw new Fail(403, "Запрос отклонён: нет заголовка X-Planner-Request.");
-    if (path == "login") return method == "POST" ? S.Login(ctx, body) : throw new Fail(405, "Вход — только POST.");
-    var s = S.Find(ctx) ?? throw new Fail(401, S.Expired);
-    return S.Api(ctx, s, method, path, body);
+  var path = (string)ctx.Request.RouteValues["path"] ?? "";
+  var method = ctx.Request.Method;
+  if (method != "GET" && method != "POST") throw new Fail(405, "Метод не поддерживается.");
+  if (method == "POST" && ctx.Request.Headers["X-Planner-Request"] != "1") throw new Fail(403, "Запрос отклонён: нет заголовка X-Planner-Request.");
+  if (path == "login") return method == "POST" ? S.Login(ctx, body) : throw new Fail(405, "Вход — только POST.");
+  var s = S.Find(ctx) ?? throw new Fail(401, S.Expired);
+  return S.Api(ctx, s, method, path, body);
 }));
 
 app.MapPost("/messages/messages-paginated/load-paginated-messages", ctx => Answer(ctx, b =>
 {
-    var s = S.Find(ctx) ?? throw new Fail(401, S.Expired);
-    var chat = Chat(s, b.TryGetProperty("path", out var v) ? v.GetString() : null) ?? throw new Fail(403, "Этот чат недоступен.");
-    long cursor = b.TryGetProperty("prevCursor", out v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : 0;
-    int size = Math.Clamp(b.TryGetProperty("size", out v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 40, 1, 200);
-    var search = b.TryGetProperty("searchWord", out v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
-    var older = S.Messages.Where(m => m.Chat == chat.Key && (cursor <= 0 || m.Id < cursor) && (search == "" || m.Text.Contains(search, StringComparison.OrdinalIgnoreCase)))
-        .OrderBy(m => m.Id).ToList();
-    var page = older.Skip(Math.Max(0, older.Count - size)).ToList();
-    return new D
+  var s = S.Find(ctx) ?? throw new Fail(401, S.Expired);
+  var chat = Chat(s, S.Str(b, "path")) ?? throw new Fail(403, "Этот чат недоступен.");
+  long cursor = S.Num(b, "prevCursor");
+  var search = S.Str(b, "searchWord") ?? "";
+  var older = S.Messages.Where(m => m.Chat == chat.Key && (cursor <= 0 || m.Id < cursor) && m.Text.Contains(search, StringComparison.OrdinalIgnoreCase)).ToList();
+  var page = older.TakeLast((int)Math.Clamp(S.Num(b, "size"), 1, 200)).ToList();
+  return new D
+  {
+    ["messages"] = page.Select(m =>
     {
-        ["messages"] = page.Select(m =>
-        {
-            var at = m.At.ToOffset(TimeSpan.FromHours(5));
-            return new D { ["id"] = m.Id, ["text"] = m.Text, ["date"] = at.ToString("dd.MM.yyyy"), ["time"] = at.ToString("HH:mm"), ["author"] = S.Name(m.Sender), ["mine"] = m.Sender == s.Uid, ["key"] = m.Key ?? "" };
-        }).ToList(),
-        ["morePagesAvailable"] = older.Count > page.Count,
-        ["nextCursor"] = page.Count > 0 ? page[0].Id : null,
-    };
+      var at = m.At.ToOffset(TimeSpan.FromHours(5));
+      return new D { ["id"] = m.Id, ["text"] = m.Text, ["date"] = at.ToString("dd.MM.yyyy"), ["time"] = at.ToString("HH:mm"), ["author"] = S.Name(m.Sender), ["mine"] = m.Sender == s.Uid, ["key"] = m.Key };
+    }).ToList(),
+    ["morePagesAvailable"] = older.Count > page.Count,
+    ["nextCursor"] = page.Count > 0 ? page[0].Id : null,
+  };
 }));
 
 app.MapPost("/messages/create-message", ctx => Answer(ctx, b =>
 {
-    var s = S.Find(ctx) ?? throw new Fail(401, S.Expired);
-    var chat = Chat(s, b.TryGetProperty("path", out var v) ? v.GetString() : null);
-    if (chat is not { Writable: true }) return new D { ["id"] = -1 };
-    var text = b.TryGetProperty("text", out v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
-    if (text.Trim().Length == 0 || text.Length > 2000) throw new Fail(400, "Сообщение должно быть от 1 до 2000 символов.");
-    var key = b.TryGetProperty("key", out v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
-    var m = new Msg { Id = ++S.NextId, Chat = chat.Value.Key, Sender = s.Uid, Text = text, Key = key, At = DateTimeOffset.UtcNow };
-    S.Messages.Add(m);
-    return new D { ["id"] = m.Id };
+  var s = S.Find(ctx) ?? throw new Fail(401, S.Expired);
+  if (Chat(s, S.Str(b, "path")) is not { Writable: true } chat) return new D { ["id"] = -1 };
+  var text = S.Str(b, "text") ?? "";
+  if (text.Trim().Length == 0 || text.Length > 2000) throw new Fail(400, "Сообщение должно быть от 1 до 2000 символов.");
+  var m = new Msg { Id = ++S.NextId, Chat = chat.Key, Sender = s.Uid, Text = text, Key = S.Str(b, "key") ?? "", At = DateTimeOffset.UtcNow };
+  S.Messages.Add(m);
+  return new D { ["id"] = m.Id };
 }));
 
 app.MapGet("/latest.json", () => Results.Text(JsonSerializer.Serialize(manifest, Json.Options), "application/json"));
@@ -98,62 +94,62 @@ app.Run();
 // Reads a JSON body (POST), runs the handler under the state lock and writes a JSON object.
 static async Task Answer(HttpContext ctx, Func<JsonElement, object> handler)
 {
-    int code = 200; object result;
-    try
+  int code = 200; object result;
+  try
+  {
+    JsonElement body = default;
+    if (ctx.Request.Method == "POST")
     {
-        JsonElement body = default;
-        if (ctx.Request.Method == "POST")
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            body = doc.RootElement.Clone();
-        }
-        lock (S.Gate) result = handler(body);
+      using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
+      body = doc.RootElement.Clone();
     }
-    catch (Fail f) { code = f.Code; result = new D { ["error"] = f.Message }; }
-    catch (JsonException) { code = 400; result = new D { ["error"] = "Запрос не в формате JSON." }; }
-    ctx.Response.StatusCode = code;
-    ctx.Response.ContentType = "application/json; charset=utf-8";
-    await ctx.Response.WriteAsync(JsonSerializer.Serialize(result, Json.Options));
+    lock (S.Gate) result = handler(body);
+  }
+  catch (Fail f) { code = f.Code; result = new D { ["error"] = f.Message }; }
+  catch (JsonException) { code = 400; result = new D { ["error"] = "Запрос не в формате JSON." }; }
+  ctx.Response.StatusCode = code;
+  ctx.Response.ContentType = "application/json; charset=utf-8";
+  await ctx.Response.WriteAsync(JsonSerializer.Serialize(result, Json.Options));
 }
 
 // A chat path names a person chat or a task chat; null when the caller is not part of it.
 static (string Key, bool Writable)? Chat(Session s, string path)
 {
-    var m = Regex.Match(path ?? "", @"^/planner/finalFrom/(person|task|task-archive)/finalTo/\1/(\d+)$");
-    if (!m.Success || s.Uid == 0 || !int.TryParse(m.Groups[2].Value, out var id)) return null;
-    if (m.Groups[1].Value == "person")
-    {
-        var other = S.U(id);
-        if (other == null || id == s.Uid) return null;
-        return ($"person:{Math.Min(id, s.Uid)}:{Math.Max(id, s.Uid)}", S.Active(other));
-    }
-    var t = S.T(id);
-    if (t == null || t.Trashed || !(S.U(s.Uid)?.Role == "manager" || t.People.Contains(s.Uid) || t.CreatedBy == s.Uid)) return null;
-    return ("task:" + id, m.Groups[1].Value == "task" && t.Status != "done");
+  var m = Regex.Match(path ?? "", @"^/planner/finalFrom/(person|task|task-archive)/finalTo/\1/(\d+)$");
+  if (!m.Success || s.Uid == 0 || !int.TryParse(m.Groups[2].Value, out var id)) return null;
+  if (m.Groups[1].Value == "person")
+  {
+    var other = S.U(id);
+    if (other == null || id == s.Uid) return null;
+    return ($"person:{Math.Min(id, s.Uid)}:{Math.Max(id, s.Uid)}", S.Active(other));
+  }
+  var t = S.T(id);
+  if (t == null || t.Trashed || !(S.U(s.Uid)?.Role == "manager" || t.People.Contains(s.Uid) || t.CreatedBy == s.Uid)) return null;
+  return ("task:" + id, m.Groups[1].Value == "task" && t.Status != "done");
 }
 
 static X509Certificate2 MakeCertificate(string dir)
 {
-    using var key = RSA.Create(2048);
-    // The subject differs per start: cert-sync files certificates by subject hash and would drop a
-    // new certificate that has the same subject as the one it replaces.
-    var request = new CertificateRequest($"CN=team-planner.example, O=Planner stand-in, OU=started {DateTime.UtcNow:yyyyMMddHHmmss}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-    var san = new SubjectAlternativeNameBuilder();
-    foreach (var name in new[] { "localhost", "team-planner.example", "team-planner-updates.example" }) san.AddDnsName(name);
-    san.AddIpAddress(IPAddress.Loopback);
-    request.CertificateExtensions.Add(san.Build());
-    request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-    request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.KeyCertSign, true));
-    request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
-    request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
-    var now = DateTimeOffset.UtcNow;
-    using var made = request.CreateSelfSigned(now.AddDays(-1), now.AddYears(1));
-    Directory.CreateDirectory(dir);
-    File.WriteAllText(Path.Combine(dir, "planner.crt"), made.ExportCertificatePem() + "\n");
-    return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+  using var key = RSA.Create(2048);
+  // The subject differs per start: cert-sync files certificates by subject hash and would drop a
+  // new certificate that has the same subject as the one it replaces.
+  var request = new CertificateRequest($"CN=team-planner.example, O=Planner stand-in, OU=started {DateTime.UtcNow:yyyyMMddHHmmss}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+  var san = new SubjectAlternativeNameBuilder();
+  foreach (var name in new[] { "localhost", "team-planner.example", "team-planner-updates.example" }) san.AddDnsName(name);
+  san.AddIpAddress(IPAddress.Loopback);
+  request.CertificateExtensions.Add(san.Build());
+  request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+  request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.KeyCertSign, true));
+  request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
+  request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
+  var now = DateTimeOffset.UtcNow;
+  using var made = request.CreateSelfSigned(now.AddDays(-1), now.AddYears(1));
+  Directory.CreateDirectory(dir);
+  File.WriteAllText(Path.Combine(dir, "planner.crt"), made.ExportCertificatePem() + "\n");
+  return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
 }
 
 static class Json
 {
-    public static readonly JsonSerializerOptions Options = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+  public static readonly JsonSerializerOptions Options = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 }

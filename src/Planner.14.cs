@@ -142,7 +142,7 @@ internal sealed partial class Planner : Form
         MarkPage(chats, showingChats);
         inboxButton = page(InboxLabel(), "alert");
         BindAction(inboxButton, ShowInbox);
-        BindAction(page("Корзина", null), ShowTrash);
+        BindAction(page("Корзина", "trash"), ShowTrash);
         if (Admin || Manager) page("Команда", "team").Click += delegate { ShowTeam(); };
         if (Manager) page("Загрузка команды", "clock").Click += delegate { ShowWorkload(); };
         bar.Controls.Add(StyledLabel("Тема", Palette.SmallStrong, Palette.SidebarText, new Padding(6, 10, 0, 3)));

@@ -181,8 +181,8 @@ internal sealed partial class Planner : Form
 			var tileWidth = System.Math.Max(160, cards.ClientSize.Width - 10);
 			foreach (var taskCard in taskCards)
 			{
-				taskCard.Width = tileWidth;
 				taskCard.MaximumSize = new Size(tileWidth, 0);
+				taskCard.Width = tileWidth;
 				taskCard.FitContents();
 			}
 		};

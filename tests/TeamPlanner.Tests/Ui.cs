@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -53,6 +54,53 @@ internal static class Ui
             if (DateTime.UtcNow > limit) throw new TimeoutException("The condition was not reached.");
             await Task.Delay(50);
         }
+    }
+
+    /// <summary>
+    /// Hands each dialog or message box that opens from now on (on the UI thread, while a modal
+    /// loop runs) to the handler once; the handler returns true when it expects no more.
+    /// </summary>
+    public static void OnDialog(Func<Form, bool> handler)
+    {
+        var seen = new System.Collections.Generic.HashSet<Form>(Application.OpenForms.Cast<Form>());
+        var timer = new System.Windows.Forms.Timer { Interval = 150 };
+        timer.Tick += delegate
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                if (seen.Contains(form) || !form.Visible) continue;
+                seen.Add(form);
+                if (handler(form)) { timer.Stop(); timer.Dispose(); }
+                return;
+            }
+        };
+        timer.Start();
+    }
+
+    /// <summary>All controls under a control, depth first.</summary>
+    public static System.Collections.Generic.IEnumerable<Control> All(Control control)
+    {
+        foreach (Control child in control.Controls)
+        {
+            yield return child;
+            foreach (Control item in All(child)) yield return item;
+        }
+    }
+
+    /// <summary>
+    /// The text of every label and button in a form or dialog; for Mono's message box, its
+    /// message first.
+    /// </summary>
+    public static string[] Texts(Control control)
+    {
+        var message = control.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+        var texts = All(control).Where(item => item is Label || item is ButtonBase).Select(item => item.Text);
+        return (message == null ? texts : new[] { (string)message.GetValue(control) }.Concat(texts)).ToArray();
+    }
+
+    public static T Find<T>(Control control, string text) where T : Control
+    {
+        return All(control).OfType<T>().First(item => item.Text == text);
     }
 
     public static object Get(object target, string name)

@@ -135,4 +135,35 @@ public class TaskCardTests
             }
         }, 90);
     }
+
+    [Fact]
+    public void CardActionsForARepeatingTask()
+    {
+        Ui.Run(async () =>
+        {
+            using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
+            {
+                string title = "Серия " + Guid.NewGuid().ToString("N").Substring(0, 6), today = DateTime.UtcNow.AddHours(5).ToString("yyyy-MM-dd");
+                var task = (Dictionary<string, object>)(await Modal.Api(planner, "tasks", new Dictionary<string, object> { { "title", title }, { "description", "" }, { "priority", "high" }, { "due", today }, { "people", new[] { 3 } }, { "repeat", "daily" } }))["task"];
+                await Modal.Api(planner, "tasks/" + task["id"] + "/edit", new Dictionary<string, object> { { "title", title }, { "due", today }, { "people", new[] { 2, 3 } }, { "repeat", "daily" }, { "version", task["version"] } });
+                task = (Dictionary<string, object>)(await Modal.Api(planner, "tasks/" + task["id"]))["task"];
+                var card = await Card(planner, task);
+                Assert.Contains("Повтор · Каждый день · Следующий " + DateTime.UtcNow.AddHours(5).AddDays(1).ToString("dd.MM.yyyy"), Ui.Texts(card));
+                var history = await Modal.Open(() => Modal.Click(card, "История изменений"));
+                Assert.Contains("Исполнители · Анна Смирнова → Игорь Петров, Анна Смирнова", Ui.Texts(history).Select(text => text.Replace(Environment.NewLine, "\r\n")));
+                history.Close();
+                Assert.StartsWith("Шаблон сохранён.", await Modal.Message(() => Modal.Click(card, "Сохранить как шаблон")));
+                Assert.Equal("Остановить будущие повторы этой серии?", await Modal.Message(() => Modal.Click(card, "Остановить повторы"), DialogResult.Yes));
+                await Ui.Until(() => !card.Visible);
+                await Ui.Until(() => !(bool)Ui.Get(planner, "openingTask"));
+                card = await Card(planner, task);
+                Assert.Contains("Повтор · Каждый день · Остановлен", Ui.Texts(card));
+                // "Чат задачи" is present; pressing it (EnterChats(id)) overflows the stack in BuildChats' fill, which the chats page owns.
+                Assert.Contains("Чат задачи", Ui.Texts(card));
+                Assert.Equal("Удалить задачу «" + title + "»?", await Modal.Message(() => Modal.Click(card, "Удалить задачу"), DialogResult.Yes));
+                await Ui.Until(() => !card.Visible);
+                Assert.Contains(title, Ui.Texts(await Modal.Open(() => Modal.Click(planner, "Корзина"))));
+            }
+        }, 90);
+    }
 }

@@ -166,4 +166,37 @@ public class TaskCardTests
             }
         }, 90);
     }
+
+    [Fact]
+    public void AttachmentLimitsPartsAndStaleVersions()
+    {
+        string empty = NewFile(0), file = NewFile(524288 + 7), existing = NewFile(3);
+        Ui.Run(async () =>
+        {
+            using (var planner = await Session.SignIn("anna", "member-pass-2026"))
+            {
+                foreach (long size in new long[] { 0, 52428801 })
+                    Assert.Equal("Выберите непустой файл размером до 50 МБ.", Assert.Throws<System.Reflection.TargetInvocationException>(() => Ui.Call(typeof(Planner), "FileAttachmentSize", size)).InnerException.Message);
+                Assert.Equal(52428800, Ui.Call(typeof(Planner), "FileAttachmentSize", 52428800L));
+                var task = await Modal.NewTask(planner, "Файл " + Guid.NewGuid().ToString("N").Substring(0, 6), 3);
+                string path = "tasks/" + task["id"];
+                var card = await Card(planner, task);
+                Ui.All(card).OfType<FilterSelector>().Single().SelectedIndex = 3;
+                await PickFile(() => Modal.Click(card, "Прикрепить файл до 50 МБ"), empty);
+                Assert.Equal("Выберите непустой файл размером до 50 МБ.", await Modal.Message(delegate { }));
+                await Modal.Api(planner, path + "/status", new Dictionary<string, object> { { "status", "doing" }, { "version", task["version"] } });
+                Assert.Equal("Задачу уже изменили. Обновите карточку и повторите.", await Modal.Message(() => Modal.Click(card, "Сохранить статус")));
+                card.Close();
+                var progress = new List<string>();
+                var version = ((Dictionary<string, object>)(await Modal.Api(planner, path))["task"])["version"];
+                var ticket = await (Task<string>)Ui.Call(planner, "UploadAttachment", path, file, version, (Action<int, int>)((sent, total) => progress.Add(sent + "/" + total)));
+                Assert.Equal(new[] { "0/2", "1/2", "2/2" }, progress);
+                await Modal.Api(planner, path + "/status", new Dictionary<string, object> { { "status", "done" }, { "version", version }, { "attachmentUpload", ticket } });
+                var info = await Modal.Api(planner, path + "/attachment");
+                info["size"] = Convert.ToInt64(info["size"]) + 1;
+                await Assert.ThrowsAsync<IOException>(() => (Task)Ui.Call(planner, "DownloadAttachment", path, info, existing));
+                Assert.Equal(3, new FileInfo(existing).Length);
+            }
+        }, 90);
+    }
 }

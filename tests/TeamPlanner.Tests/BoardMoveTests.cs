@@ -30,7 +30,7 @@ public class BoardMoveTests
         {
             using (var planner = await Session.SignIn("anna", "member-pass-2026"))
             {
-                string title = "Перенос " + Guid.NewGuid().ToString("N").Substring(0, 6);
+                string title = "Перенос " + Modal.Id();
                 await Modal.NewTask(planner, title, 3);
                 Drop(planner, await OnBoard(planner, title), 1);
                 await Ui.Until(() => Modal.Tasks(planner).Any(task => (string)task["title"] == title && (string)task["status"] == "doing"));
@@ -46,12 +46,12 @@ public class BoardMoveTests
         {
             using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
             {
-                string title = "Конфликт " + Guid.NewGuid().ToString("N").Substring(0, 6);
+                string title = "Конфликт " + Modal.Id();
                 var created = await Modal.NewTask(planner, title, 2, "review");
                 Drop(planner, await OnBoard(planner, title), 3);
                 await Task.Delay(500);
-                Assert.Equal("review", ((Dictionary<string, object>)(await Modal.Api(planner, "tasks/" + created["id"]))["task"])["status"]);
-                await Modal.Api(planner, "tasks/" + created["id"] + "/status", new Dictionary<string, object> { { "status", "doing" }, { "version", created["version"] } });
+                Assert.Equal("review", Modal.Part(await Modal.Api(planner, "tasks/" + created["id"]))["status"]);
+                await Modal.Api(planner, "tasks/" + created["id"] + "/status", Modal.D("status", "doing", "version", created["version"]));
                 var stale = Modal.Tasks(planner).First(task => (string)task["title"] == title);
                 stale["status"] = "todo";
                 Assert.Equal("Задачу уже изменили. Обновите карточку и повторите.", await Modal.Message(() => Drop(planner, stale, 3)));
@@ -66,9 +66,9 @@ public class BoardMoveTests
         {
             using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
             {
-                string title = "Корзина " + Guid.NewGuid().ToString("N").Substring(0, 6);
+                string title = "Корзина " + Modal.Id();
                 var task = await Modal.NewTask(planner, title, 2);
-                await Modal.Api(planner, "tasks/" + task["id"] + "/delete", new Dictionary<string, object> { { "version", task["version"] } });
+                await Modal.Api(planner, "tasks/" + task["id"] + "/delete", Modal.D("version", task["version"]));
                 await (Task)Ui.Call(planner, "RefreshBoard");
                 var trash = await Modal.Open(() => Modal.Click(planner, "Корзина"));
                 var label = Ui.All(trash).OfType<Label>().First(item => item.Text == title);

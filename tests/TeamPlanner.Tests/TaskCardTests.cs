@@ -38,7 +38,7 @@ public class TaskCardTests
         {
             using (var planner = await Session.SignIn("anna", "member-pass-2026"))
             {
-                string title = "Карточка " + Guid.NewGuid().ToString("N").Substring(0, 6);
+                string title = "Карточка " + Modal.Id();
                 var task = await Modal.NewTask(planner, title, 3);
                 var card = await Card(planner, task);
                 Assert.Contains(title, Ui.Texts(card));
@@ -77,10 +77,10 @@ public class TaskCardTests
         {
             using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
             {
-                var task = await Modal.NewTask(planner, "Приёмка " + Guid.NewGuid().ToString("N").Substring(0, 6), 2);
+                var task = await Modal.NewTask(planner, "Приёмка " + Modal.Id(), 2);
                 string path = "tasks/" + task["id"];
                 var ticket = await (Task<string>)Ui.Call(planner, "UploadAttachment", path, file, task["version"], (Action<int, int>)delegate { });
-                await Modal.Api(planner, path + "/status", new Dictionary<string, object> { { "status", "review" }, { "version", task["version"] }, { "attachmentUpload", ticket } });
+                await Modal.Api(planner, path + "/status", Modal.D("status", "review", "version", task["version"], "attachmentUpload", ticket));
                 var card = await Card(planner, task);
                 await PickFile(() => Modal.Click(card, "Скачать вложение · " + Path.GetFileName(file)), copy);
                 await Ui.Until(() => File.Exists(copy));
@@ -98,7 +98,7 @@ public class TaskCardTests
     [Fact]
     public void ChecklistIsEditedBySomeoneWhoMayEditAndOnlyReadByOthers()
     {
-        string title = "Чек-лист " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        string title = "Чек-лист " + Modal.Id();
         Dictionary<string, object> task = null;
         Ui.Run(async () =>
         {
@@ -143,10 +143,10 @@ public class TaskCardTests
         {
             using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
             {
-                string title = "Серия " + Guid.NewGuid().ToString("N").Substring(0, 6), today = DateTime.UtcNow.AddHours(5).ToString("yyyy-MM-dd");
-                var task = (Dictionary<string, object>)(await Modal.Api(planner, "tasks", new Dictionary<string, object> { { "title", title }, { "description", "" }, { "priority", "high" }, { "due", today }, { "people", new[] { 3 } }, { "repeat", "daily" } }))["task"];
-                await Modal.Api(planner, "tasks/" + task["id"] + "/edit", new Dictionary<string, object> { { "title", title }, { "due", today }, { "people", new[] { 2, 3 } }, { "repeat", "daily" }, { "version", task["version"] } });
-                task = (Dictionary<string, object>)(await Modal.Api(planner, "tasks/" + task["id"]))["task"];
+                string title = "Серия " + Modal.Id(), today = DateTime.UtcNow.AddHours(5).ToString("yyyy-MM-dd");
+                var task = Modal.Part(await Modal.Api(planner, "tasks", Modal.D("title", title, "description", "", "priority", "high", "due", today, "people", new[] { 3 }, "repeat", "daily")));
+                await Modal.Api(planner, "tasks/" + task["id"] + "/edit", Modal.D("title", title, "due", today, "people", new[] { 2, 3 }, "repeat", "daily", "version", task["version"]));
+                task = Modal.Part(await Modal.Api(planner, "tasks/" + task["id"]));
                 var card = await Card(planner, task);
                 Assert.Contains("Повтор · Каждый день · Следующий " + DateTime.UtcNow.AddHours(5).AddDays(1).ToString("dd.MM.yyyy"), Ui.Texts(card));
                 var history = await Modal.Open(() => Modal.Click(card, "История изменений"));
@@ -178,20 +178,20 @@ public class TaskCardTests
                 foreach (long size in new long[] { 0, 52428801 })
                     Assert.Equal("Выберите непустой файл размером до 50 МБ.", Assert.Throws<System.Reflection.TargetInvocationException>(() => Ui.Call(typeof(Planner), "FileAttachmentSize", size)).InnerException.Message);
                 Assert.Equal(52428800, Ui.Call(typeof(Planner), "FileAttachmentSize", 52428800L));
-                var task = await Modal.NewTask(planner, "Файл " + Guid.NewGuid().ToString("N").Substring(0, 6), 3);
+                var task = await Modal.NewTask(planner, "Файл " + Modal.Id(), 3);
                 string path = "tasks/" + task["id"];
                 var card = await Card(planner, task);
                 Ui.All(card).OfType<FilterSelector>().Single().SelectedIndex = 3;
                 await PickFile(() => Modal.Click(card, "Прикрепить файл до 50 МБ"), empty);
                 Assert.Equal("Выберите непустой файл размером до 50 МБ.", await Modal.Message(delegate { }));
-                await Modal.Api(planner, path + "/status", new Dictionary<string, object> { { "status", "doing" }, { "version", task["version"] } });
+                await Modal.Api(planner, path + "/status", Modal.D("status", "doing", "version", task["version"]));
                 Assert.Equal("Задачу уже изменили. Обновите карточку и повторите.", await Modal.Message(() => Modal.Click(card, "Сохранить статус")));
                 card.Close();
                 var progress = new List<string>();
-                var version = ((Dictionary<string, object>)(await Modal.Api(planner, path))["task"])["version"];
+                var version = Modal.Part(await Modal.Api(planner, path))["version"];
                 var ticket = await (Task<string>)Ui.Call(planner, "UploadAttachment", path, file, version, (Action<int, int>)((sent, total) => progress.Add(sent + "/" + total)));
                 Assert.Equal(new[] { "0/2", "1/2", "2/2" }, progress);
-                await Modal.Api(planner, path + "/status", new Dictionary<string, object> { { "status", "done" }, { "version", version }, { "attachmentUpload", ticket } });
+                await Modal.Api(planner, path + "/status", Modal.D("status", "done", "version", version, "attachmentUpload", ticket));
                 var info = await Modal.Api(planner, path + "/attachment");
                 info["size"] = Convert.ToInt64(info["size"]) + 1;
                 await Assert.ThrowsAsync<IOException>(() => (Task)Ui.Call(planner, "DownloadAttachment", path, info, existing));

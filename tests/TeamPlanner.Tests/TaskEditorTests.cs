@@ -32,6 +32,18 @@ internal static class Modal
 
     public static void Click(Control form, string text) { Ui.Find<Button>(form, text).PerformClick(); }
 
+    public static string Id() { return Guid.NewGuid().ToString("N").Substring(0, 6); }
+
+    public static Dictionary<string, object> D(params object[] pairs)
+    {
+        var result = new Dictionary<string, object>();
+        for (int i = 0; i < pairs.Length; i += 2) result[(string)pairs[i]] = pairs[i + 1];
+        return result;
+    }
+
+    /// <summary>The "task" part of a reply.</summary>
+    public static Dictionary<string, object> Part(Dictionary<string, object> reply, string key = "task") { return (Dictionary<string, object>)reply[key]; }
+
     public static TaskTile Tile(Planner planner, string title) { return Ui.All(planner).OfType<TaskTile>().FirstOrDefault(tile => tile.Text == title); }
 
     /// <summary>The planner's own Api(path, data) (Session.Api meets two overloads of the name).</summary>
@@ -45,9 +57,9 @@ internal static class Modal
 
     public static async Task<Dictionary<string, object>> NewTask(Planner planner, string title, int person, string status = "todo")
     {
-        var reply = await Modal.Api(planner, "tasks", new Dictionary<string, object> { { "title", title }, { "description", "" }, { "priority", "normal" }, { "due", "" }, { "people", new[] { person } } });
+        var reply = await Modal.Api(planner, "tasks", Modal.D("title", title, "description", "", "priority", "normal", "due", "", "people", new[] { person }));
         var task = (Dictionary<string, object>)reply["task"];
-        if (status != "todo") task = (Dictionary<string, object>)(await Modal.Api(planner, "tasks/" + task["id"] + "/status", new Dictionary<string, object> { { "status", status }, { "version", task["version"] } }))["task"];
+        if (status != "todo") task = Modal.Part(await Modal.Api(planner, "tasks/" + task["id"] + "/status", Modal.D("status", status, "version", task["version"])));
         return task;
     }
 }
@@ -61,8 +73,8 @@ public class TaskEditorTests
         {
             using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
             {
-                string name = "Шаблон " + Guid.NewGuid().ToString("N").Substring(0, 6);
-                await Modal.Api(planner, "templates", new Dictionary<string, object> { { "task_id", Modal.Tasks(planner)[0]["id"] }, { "title", name }, { "description", "Описание из шаблона" } });
+                string name = "Шаблон " + Modal.Id();
+                await Modal.Api(planner, "templates", Modal.D("task_id", Modal.Tasks(planner)[0]["id"], "title", name, "description", "Описание из шаблона"));
                 var editor = await Modal.Open(() => Modal.Click(planner, "+ Новая задача"));
                 var picker = await Modal.Open(() => Modal.Click(editor, "Из шаблона"));
                 var list = Ui.All(picker).OfType<ListBox>().Single();
@@ -88,7 +100,7 @@ public class TaskEditorTests
                 picker.Close();
                 Modal.Click(editor, "Сохранить задачу");
                 await Ui.Until(() => editor.IsDisposed);
-                var saved = (Dictionary<string, object>)(await Modal.Api(planner, "tasks/" + created["id"]))["task"];
+                var saved = Modal.Part(await Modal.Api(planner, "tasks/" + created["id"]));
                 Assert.Equal(name + " (изм.)", saved["title"]);
                 Assert.Equal(Convert.ToInt32(created["version"]) + 1, Convert.ToInt32(saved["version"]));
             }

@@ -118,6 +118,8 @@ static partial class S
     if (changes.Count > 0) AddHistory(t, me.Name, DateTimeOffset.UtcNow, changes, t.People.Concat(people).Append(me.Id).Distinct());
     foreach (var p in people.Where(p => p != me.Id && !t.People.Contains(p))) Notify(p, t.Id, "assigned");
     (t.Title, t.Description, t.Priority, t.Due, t.People) = (title, Str(b, "description") ?? "", priority, due, people);
+    // An edit sends no repeat rule (the editor offers it only for a new task): the series stays.
+    if (repeat == "" && !isNew) return;
     if (repeat == "") (t.Repeat, t.RepeatActive, t.RepeatOwner) = ("", false, null);
     else if (repeat != t.Repeat || !t.RepeatActive) (t.Repeat, t.RepeatActive, t.RepeatOwner) = (repeat, true, t.RepeatOwner ?? me.Id);
   }

@@ -50,8 +50,8 @@ public class BoardMoveTests
                 var created = await Modal.NewTask(planner, title, 2, "review");
                 Drop(planner, await OnBoard(planner, title), 3);
                 await Task.Delay(500);
-                Assert.Equal("review", Modal.Part(await Modal.Api(planner, "tasks/" + created["id"]))["status"]);
-                await Modal.Api(planner, "tasks/" + created["id"] + "/status", Modal.D("status", "doing", "version", created["version"]));
+                Assert.Equal("review", Modal.Part(await Session.Api(planner, "tasks/" + created["id"]))["status"]);
+                await Session.Api(planner, "tasks/" + created["id"] + "/status", Modal.D("status", "doing", "version", created["version"]));
                 var stale = Modal.Tasks(planner).First(task => (string)task["title"] == title);
                 stale["status"] = "todo";
                 Assert.Equal("Задачу уже изменили. Обновите карточку и повторите.", await Modal.Message(() => Drop(planner, stale, 3)));
@@ -68,7 +68,7 @@ public class BoardMoveTests
             {
                 string title = "Корзина " + Modal.Id();
                 var task = await Modal.NewTask(planner, title, 2);
-                await Modal.Api(planner, "tasks/" + task["id"] + "/delete", Modal.D("version", task["version"]));
+                await Session.Api(planner, "tasks/" + task["id"] + "/delete", Modal.D("version", task["version"]));
                 await (Task)Ui.Call(planner, "RefreshBoard");
                 var trash = await Modal.Open(() => Modal.Click(planner, "Корзина"));
                 var label = Ui.All(trash).OfType<Label>().First(item => item.Text == title);

@@ -47,6 +47,7 @@ internal static class Session
 
     public static Task<Dictionary<string, object>> Api(Planner planner, string path, Dictionary<string, object> data = null)
     {
-        return (Task<Dictionary<string, object>>)Ui.Call(planner, "Api", path, data);
+        var api = typeof(Planner).GetMethod("Api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(Dictionary<string, object>) }, null);
+        return (Task<Dictionary<string, object>>)api.Invoke(planner, new object[] { path, data });
     }
 }

@@ -62,7 +62,7 @@ public class TaskCardTests
 
                 Modal.Click(card, "Сохранить статус");
                 await Ui.Until(() => card.IsDisposed || !card.Visible, 40);
-                var saved = await Modal.Api(planner, "tasks/" + task["id"]);
+                var saved = await Session.Api(planner, "tasks/" + task["id"]);
                 Assert.Equal("review", ((Dictionary<string, object>)saved["task"])["status"]);
                 Assert.Equal(Path.GetFileName(file), ((Dictionary<string, object>)saved["attachment"])["name"]);
             }
@@ -80,7 +80,7 @@ public class TaskCardTests
                 var task = await Modal.NewTask(planner, "Приёмка " + Modal.Id(), 2);
                 string path = "tasks/" + task["id"];
                 var ticket = await (Task<string>)Ui.Call(planner, "UploadAttachment", path, file, task["version"], (Action<int, int>)delegate { });
-                await Modal.Api(planner, path + "/status", Modal.D("status", "review", "version", task["version"], "attachmentUpload", ticket));
+                await Session.Api(planner, path + "/status", Modal.D("status", "review", "version", task["version"], "attachmentUpload", ticket));
                 var card = await Card(planner, task);
                 await PickFile(() => Modal.Click(card, "Скачать вложение · " + Path.GetFileName(file)), copy);
                 await Ui.Until(() => File.Exists(copy));
@@ -88,7 +88,7 @@ public class TaskCardTests
                 Ui.All(card).OfType<TextBox>().First(box => !box.ReadOnly).Text = "Принято без замечаний";
                 Modal.Click(card, "Принять");
                 await Ui.Until(() => !card.Visible);
-                var saved = await Modal.Api(planner, path);
+                var saved = await Session.Api(planner, path);
                 Assert.Equal("done", ((Dictionary<string, object>)saved["task"])["status"]);
                 Assert.Contains("Принято без замечаний", string.Join(" ", ((System.Collections.ArrayList)saved["comments"]).Cast<Dictionary<string, object>>().Select(c => c["body"])));
             }
@@ -117,7 +117,7 @@ public class TaskCardTests
                 Modal.Click(list, "Сохранить чек-лист");
                 await Ui.Until(() => !list.Visible);
                 card.Close();
-                var saved = await Modal.Api(planner, "tasks/" + task["id"] + "/checklist");
+                var saved = await Session.Api(planner, "tasks/" + task["id"] + "/checklist");
                 Assert.Equal(new object[] { "Собрать", true, "Сверить", false }, ((System.Collections.ArrayList)saved["steps"]).Cast<Dictionary<string, object>>().SelectMany(step => new[] { step["title"], step["done"] }));
             }
             using (var planner = await Session.SignIn("vera", "admin-pass-2026"))
@@ -144,9 +144,9 @@ public class TaskCardTests
             using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
             {
                 string title = "Серия " + Modal.Id(), today = DateTime.UtcNow.AddHours(5).ToString("yyyy-MM-dd");
-                var task = Modal.Part(await Modal.Api(planner, "tasks", Modal.D("title", title, "description", "", "priority", "high", "due", today, "people", new[] { 3 }, "repeat", "daily")));
-                await Modal.Api(planner, "tasks/" + task["id"] + "/edit", Modal.D("title", title, "due", today, "people", new[] { 2, 3 }, "repeat", "daily", "version", task["version"]));
-                task = Modal.Part(await Modal.Api(planner, "tasks/" + task["id"]));
+                var task = Modal.Part(await Session.Api(planner, "tasks", Modal.D("title", title, "description", "", "priority", "high", "due", today, "people", new[] { 3 }, "repeat", "daily")));
+                await Session.Api(planner, "tasks/" + task["id"] + "/edit", Modal.D("title", title, "due", today, "people", new[] { 2, 3 }, "repeat", "daily", "version", task["version"]));
+                task = Modal.Part(await Session.Api(planner, "tasks/" + task["id"]));
                 var card = await Card(planner, task);
                 Assert.Contains("Повтор · Каждый день · Следующий " + DateTime.UtcNow.AddHours(5).AddDays(1).ToString("dd.MM.yyyy"), Ui.Texts(card));
                 var history = await Modal.Open(() => Modal.Click(card, "История изменений"));
@@ -184,15 +184,15 @@ public class TaskCardTests
                 Ui.All(card).OfType<FilterSelector>().Single().SelectedIndex = 3;
                 await PickFile(() => Modal.Click(card, "Прикрепить файл до 50 МБ"), empty);
                 Assert.Equal("Выберите непустой файл размером до 50 МБ.", await Modal.Message(delegate { }));
-                await Modal.Api(planner, path + "/status", Modal.D("status", "doing", "version", task["version"]));
+                await Session.Api(planner, path + "/status", Modal.D("status", "doing", "version", task["version"]));
                 Assert.Equal("Задачу уже изменили. Обновите карточку и повторите.", await Modal.Message(() => Modal.Click(card, "Сохранить статус")));
                 card.Close();
                 var progress = new List<string>();
-                var version = Modal.Part(await Modal.Api(planner, path))["version"];
+                var version = Modal.Part(await Session.Api(planner, path))["version"];
                 var ticket = await (Task<string>)Ui.Call(planner, "UploadAttachment", path, file, version, (Action<int, int>)((sent, total) => progress.Add(sent + "/" + total)));
                 Assert.Equal(new[] { "0/2", "1/2", "2/2" }, progress);
-                await Modal.Api(planner, path + "/status", Modal.D("status", "done", "version", version, "attachmentUpload", ticket));
-                var info = await Modal.Api(planner, path + "/attachment");
+                await Session.Api(planner, path + "/status", Modal.D("status", "done", "version", version, "attachmentUpload", ticket));
+                var info = await Session.Api(planner, path + "/attachment");
                 info["size"] = Convert.ToInt64(info["size"]) + 1;
                 await Assert.ThrowsAsync<IOException>(() => (Task)Ui.Call(planner, "DownloadAttachment", path, info, existing));
                 Assert.Equal(3, new FileInfo(existing).Length);

@@ -46,20 +46,14 @@ internal static class Modal
 
     public static TaskTile Tile(Planner planner, string title) { return Ui.All(planner).OfType<TaskTile>().FirstOrDefault(tile => tile.Text == title); }
 
-    /// <summary>The planner's own Api(path, data) (Session.Api meets two overloads of the name).</summary>
-    public static Task<Dictionary<string, object>> Api(Planner planner, string path, Dictionary<string, object> data = null)
-    {
-        var method = typeof(Planner).GetMethod("Api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(Dictionary<string, object>) }, null);
-        return (Task<Dictionary<string, object>>)method.Invoke(planner, new object[] { path, data });
-    }
 
     public static Dictionary<string, object>[] Tasks(Planner planner) { return (Dictionary<string, object>[])Ui.Get(planner, "tasks"); }
 
     public static async Task<Dictionary<string, object>> NewTask(Planner planner, string title, int person, string status = "todo")
     {
-        var reply = await Modal.Api(planner, "tasks", Modal.D("title", title, "description", "", "priority", "normal", "due", "", "people", new[] { person }));
+        var reply = await Session.Api(planner, "tasks", Modal.D("title", title, "description", "", "priority", "normal", "due", "", "people", new[] { person }));
         var task = (Dictionary<string, object>)reply["task"];
-        if (status != "todo") task = Modal.Part(await Modal.Api(planner, "tasks/" + task["id"] + "/status", Modal.D("status", status, "version", task["version"])));
+        if (status != "todo") task = Modal.Part(await Session.Api(planner, "tasks/" + task["id"] + "/status", Modal.D("status", status, "version", task["version"])));
         return task;
     }
 }
@@ -74,7 +68,7 @@ public class TaskEditorTests
             using (var planner = await Session.SignIn("igor", "manager-pass-2026"))
             {
                 string name = "Шаблон " + Modal.Id();
-                await Modal.Api(planner, "templates", Modal.D("task_id", Modal.Tasks(planner)[0]["id"], "title", name, "description", "Описание из шаблона"));
+                await Session.Api(planner, "templates", Modal.D("task_id", Modal.Tasks(planner)[0]["id"], "title", name, "description", "Описание из шаблона"));
                 var editor = await Modal.Open(() => Modal.Click(planner, "+ Новая задача"));
                 var picker = await Modal.Open(() => Modal.Click(editor, "Из шаблона"));
                 var list = Ui.All(picker).OfType<ListBox>().Single();
@@ -100,7 +94,7 @@ public class TaskEditorTests
                 picker.Close();
                 Modal.Click(editor, "Сохранить задачу");
                 await Ui.Until(() => editor.IsDisposed);
-                var saved = Modal.Part(await Modal.Api(planner, "tasks/" + created["id"]));
+                var saved = Modal.Part(await Session.Api(planner, "tasks/" + created["id"]));
                 Assert.Equal(name + " (изм.)", saved["title"]);
                 Assert.Equal(Convert.ToInt32(created["version"]) + 1, Convert.ToInt32(saved["version"]));
             }

@@ -165,6 +165,7 @@ internal sealed partial class Planner : Form {
         var composer = Row(new Padding(0, 4, 0, 0));
         var sendMessage = QuietButton(composer, "Отправить");
         sendMessage.SetColors(Palette.Accent, Palette.AccentHover, Palette.OnAccent);
+        composer.Controls.Add(StyledLabel("0/2000", Palette.Small, Palette.Muted, new Padding(8, 10, 0, 0)));
         detailLayout.Controls.Add(composer, 0, 4);
 
         var shown = new Dictionary<string, object>[0];
@@ -174,7 +175,7 @@ internal sealed partial class Planner : Form {
         string lastPath = null;
         string submitNonce = null;
         long oldest = 0, latest = 0;
-        bool filling = false, loading = false, sending = false, archived = false, more = false, initialized = false;
+        bool filling = false, loading = false, sending = false, archived = false, more = false, initialized = false, refilling = false;
         int pollCount = 0;
         // The directory's people and task groups become path entries, one per chat, that the
         // sections filter by prefix.
@@ -207,6 +208,8 @@ internal sealed partial class Planner : Form {
             // matched by path prefix using an ordinal comparison.
             var filtered = Array.FindAll(directory["people"] as Dictionary<string, object>[] ?? new Dictionary<string, object>[0], path => TextOf(path, "path").StartsWith(onlyPath, StringComparison.Ordinal));
             int selected = channels.SelectedIndex;
+            // Refilling the list raises SelectedIndexChanged, whose handler calls setState again.
+            refilling = true;
             channels.Items.Clear();
             // A placeholder string stands in for an empty list; the draw handler shows it through
             // GetItemText because it is not a dictionary.
@@ -247,6 +250,7 @@ internal sealed partial class Planner : Form {
                     history.Visible = channelPath.StartsWith("/planner/finalFrom/task/", StringComparison.Ordinal);
                 }
             }
+            refilling = false;
             channels.Enabled = !(loading || sending);
             sendMessage.Enabled = channelPath != null && !(loading || sending);
             // Writing needs a path with more than four slash-separated segments, meaning a
@@ -432,6 +436,7 @@ internal sealed partial class Planner : Form {
             }
         });
         channels.SelectedIndexChanged += async (sender, args) => {
+            if (refilling) return;
             int index = channels.SelectedIndex;
             filling = false;
             setState();
@@ -595,6 +600,7 @@ internal sealed partial class Planner : Form {
             await loadDirectory();
             setState();
             poller.Start();
+            await selectChannel();
         };
         // Stopping the timer with the page stops ticks for a page that has been closed.
         page.Disposed += (sender, args) => poller.Stop();

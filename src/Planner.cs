@@ -211,9 +211,9 @@ internal sealed partial class Planner : Form {
             // Refilling the list raises SelectedIndexChanged, whose handler calls setState again.
             refilling = true;
             channels.Items.Clear();
-            // A placeholder string stands in for an empty list; the draw handler shows it through
-            // GetItemText because it is not a dictionary.
-            if (filtered.Length == 0) channels.Items.Add("—----- Нет диалогов -----—");
+            // A placeholder string stands in for an empty list, which leaves no chat chosen; the
+            // draw handler shows it through GetItemText because it is not a dictionary.
+            if (filtered.Length == 0) { channels.Items.Add("—----- Нет диалогов -----—"); channelPath = null; }
             else {
                 channels.Items.AddRange(filtered);
                 // The first fill picks either the chat requested by EnterChats or the previous
@@ -324,11 +324,11 @@ internal sealed partial class Planner : Form {
                     more = Yes(pageMap, "morePagesAvailable");
                     notice.Text = shown.Length == 0 ? "Сообщений пока нет." : (more ? "Есть более ранние сообщения." : "");
                     if (shown.Length > 0) {
-                        // After a full reload the first row is the oldest shown, and it becomes
-                        // the cursor for "Ранее".
-                        if (replace) oldest = Id(shown[0]);
+                        // After a load the first row is the oldest shown, and it becomes the
+                        // cursor for "Ранее".
+                        oldest = Id(shown[0]);
                         long newest = Id(shown[shown.Length - 1]);
-                        if (replace && latest == 0) latest = newest;
+                        if (replace) latest = newest;
                     }
                     // The newest body and channel are kept so the poller can tell whether anything
                     // new has arrived.
@@ -536,14 +536,10 @@ internal sealed partial class Planner : Form {
                     // Background checks must neither scroll the user nor duplicate a message
                     // returned by the send action or shown automatically while the user waits.
                     bool showsSubmittedMessage = !string.IsNullOrEmpty(submitNonce) && TextOf(message, "key") == submitNonce;
-                    // Moving the paging cursor is allowed only while the polled channel is still
-                    // the one last loaded; otherwise "Ранее" would page from another chat's
-                    // position.
-                    if (polledPath == channelPath && polledPath == lastPath && latestPage.TryGetValue("nextCursor", out object rawNextCursor) && rawNextCursor != null) oldest = DotNetDecimal(rawNextCursor);
                     // Any unseen newest row is new: equal body text from two
                     // people is distinct and must not be suppressed at a
                     // nominal batch boundary.
-                    if (!showsSubmittedMessage && (Id(message) != latest || newestBody != lastBody || lastPath != polledPath)) {
+                    if (!showsSubmittedMessage && (Id(message) != latest || !Equals(newestBody, lastBody) || lastPath != polledPath)) {
                         // The body is recorded on the UI thread, so the next tick compares against
                         // the value shown.
                         onPage(() => lastBody = newestBody);

@@ -615,6 +615,7 @@ internal sealed partial class Planner : Form
                 // Each change closes this modal and opens a new one, so the list is rebuilt from
                 // team. teamChanged makes the outer call redraw the board once the dialogs are
                 // closed.
+                await LoadBoardQuietly();
                 modal.Close();
                 teamChanged = true;
                 ShowTeam();
@@ -661,6 +662,7 @@ internal sealed partial class Planner : Form
                         {
                             {"member_id", Id(selected)}
                         });
+                    await LoadBoardQuietly();
                     modal.Close();
                     teamChanged = true;
                     ShowTeam();
@@ -691,6 +693,7 @@ internal sealed partial class Planner : Form
                     {
                         {"member_id", Id(team[list.SelectedIndex])}
                     });
+                    await LoadBoardQuietly();
                     modal.Close();
                     teamChanged = true;
                     ShowTeam();

@@ -4,20 +4,16 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using D = System.Collections.Generic.Dictionary<string, object>;
 
 public class ChatTests
 {
-    static T Named<T>(Planner planner, string name) where T : Control
-    {
-        return Ui.All(planner).OfType<T>().First(control => control.AccessibleName == name);
-    }
+    static T Named<T>(Planner planner, string name) where T : Control { return Ui.All(planner).OfType<T>().First(control => control.AccessibleName == name); }
 
-    /// <summary>The planner's own dialect-A or dialect-C call (Session.Api's lookup by name is ambiguous).</summary>
-    internal static Task<T> Call<T>(Planner planner, string name, params object[] arguments)
+    /// <summary>The planner's dialect-A Api (Session.Api's lookup by name alone is ambiguous).</summary>
+    internal static Task<D> Api(Planner planner, string path, D data = null)
     {
-        var method = typeof(Planner).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .First(item => item.Name == name && item.GetParameters().Length == arguments.Length && item.ReturnType == typeof(Task<T>));
-        return (Task<T>)method.Invoke(planner, arguments);
+        return (Task<D>)typeof(Planner).GetMethod("Api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(D) }, null).Invoke(planner, new object[] { path, data });
     }
 
     [System.Runtime.InteropServices.DllImport("libX11")]
@@ -35,10 +31,7 @@ public class ChatTests
     static FlowLayoutPanel History(Planner planner) { return Named<FlowLayoutPanel>(planner, "История сообщений"); }
     static bool Shows(Planner planner, string text) { return Ui.Texts(History(planner)).Contains(text); }
 
-    static string[] Listed(Planner planner)
-    {
-        return Channels(planner).Items.Cast<object>().Select(item => item is Dictionary<string, object> entry ? (string)entry["name"] : (string)item).ToArray();
-    }
+    static string[] Listed(Planner planner) { return Channels(planner).Items.Cast<object>().Select(item => item is D entry ? (string)entry["name"] : (string)item).ToArray(); }
 
     /// <summary>Opens the chat page (once) and picks a chat by name, as a click on the list does.</summary>
     static async Task Open(Planner planner, string name, int taskId = 0)
@@ -46,8 +39,7 @@ public class ChatTests
         Ui.Call(planner, "EnterChats", taskId);
         await Ui.Until(() => Listed(planner).Contains(name));
         var channels = Channels(planner);
-        if (!Equals(channels.SelectedItem is Dictionary<string, object> chosen ? chosen["name"] : null, name))
-            channels.SelectedIndex = Array.IndexOf(Listed(planner), name);
+        if (channels.SelectedIndex != Array.IndexOf(Listed(planner), name)) channels.SelectedIndex = Array.IndexOf(Listed(planner), name);
         await Ui.Until(() => Send(planner).Enabled && Ui.All(planner).OfType<Label>().Any(label => label.Text == name));
     }
 
@@ -100,8 +92,8 @@ public class ChatTests
         {
             using (var anna = await Session.SignIn("anna", "member-pass-2026"))
             {
-                var directory = await Call<Dictionary<string, object>>(anna, "Api", "chat", null);
-                var groups = ((System.Collections.ArrayList)directory["groups"]).Cast<Dictionary<string, object>>().ToArray();
+                var directory = await Api(anna, "chat");
+                var groups = ((System.Collections.ArrayList)directory["groups"]).Cast<D>().ToArray();
                 var done = groups.First(group => (bool)group["archived"]);
                 // A task card opens its own chat, in the archive when the task is done.
                 await Open(anna, (string)done["name"], (int)done["id"]);
@@ -148,9 +140,10 @@ public class ChatTests
             using (var igor = await Session.SignIn("igor", "manager-pass-2026"))
             {
                 string title = "Чат " + Guid.NewGuid().ToString("N");
-                var task = (Dictionary<string, object>)(await Call<Dictionary<string, object>>(igor, "Api", "tasks", new Dictionary<string, object> { { "title", title }, { "description", "" }, { "priority", "normal" }, { "due", "" }, { "people", new[] { 2 } } }))["task"];
+                var task = (D)(await Api(igor, "tasks", new D { { "title", title }, { "description", "" }, { "priority", "normal" }, { "due", "" }, { "people", new[] { 2 } } }))["task"];
+                var post = typeof(Planner).GetMethod("ApiImmediate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(string), typeof(D), typeof(System.Net.CookieContainer) }, null);
                 for (int i = 1; i <= 45; i++)
-                    await Call<object>(igor, "ApiImmediate", "POST", "/messages/create-message", new Dictionary<string, object> { { "path", "/planner/finalFrom/task/finalTo/task/" + task["id"] }, { "text", "Сообщение " + i }, { "key", "" } }, null);
+                    await (Task<object>)post.Invoke(igor, new object[] { "POST", "/messages/create-message", new D { { "path", "/planner/finalFrom/task/finalTo/task/" + task["id"] }, { "text", "Сообщение " + i }, { "key", "" } }, null });
                 await Open(igor, title, (int)task["id"]);
                 Assert.True(Shows(igor, "Сообщение 45") && Shows(igor, "Сообщение 6") && !Shows(igor, "Сообщение 5"));
                 Assert.Contains("Есть более ранние сообщения.", Ui.Texts(igor));

@@ -165,6 +165,7 @@ internal sealed partial class Planner : Form {
         var composer = Row(new Padding(0, 4, 0, 0));
         var sendMessage = QuietButton(composer, "Отправить");
         sendMessage.SetColors(Palette.Accent, Palette.AccentHover, Palette.OnAccent);
+        composer.Controls.Add(StyledLabel("0/2000", Palette.Small, Palette.Muted, new Padding(8, 10, 0, 0)));
         detailLayout.Controls.Add(composer, 0, 4);
 
         var shown = new Dictionary<string, object>[0];
@@ -174,7 +175,7 @@ internal sealed partial class Planner : Form {
         string lastPath = null;
         string submitNonce = null;
         long oldest = 0, latest = 0;
-        bool filling = false, loading = false, sending = false, archived = false, more = false, initialized = false;
+        bool filling = false, loading = false, sending = false, archived = false, more = false, initialized = false, refilling = false;
         int pollCount = 0;
         // The directory's people and task groups become path entries, one per chat, that the
         // sections filter by prefix.
@@ -207,10 +208,12 @@ internal sealed partial class Planner : Form {
             // matched by path prefix using an ordinal comparison.
             var filtered = Array.FindAll(directory["people"] as Dictionary<string, object>[] ?? new Dictionary<string, object>[0], path => TextOf(path, "path").StartsWith(onlyPath, StringComparison.Ordinal));
             int selected = channels.SelectedIndex;
+            // Refilling the list raises SelectedIndexChanged, whose handler calls setState again.
+            refilling = true;
             channels.Items.Clear();
-            // A placeholder string stands in for an empty list; the draw handler shows it through
-            // GetItemText because it is not a dictionary.
-            if (filtered.Length == 0) channels.Items.Add("—----- Нет диалогов -----—");
+            // A placeholder string stands in for an empty list, which leaves no chat chosen; the
+            // draw handler shows it through GetItemText because it is not a dictionary.
+            if (filtered.Length == 0) { channels.Items.Add("—----- Нет диалогов -----—"); channelPath = null; }
             else {
                 channels.Items.AddRange(filtered);
                 // The first fill picks either the chat requested by EnterChats or the previous
@@ -247,6 +250,7 @@ internal sealed partial class Planner : Form {
                     history.Visible = channelPath.StartsWith("/planner/finalFrom/task/", StringComparison.Ordinal);
                 }
             }
+            refilling = false;
             channels.Enabled = !(loading || sending);
             sendMessage.Enabled = channelPath != null && !(loading || sending);
             // Writing needs a path with more than four slash-separated segments, meaning a
@@ -320,11 +324,11 @@ internal sealed partial class Planner : Form {
                     more = Yes(pageMap, "morePagesAvailable");
                     notice.Text = shown.Length == 0 ? "Сообщений пока нет." : (more ? "Есть более ранние сообщения." : "");
                     if (shown.Length > 0) {
-                        // After a full reload the first row is the oldest shown, and it becomes
-                        // the cursor for "Ранее".
-                        if (replace) oldest = Id(shown[0]);
+                        // After a load the first row is the oldest shown, and it becomes the
+                        // cursor for "Ранее".
+                        oldest = Id(shown[0]);
                         long newest = Id(shown[shown.Length - 1]);
-                        if (replace && latest == 0) latest = newest;
+                        if (replace) latest = newest;
                     }
                     // The newest body and channel are kept so the poller can tell whether anything
                     // new has arrived.
@@ -432,6 +436,7 @@ internal sealed partial class Planner : Form {
             }
         });
         channels.SelectedIndexChanged += async (sender, args) => {
+            if (refilling) return;
             int index = channels.SelectedIndex;
             filling = false;
             setState();
@@ -531,14 +536,10 @@ internal sealed partial class Planner : Form {
                     // Background checks must neither scroll the user nor duplicate a message
                     // returned by the send action or shown automatically while the user waits.
                     bool showsSubmittedMessage = !string.IsNullOrEmpty(submitNonce) && TextOf(message, "key") == submitNonce;
-                    // Moving the paging cursor is allowed only while the polled channel is still
-                    // the one last loaded; otherwise "Ранее" would page from another chat's
-                    // position.
-                    if (polledPath == channelPath && polledPath == lastPath && latestPage.TryGetValue("nextCursor", out object rawNextCursor) && rawNextCursor != null) oldest = DotNetDecimal(rawNextCursor);
                     // Any unseen newest row is new: equal body text from two
                     // people is distinct and must not be suppressed at a
                     // nominal batch boundary.
-                    if (!showsSubmittedMessage && (Id(message) != latest || newestBody != lastBody || lastPath != polledPath)) {
+                    if (!showsSubmittedMessage && (Id(message) != latest || !Equals(newestBody, lastBody) || lastPath != polledPath)) {
                         // The body is recorded on the UI thread, so the next tick compares against
                         // the value shown.
                         onPage(() => lastBody = newestBody);
@@ -595,6 +596,7 @@ internal sealed partial class Planner : Form {
             await loadDirectory();
             setState();
             poller.Start();
+            await selectChannel();
         };
         // Stopping the timer with the page stops ticks for a page that has been closed.
         page.Disposed += (sender, args) => poller.Stop();

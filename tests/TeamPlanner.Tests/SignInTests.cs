@@ -7,32 +7,45 @@ using Xunit;
 public class SignInTests
 {
     [Fact]
-    public void SignInDrawsTheBoardAndSavesTheAddress()
+    public void SignInThroughTheLoginScreenDrawsTheBoardAndSavesTheAddress()
     {
         string folder = Session.NewFolder();
         Ui.Run(async () =>
         {
-            using (var planner = await Session.SignIn("anna", "member-pass-2026", folder))
+            using (var planner = Session.NewPlanner(folder))
             {
+                Account.Fill(planner, Session.Server, "anna", "member-pass-2026", false);
+                Ui.Find<Button>(planner, "Войти").PerformClick();
+                await Ui.Until(() => Ui.Texts(planner).Contains("Мои задачи"));
                 Assert.Equal("Анна Смирнова", Session.Profile(planner)["name"]);
-                Assert.Contains("Мои задачи", Ui.Texts(planner));
                 Assert.Equal(new Uri(Session.Server).GetLeftPart(UriPartial.Authority), File.ReadAllText(Path.Combine(folder, "server.txt")));
+                // "Запомнить вход" was unticked, so nothing is kept for the next start.
+                Assert.False(File.Exists(Path.Combine(folder, "session.bin")));
             }
         });
     }
 
     [Fact]
-    public void ErrorBoxTest()
+    public void EachRefusedSignInShowsItsMessageAndStaysOnTheLoginScreen()
     {
+        var cases = new[]
+        {
+            new[] { "http://team-planner.example/", "anna", "member-pass-2026", "Введите адрес сервера вида https://planner.example.ru" },
+            new[] { Session.Server, "  ", "member-pass-2026", "Введите логин планера." },
+            new[] { Session.Server, "anna@example.ru", "member-pass-2026", "Введите логин, который задали при создании аккаунта в планере." },
+            new[] { Session.Server, "anna", "wrong-pass", "Неверный логин или пароль." },
+        };
         Ui.Run(async () =>
         {
             using (var planner = Session.NewPlanner())
             {
-                string shown = null;
-                Ui.OnDialog(form => { shown = string.Join("|", Ui.Texts(form)); form.Close(); return true; });
-                Ui.Find<Button>(planner, "Войти").PerformClick();
-                await Ui.Until(() => shown != null);
-                Assert.Contains("Введите логин планера.", shown);
+                foreach (var item in cases)
+                {
+                    Account.Fill(planner, item[0], item[1], item[2], true);
+                    Assert.Equal(item[3], await Account.Message(Ui.Find<Button>(planner, "Войти")));
+                    await Ui.Until(() => Ui.Find<Button>(planner, "Войти").Enabled);
+                    Assert.Null(Session.Profile(planner));
+                }
             }
         });
     }

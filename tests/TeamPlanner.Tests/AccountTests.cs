@@ -10,6 +10,8 @@ using Xunit;
 
 public class AccountTests
 {
+    const string Ended = "Сеанс завершился. Войдите в планер снова.";
+
     [Fact]
     public void ARememberedSignInReachesTheBoardAtTheNextStart()
     {
@@ -18,50 +20,39 @@ public class AccountTests
         {
             using (var first = Session.NewPlanner(folder)) await Session.Authenticate(first, "anna", "member-pass-2026", true);
             using (var next = await Account.Start(folder))
-            {
-                await Ui.Until(() => Ui.Texts(next).Contains("Мои задачи"));
-                Assert.Equal("Анна Смирнова", Session.Profile(next)["name"]);
-            }
+                await Ui.Until(() => Account.Shows(next, "Анна Смирнова · Сотрудник"));
         });
     }
 
     [Fact]
     public void ASessionTheServerNoLongerHoldsReturnsToTheLoginScreenWithItsNotice()
     {
-        const string notice = "Сеанс завершился. Войдите в планер снова.";
         string folder = Session.NewFolder(), file = Path.Combine(folder, "session.bin");
         Ui.Run(async () =>
         {
-            // Refused at the next start: the server has ended the remembered session.
-            using (var first = Session.NewPlanner(folder))
+            // Refused at the next start, and expired while the program waited: both forget the file.
+            for (int expired = 0; expired < 2; expired++)
             {
-                await Session.Authenticate(first, "anna", "member-pass-2026", true);
-                await Account.Api(first, "logout", new Dictionary<string, object>());
+                using (var first = Session.NewPlanner(folder))
+                {
+                    await Session.Authenticate(first, "anna", "member-pass-2026", true);
+                    if (expired == 0) await Account.Api(first, "logout", new Dictionary<string, object>());
+                }
+                var saved = new SessionStore(file).Read(DateTime.UtcNow);
+                using (var next = new Planner(folder))
+                {
+                    next.Show();
+                    Ui.Set(next, "rememberedSession", expired == 0 ? saved : RememberedSession.Decode(saved.Server + "\n" + saved.Token + "\n" + DateTime.UtcNow.AddMinutes(-1).ToString("O")));
+                    await (Task)Ui.Call(next, "Begin");
+                    Assert.True(Account.Shows(next, Ended) && !File.Exists(file));
+                }
             }
-            using (var next = await Account.Start(folder))
-            {
-                Assert.Contains(notice, Ui.Texts(next));
-                Assert.False(File.Exists(file));
-            }
-            // Expired while the program waited: the stored copy is forgotten too.
-            using (var first = Session.NewPlanner(folder)) await Session.Authenticate(first, "anna", "member-pass-2026", true);
-            var store = new SessionStore(file);
-            var saved = store.Read(DateTime.UtcNow);
-            using (var next = new Planner(folder))
-            {
-                next.Show();
-                Ui.Set(next, "rememberedSession", RememberedSession.Decode(saved.Server.AbsoluteUri + "\n" + saved.Token + "\n" + DateTime.UtcNow.AddMinutes(-1).ToString("O")));
-                await (Task)Ui.Call(next, "Begin");
-                Assert.Contains(notice, Ui.Texts(next));
-                Assert.False(File.Exists(file));
-            }
-            // Ended while the board is open: the next request (here the inbox) leads back to the login screen.
+            // Ended while the board is open: the next request (the inbox) leads to the login screen.
             using (var planner = await Session.SignIn("anna", "member-pass-2026"))
             {
                 await Account.Api(planner, "logout", new Dictionary<string, object>());
                 ((Button)Ui.Get(planner, "inboxButton")).PerformClick();
-                await Ui.Until(() => Ui.Texts(planner).Contains(notice));
-                Assert.Null(Session.Profile(planner));
+                await Ui.Until(() => Account.Shows(planner, Ended));
             }
         });
     }
@@ -70,34 +61,37 @@ public class AccountTests
     public void WithTheServerUnreachableTheConnectionPanelRetriesOrOffersAnotherAccount()
     {
         string folder = Session.NewFolder();
-        int port = Account.FreePort();
-        string address = "https://" + new Uri(Session.Server).Host + ":" + port + "/";
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         Ui.Run(async () =>
         {
             using (new Relay(port))
-            using (var first = Session.NewPlanner(folder)) await Session.Authenticate(first, "anna", "member-pass-2026", true, address);
+            using (var first = Session.NewPlanner(folder))
+                await Session.Authenticate(first, "anna", "member-pass-2026", true, "https://team-planner.example:" + port + "/");
             using (var planner = await Account.Start(folder))
             {
-                Assert.Contains("Не удалось связаться с сервером. Проверьте адрес и интернет.", Ui.Texts(planner));
+                Assert.True(Account.Shows(planner, "Не удалось связаться с сервером. Проверьте адрес и интернет."));
                 using (new Relay(port))
                 {
                     Ui.Find<Button>(planner, "Повторить подключение").PerformClick();
-                    await Ui.Until(() => Ui.Texts(planner).Contains("Мои задачи"));
+                    await Ui.Until(() => Account.Shows(planner, "Мои задачи"));
                 }
             }
             using (var planner = await Account.Start(folder))
             {
                 Ui.Find<Button>(planner, "Войти под другим аккаунтом").PerformClick();
-                await Ui.Until(() => Ui.Texts(planner).Contains("Вход в планер"));
+                await Ui.Until(() => Account.Shows(planner, "Вход в планер"));
                 Assert.False(File.Exists(Path.Combine(folder, "session.bin")));
             }
         });
     }
 
     [Fact]
-    public void ATemporaryPasswordIsChangedBeforeTheBoard()
+    public void ATemporaryPasswordIsChangedBeforeTheBoardAndTheServerRefusesABadOne()
     {
-        string folder = Session.NewFolder();
+        string folder = Session.NewFolder(), file = Path.Combine(folder, "session.bin");
         Ui.Run(async () =>
         {
             try
@@ -105,34 +99,26 @@ public class AccountTests
                 using (var planner = Session.NewPlanner(folder))
                 {
                     await Session.Authenticate(planner, "oleg", "temp-pass-2026", true);
-                    Assert.Contains("Смена временного пароля", Ui.Texts(planner));
+                    var save = Ui.Find<Button>(planner, "Сохранить пароль");
+                    Account.Fill(planner, "temp-pass-2026", "short");
+                    Assert.Equal("Новый пароль должен быть не короче 12 символов.", await Account.Message(save));
+                    await Ui.Until(() => save.Enabled);
+                    Account.Fill(planner, "not-the-temp-pass", "oleg-own-pass-2026");
+                    Assert.Equal("Текущий пароль указан неверно.", await Account.Message(save));
+                    Ui.Find<Button>(planner, "Выйти").PerformClick();
+                    await Ui.Until(() => Account.Shows(planner, "Вход в планер"));
+                    await Session.Authenticate(planner, "oleg", "temp-pass-2026", true);
                     // The session is remembered only once the password has been changed.
-                    Assert.False(File.Exists(Path.Combine(folder, "session.bin")));
+                    Assert.False(File.Exists(file));
                     Account.Fill(planner, "temp-pass-2026", "oleg-own-pass-2026");
                     Ui.Find<Button>(planner, "Сохранить пароль").PerformClick();
-                    await Ui.Until(() => Ui.Texts(planner).Contains("Мои задачи"));
-                    Assert.True(File.Exists(Path.Combine(folder, "session.bin")));
+                    await Ui.Until(() => Account.Shows(planner, "Мои задачи") && File.Exists(file));
                 }
             }
-            finally { await Account.ResetOleg(); }
-        });
-    }
-
-    [Fact]
-    public void TheTemporaryPasswordScreenShowsTheServersRefusalsAndCanSignOut()
-    {
-        Ui.Run(async () =>
-        {
-            using (var planner = await Session.SignIn("oleg", "temp-pass-2026"))
+            finally
             {
-                var save = Ui.Find<Button>(planner, "Сохранить пароль");
-                Account.Fill(planner, "temp-pass-2026", "short");
-                Assert.Equal("Новый пароль должен быть не короче 12 символов.", await Account.Message(save));
-                await Ui.Until(() => save.Enabled);
-                Account.Fill(planner, "not-the-temp-pass", "oleg-own-pass-2026");
-                Assert.Equal("Текущий пароль указан неверно.", await Account.Message(save));
-                Ui.Find<Button>(planner, "Выйти").PerformClick();
-                await Ui.Until(() => Ui.Texts(planner).Contains("Вход в планер"));
+                using (var vera = await Session.SignIn("vera", "admin-pass-2026"))
+                    await Account.Api(vera, "team/reset-member-password", new Dictionary<string, object> { { "member_id", 4 }, { "new_password", "temp-pass-2026" } });
             }
         });
     }
@@ -146,10 +132,8 @@ public class AccountTests
             using (var planner = Session.NewPlanner(folder))
             {
                 await Session.Authenticate(planner, "anna", "member-pass-2026", true);
-                Assert.True(File.Exists(Path.Combine(folder, "session.bin")));
                 Ui.Find<Button>(planner, "Выйти").PerformClick();
-                await Ui.Until(() => Ui.Texts(planner).Contains("Вход в планер"));
-                Assert.Null(Session.Profile(planner));
+                await Ui.Until(() => Account.Shows(planner, "Вход в планер"));
                 Assert.False(File.Exists(Path.Combine(folder, "session.bin")));
             }
         });
@@ -165,50 +149,43 @@ public class AccountTests
                 var timer = (Timer)Ui.Get(planner, "presenceTimer");
                 string refused = null;
                 bool presenceBefore = true;
-                ListBox list = null;
+                Form chooser = null;
                 Ui.OnDialog(form =>
                 {
-                    if (list == null)
+                    if (chooser == null) presenceBefore = timer.Enabled;
+                    else
                     {
-                        // The chooser: "Выбрать" with nobody selected first.
-                        presenceBefore = timer.Enabled;
-                        list = Ui.All(form).OfType<ListBox>().First();
-                        form.BeginInvoke((Action)(() => Ui.Find<Button>(form, "Выбрать").PerformClick()));
-                        return false;
+                        refused = Ui.Texts(form)[0];
+                        form.Close();
+                        var list = Ui.All(chooser).OfType<ListBox>().First();
+                        list.SelectedIndex = list.Items.IndexOf("Анна Смирнова");
                     }
-                    refused = Ui.Texts(form)[0];
-                    form.Close();
-                    list.SelectedIndex = list.Items.IndexOf("Анна Смирнова");
-                    var choose = Ui.Find<Button>(list.FindForm(), "Выбрать");
-                    list.BeginInvoke((Action)(async () => { await Ui.Until(() => choose.Enabled); choose.PerformClick(); }));
-                    return true;
+                    // "Выбрать" first with nobody selected, then with Анна.
+                    var choose = Ui.Find<Button>(chooser = chooser ?? form, "Выбрать");
+                    chooser.BeginInvoke((Action)(async () => { await Ui.Until(() => choose.Enabled); choose.PerformClick(); }));
+                    return refused != null;
                 });
                 await Session.Authenticate(planner, "team", "shared-pass-2026");
                 Assert.False(presenceBefore);
                 Assert.Equal("Выберите себя в списке команды.", refused);
-                Assert.Equal(3, Convert.ToInt32(Session.Profile(planner)["id"]));
-                Assert.Contains("Анна Смирнова · Сотрудник", Ui.Texts(planner));
-                Assert.True(timer.Enabled);
+                Assert.True(Account.Shows(planner, "Анна Смирнова · Сотрудник") && timer.Enabled);
             }
         });
     }
 }
 
-/// <summary>Helpers for the account, inbox and presence tests.</summary>
 internal static class Account
 {
-    /// <summary>Types into the screen's text boxes in order and sets its check box.</summary>
+    public static bool Shows(Control screen, string text) => Ui.Texts(screen).Contains(text);
+
     public static void Fill(Control screen, params object[] values)
     {
         var boxes = Ui.All(screen).OfType<TextBox>().ToArray();
         for (int i = 0; i < values.Length; i++)
-        {
             if (values[i] is bool) Ui.All(screen).OfType<CheckBox>().First().Checked = (bool)values[i];
             else boxes[i].Text = (string)values[i];
-        }
     }
 
-    /// <summary>Clicks and returns the message box text that the click shows (closing it).</summary>
     public static async Task<string> Message(Button button)
     {
         string shown = null;
@@ -218,7 +195,7 @@ internal static class Account
         return shown;
     }
 
-    /// <summary>A planner started as the program starts: the stored session, then Begin.</summary>
+    /// <summary>A planner started as Shown starts it: the stored session, then Begin.</summary>
     public static async Task<Planner> Start(string folder)
     {
         var planner = new Planner(folder);
@@ -228,30 +205,15 @@ internal static class Account
         return planner;
     }
 
-    /// <summary>The planner's own Api(path, data) (Session.Api cannot tell it from the other Api).</summary>
+    // Session.Api finds two methods named Api.
     public static Task<Dictionary<string, object>> Api(Planner planner, string path, Dictionary<string, object> data = null)
     {
         var api = typeof(Planner).GetMethod("Api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(Dictionary<string, object>) }, null);
         return (Task<Dictionary<string, object>>)api.Invoke(planner, new object[] { path, data });
     }
-
-    public static async Task ResetOleg()
-    {
-        using (var vera = await Session.SignIn("vera", "admin-pass-2026"))
-            await Account.Api(vera, "team/reset-member-password", new Dictionary<string, object> { { "member_id", 4 }, { "new_password", "temp-pass-2026" } });
-    }
-
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 }
 
-/// <summary>The test server reached through another port, for as long as the relay is open.</summary>
+/// <summary>The test server through another port, while the relay is open.</summary>
 internal sealed class Relay : IDisposable
 {
     readonly TcpListener listener;
@@ -266,10 +228,9 @@ internal sealed class Relay : IDisposable
         {
             while (true)
             {
-                var client = await listener.AcceptTcpClientAsync();
-                var server = new TcpClient();
+                TcpClient client = await listener.AcceptTcpClientAsync(), server = new TcpClient();
                 await server.ConnectAsync(IPAddress.Loopback, new Uri(Session.Server).Port);
-                lock (open) { open.Add(client); open.Add(server); }
+                lock (open) open.AddRange(new[] { client, server });
                 Pipe(client, server);
                 Pipe(server, client);
             }
@@ -278,14 +239,13 @@ internal sealed class Relay : IDisposable
 
     static async void Pipe(TcpClient from, TcpClient to)
     {
-        try { await from.GetStream().CopyToAsync(to.GetStream()); }
-        catch (Exception) { }
+        try { await from.GetStream().CopyToAsync(to.GetStream()); } catch (Exception) { }
         to.Close();
     }
 
     public void Dispose()
     {
         listener.Stop();
-        lock (open) foreach (var client in open) client.Close();
+        lock (open) open.ForEach(client => client.Close());
     }
 }

@@ -36,7 +36,7 @@ public class AccountTests
                 using (var first = Session.NewPlanner(folder))
                 {
                     await Session.Authenticate(first, "anna", "member-pass-2026", true);
-                    if (expired == 0) await Account.Api(first, "logout", new Dictionary<string, object>());
+                    if (expired == 0) await Session.Api(first, "logout", new Dictionary<string, object>());
                 }
                 var saved = new SessionStore(file).Read(DateTime.UtcNow);
                 using (var next = new Planner(folder))
@@ -50,7 +50,7 @@ public class AccountTests
             // Ended while the board is open: the next request (the inbox) leads to the login screen.
             using (var planner = await Session.SignIn("anna", "member-pass-2026"))
             {
-                await Account.Api(planner, "logout", new Dictionary<string, object>());
+                await Session.Api(planner, "logout", new Dictionary<string, object>());
                 ((Button)Ui.Get(planner, "inboxButton")).PerformClick();
                 await Ui.Until(() => Account.Shows(planner, Ended));
             }
@@ -118,7 +118,7 @@ public class AccountTests
             finally
             {
                 using (var vera = await Session.SignIn("vera", "admin-pass-2026"))
-                    await Account.Api(vera, "team/reset-member-password", new Dictionary<string, object> { { "member_id", 4 }, { "new_password", "temp-pass-2026" } });
+                    await Session.Api(vera, "team/reset-member-password", new Dictionary<string, object> { { "member_id", 4 }, { "new_password", "temp-pass-2026" } });
             }
         });
     }
@@ -203,13 +203,6 @@ internal static class Account
         Ui.Set(planner, "rememberedSession", new SessionStore(Path.Combine(folder, "session.bin")).Read(DateTime.UtcNow));
         await (Task)Ui.Call(planner, "Begin");
         return planner;
-    }
-
-    // Session.Api finds two methods named Api.
-    public static Task<Dictionary<string, object>> Api(Planner planner, string path, Dictionary<string, object> data = null)
-    {
-        var api = typeof(Planner).GetMethod("Api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(Dictionary<string, object>) }, null);
-        return (Task<Dictionary<string, object>>)api.Invoke(planner, new object[] { path, data });
     }
 }
 

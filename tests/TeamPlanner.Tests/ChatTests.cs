@@ -10,11 +10,6 @@ public class ChatTests
 {
     static T Named<T>(Planner planner, string name) where T : Control { return Ui.All(planner).OfType<T>().First(control => control.AccessibleName == name); }
 
-    /// <summary>The planner's dialect-A Api (Session.Api's lookup by name alone is ambiguous).</summary>
-    internal static Task<D> Api(Planner planner, string path, D data = null)
-    {
-        return (Task<D>)typeof(Planner).GetMethod("Api", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(D) }, null).Invoke(planner, new object[] { path, data });
-    }
 
     [System.Runtime.InteropServices.DllImport("libX11")]
     static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
@@ -92,7 +87,7 @@ public class ChatTests
         {
             using (var anna = await Session.SignIn("anna", "member-pass-2026"))
             {
-                var directory = await Api(anna, "chat");
+                var directory = await Session.Api(anna, "chat");
                 var groups = ((System.Collections.ArrayList)directory["groups"]).Cast<D>().ToArray();
                 var done = groups.First(group => (bool)group["archived"]);
                 // A task card opens its own chat, in the archive when the task is done.
@@ -140,7 +135,7 @@ public class ChatTests
             using (var igor = await Session.SignIn("igor", "manager-pass-2026"))
             {
                 string title = "Чат " + Guid.NewGuid().ToString("N");
-                var task = (D)(await Api(igor, "tasks", new D { { "title", title }, { "description", "" }, { "priority", "normal" }, { "due", "" }, { "people", new[] { 2 } } }))["task"];
+                var task = (D)(await Session.Api(igor, "tasks", new D { { "title", title }, { "description", "" }, { "priority", "normal" }, { "due", "" }, { "people", new[] { 2 } } }))["task"];
                 var post = typeof(Planner).GetMethod("ApiImmediate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(string), typeof(string), typeof(D), typeof(System.Net.CookieContainer) }, null);
                 for (int i = 1; i <= 45; i++)
                     await (Task<object>)post.Invoke(igor, new object[] { "POST", "/messages/create-message", new D { { "path", "/planner/finalFrom/task/finalTo/task/" + task["id"] }, { "text", "Сообщение " + i }, { "key", "" } }, null });

@@ -12,10 +12,10 @@ public class InboxPresenceTests
     static async Task<Dictionary<string, object>> TaskFor(Planner creator, string title)
     {
         var data = new Dictionary<string, object> { { "title", title }, { "description", "" }, { "priority", "normal" }, { "due", "" }, { "people", new[] { 3 } } };
-        return (Dictionary<string, object>)(await Account.Api(creator, "tasks", data))["task"];
+        return (Dictionary<string, object>)(await Session.Api(creator, "tasks", data))["task"];
     }
 
-    static async Task<int> Unread(Planner planner) => Convert.ToInt32((await Account.Api(planner, "inbox"))["unread"]);
+    static async Task<int> Unread(Planner planner) => Convert.ToInt32((await Session.Api(planner, "inbox"))["unread"]);
 
     static string InboxLabel(Planner planner) => ((Button)Ui.Get(planner, "inboxButton")).Text;
 
@@ -35,7 +35,7 @@ public class InboxPresenceTests
                     Assert.EndsWith("(" + unread + ")", anna.Text);
                     // A task that reaches anna after her board was loaded: the click loads the board to find it.
                     var task = await TaskFor(igor, title);
-                    await Account.Api(igor, "tasks/" + task["id"] + "/comments", new Dictionary<string, object> { { "body", "@anna глянь сюда" } });
+                    await Session.Api(igor, "tasks/" + task["id"] + "/comments", new Dictionary<string, object> { { "body", "@anna глянь сюда" } });
                     string selected = null;
                     Ui.OnDialog(form =>
                     {
@@ -75,7 +75,7 @@ public class InboxPresenceTests
                 timer.Interval = 200;
                 await Ui.Until(() => InboxLabel(anna) == "Уведомления · " + (before + 1));
                 timer.Interval = 30000;
-                var messages = ((ArrayList)(await Account.Api(anna, "inbox"))["messages"]).Cast<Dictionary<string, object>>();
+                var messages = ((ArrayList)(await Session.Api(anna, "inbox"))["messages"]).Cast<Dictionary<string, object>>();
                 var expected = messages.Select(m => ((bool)m["is_read"] ? "" : "● ") + captions[(string)m["event"]] + " · " + m["title"]).ToArray();
                 string[] shown = null;
                 string error = null;
@@ -88,7 +88,7 @@ public class InboxPresenceTests
                     // The task goes to the trash while the inbox is open.
                     form.BeginInvoke((Action)(async () =>
                     {
-                        await Account.Api(igor, "tasks/" + task["id"] + "/delete", new Dictionary<string, object> { { "version", task["version"] } });
+                        await Session.Api(igor, "tasks/" + task["id"] + "/delete", new Dictionary<string, object> { { "version", task["version"] } });
                         Ui.Find<Button>(form, "● Вам назначена задача · " + title).PerformClick();
                     }));
                     return false;

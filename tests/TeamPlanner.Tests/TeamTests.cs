@@ -76,8 +76,8 @@ public class TeamTests
                 Click(await dialogs.Next(), "OK");
                 team = await dialogs.Next();
                 Assert.DoesNotContain(Members(team), line => line.EndsWith(login));
-                foreach (Form open in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToArray()) open.Close();
-                await Ui.Until(() => !Application.OpenForms.Cast<Form>().Any(form => form.Modal));
+                team.Close();
+                await Ui.Until(() => !team.Visible);
             }
         }, 90);
     }
@@ -90,10 +90,10 @@ public class TeamTests
             using (var vera = await Session.SignIn("vera", "admin-pass-2026"))
             {
                 string login = "r" + Guid.NewGuid().ToString("N").Substring(0, 10);
-                await ChatTests.Api(vera, "team/create-member", new D { { "name", "Без доступа" }, { "login", login }, { "password", "temporary-pass-1" } });
+                await Session.Api(vera, "team/create-member", new D { { "name", "Без доступа" }, { "login", login }, { "password", "temporary-pass-1" } });
                 await (Task)Ui.Call(vera, "LoadBoardQuietly");
                 var id = ((D[])Ui.Get(vera, "team")).First(person => (string)person["login"] == login)["id"];
-                await ChatTests.Api(vera, "team/remove-member-access", new D { { "member_id", id } });
+                await Session.Api(vera, "team/remove-member-access", new D { { "member_id", id } });
                 await (Task)Ui.Call(vera, "LoadBoardQuietly");
                 var dialogs = new Dialogs();
                 Form team = await dialogs.Open(vera, "ShowTeam");
@@ -113,7 +113,7 @@ public class TeamTests
                 Assert.Equal("В команде уже есть руководитель.", await dialogs.Box(invite, "Создать ссылку"));
                 Assert.False(Ui.Find<Button>(invite, "Скопировать ссылку").Enabled);
                 invite.Close();
-                await ChatTests.Api(vera, "team/erase-member", new D { { "member_id", id } });
+                await Session.Api(vera, "team/erase-member", new D { { "member_id", id } });
             }
         });
     }
@@ -139,12 +139,12 @@ public class TeamTests
                 DateTime today = DateTime.UtcNow.AddHours(5).Date;
                 var made = new List<D>();
                 foreach (var due in new[] { today, today.AddDays(-8) })
-                    made.Add((D)(await ChatTests.Api(igor, "tasks", new D { { "title", "Нагрузка" }, { "description", "" }, { "priority", "normal" }, { "due", due.ToString("yyyy-MM-dd") }, { "people", new[] { 3 } } }))["task"]);
-                await ChatTests.Api(igor, "tasks/" + made[0]["id"] + "/status", new D { { "status", "doing" }, { "version", made[0]["version"] } });
+                    made.Add((D)(await Session.Api(igor, "tasks", new D { { "title", "Нагрузка" }, { "description", "" }, { "priority", "normal" }, { "due", due.ToString("yyyy-MM-dd") }, { "people", new[] { 3 } } }))["task"]);
+                await Session.Api(igor, "tasks/" + made[0]["id"] + "/status", new D { { "status", "doing" }, { "version", made[0]["version"] } });
                 // In progress, overdue, due this week: one more of each.
                 Assert.Equal(before.Select(count => count + 1), await annasRow());
                 foreach (var task in ((D[])Ui.Get(igor, "tasks")).Where(task => made.Any(item => Equals(item["id"], task["id"]))))
-                    await ChatTests.Api(igor, "tasks/" + task["id"] + "/delete", new D { { "version", task["version"] } });
+                    await Session.Api(igor, "tasks/" + task["id"] + "/delete", new D { { "version", task["version"] } });
             }
         });
     }

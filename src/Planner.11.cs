@@ -271,6 +271,8 @@ internal sealed partial class Planner : Form
         {
             inboxButton.Text = InboxLabel();
         }
+        // The window title carries the same count as the inbox button.
+        Text = Text.Split('(')[0].TrimEnd() + (unreadInbox > 0 ? " (" + unreadInbox + ")" : "");
         return inboxData;
     }
 

@@ -74,6 +74,7 @@ public class InboxPresenceTests
                 var timer = (Timer)Ui.Get(anna, "presenceTimer");
                 timer.Interval = 200;
                 await Ui.Until(() => InboxLabel(anna) == "Уведомления · " + (before + 1));
+                Assert.EndsWith("(" + (before + 1) + ")", anna.Text);
                 timer.Interval = 30000;
                 var messages = ((ArrayList)(await Session.Api(anna, "inbox"))["messages"]).Cast<Dictionary<string, object>>();
                 var expected = messages.Select(m => ((bool)m["is_read"] ? "" : "● ") + captions[(string)m["event"]] + " · " + m["title"]).ToArray();

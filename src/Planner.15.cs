@@ -215,6 +215,8 @@ internal sealed partial class Planner : Form
         var text = StyledLabel(TextOf(row, "text"), Palette.Small, Palette.Ink, new Padding(0, 3, 0, 0));
         text.MaximumSize = new System.Drawing.Size(480, 0);
         lines.Controls.Add(text);
+        // Stacks only grow by default; these fit their text.
+        item.AutoSizeMode = lines.AutoSizeMode = AutoSizeMode.GrowAndShrink;
         bubble.Controls.Add(lines);
         item.Controls.Add(bubble);
         return item;

@@ -168,7 +168,7 @@ internal sealed partial class Planner : Form
             presenceList.Controls.Add(StyledLabel("Присутствие недоступно", Palette.Small, Palette.Muted, new Padding(6, 2, 0, 2)));
         else if (colleagues.Length == 0)
             presenceList.Controls.Add(StyledLabel("Коллег в сети нет", Palette.Small, Palette.Muted, new Padding(6, 2, 0, 2)));
-        foreach (var colleague in presenceAvailable ? colleagues : new Dictionary<string, object>[0])
+        else foreach (var colleague in colleagues)
             presenceList.Controls.Add(StyledLabel("● " + TextOf(colleague, "name"), Palette.Small, Palette.SidebarText, new Padding(6, 2, 0, 2)));
         presenceList.ResumeLayout();
     }

@@ -44,10 +44,7 @@ internal sealed partial class Planner : Form
             if (rememberedSession == null)
                 Login();
             else
-            {
-                ConnectionPanel();
-                await RestoreSession();
-            }
+                await Begin();
         };
     }
 

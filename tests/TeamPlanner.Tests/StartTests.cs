@@ -1,32 +1,22 @@
+using System;
 using System.IO;
-using System.Linq;
-using System.Windows.Forms;
 using Xunit;
 
 public class StartTests
 {
     [Fact]
-    public void ANewPlannerShownWithoutARememberedSessionShowsTheLoginPanel()
+    public void TheProgramsPlannerShownWithoutARememberedSessionShowsTheLoginPanel()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "planner-start-" + System.Guid.NewGuid().ToString("N"));
+        // The program's own constructor keeps its preferences in the user's data folder.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Session.NewFolder());
         Ui.Run(async () =>
         {
-            using (var planner = new Planner(folder))
+            using (var planner = new Planner())
             {
-                // The Shown handler is the public constructor's; the internal one leaves it to the caller.
-                Ui.Call(planner, "Login", new object[] { null });
                 planner.Show();
-                await Ui.Until(() => planner.Controls.Count > 0);
-                var labels = planner.Controls[0].Controls.Cast<Control>().SelectMany(Descendants).OfType<Label>().Select(label => label.Text);
-                Assert.Contains("Вход в планер", labels);
+                await Ui.Until(() => Array.IndexOf(Ui.Texts(planner), "Вход в планер") >= 0);
+                Assert.Contains("Войти", Ui.Texts(planner));
             }
         });
-    }
-
-    static System.Collections.Generic.IEnumerable<Control> Descendants(Control control)
-    {
-        yield return control;
-        foreach (Control child in control.Controls)
-            foreach (Control item in Descendants(child)) yield return item;
     }
 }

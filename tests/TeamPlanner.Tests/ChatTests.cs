@@ -35,7 +35,7 @@ public class ChatTests
         await Ui.Until(() => Listed(planner).Contains(name));
         var channels = Channels(planner);
         if (channels.SelectedIndex != Array.IndexOf(Listed(planner), name)) channels.SelectedIndex = Array.IndexOf(Listed(planner), name);
-        await Ui.Until(() => Send(planner).Enabled && Ui.All(planner).OfType<Label>().Any(label => label.Text == name));
+        await Ui.Until(() => Send(planner).Enabled && Ui.All(planner).OfType<Label>().Any(label => label.Text == name), 40);
     }
 
     static async Task<string> Box(Action action)

@@ -41,7 +41,10 @@ internal static class Ui
             try { await body(); done.SetResult(true); }
             catch (Exception ex) { done.SetException(ex); }
         }));
-        if (!done.Task.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("The UI did not finish in time.");
+        bool finished = done.Task.Wait(TimeSpan.FromSeconds(seconds));
+        // A failed test may leave a dialog open; closed here, it cannot hold up the next tests.
+        host.Invoke((Action)(() => { foreach (Form form in Application.OpenForms.Cast<Form>().Where(item => item.Modal).ToArray()) form.Close(); }));
+        if (!finished) throw new TimeoutException("The UI did not finish in time.");
         done.Task.GetAwaiter().GetResult();
     }
 

@@ -366,8 +366,8 @@ internal sealed partial class Planner : Form
 			}
 		}
 
-		// All columns sort as culture-aware Russian strings, with null cells treated as empty; due
-		// dates therefore sort by their label text, not by date.
+		// Columns sort as culture-aware Russian strings, with null cells treated as empty;
+		// GridSortCompare then sorts status, due date and priority by the task's own values.
 		grid.SortCompare += delegate(object sender, DataGridViewSortCompareEventArgs args)
 		{
 			var left = args.CellValue1 == null ? "" : Convert.ToString(args.CellValue1, Russian);
@@ -375,6 +375,7 @@ internal sealed partial class Planner : Form
 			args.SortResult = string.Compare(left, right, Russian, CompareOptions.StringSort);
 			args.Handled = true;
 		};
+		grid.SortCompare += GridSortCompare;
 		grid.CellContentClick += delegate(object sender, DataGridViewCellEventArgs args) { OpenGridTask(grid, args.RowIndex); };
 		grid.CellDoubleClick += delegate(object sender, DataGridViewCellEventArgs args) { OpenGridTask(grid, args.RowIndex); };
 		grid.KeyDown += delegate(object sender, KeyEventArgs args)

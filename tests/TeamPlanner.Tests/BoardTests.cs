@@ -34,7 +34,19 @@ public class BoardTests
                 Assert.Contains("Задачи команды", Ui.Texts(planner));
                 Assert.Equal(tasks.Length, Ui.All(planner).OfType<TaskTile>().Count());
                 Ui.Find<Button>(planner, "Список").PerformClick();
-                Assert.Equal(tasks.Length, Ui.All(planner).OfType<DataGridView>().Single().Rows.Count);
+                var grid = Ui.All(planner).OfType<DataGridView>().Single();
+                Assert.Equal(tasks.Length, grid.Rows.Count);
+                // Mono's DataGridView.Sort never raises SortCompare, so the rows are ordered here through
+                // the grid's SortCompare handlers, as WinForms does when "Срок" is clicked.
+                var rows = grid.Rows.Cast<DataGridViewRow>().ToList();
+                rows.Sort((left, right) =>
+                {
+                    var order = new DataGridViewSortCompareEventArgs(grid.Columns[3], left.Cells[3].Value, right.Cells[3].Value, left.Index, right.Index);
+                    Ui.Call(grid, "OnSortCompare", order);
+                    return order.SortResult;
+                });
+                var dues = rows.Select(row => Static<DateTime?>("DueDate", row.Tag) ?? DateTime.MaxValue).ToArray();
+                Assert.Equal(dues.OrderBy(due => due), dues);
                 Ui.Find<Button>(planner, "Календарь").PerformClick();
                 Assert.Contains("Месяц", Ui.Texts(planner));
                 Ui.Find<Button>(planner, "Сегодня").PerformClick();
@@ -84,7 +96,9 @@ public class BoardTests
                 var status = Ui.All(planner).OfType<FilterSelector>().First(item => item.AccessibleName == "Фильтр по статусу");
                 status.SelectedIndex = 4;
                 Assert.Equal(tasks.Count(task => (string)task["status"] == "done") + " из " + tasks.Length + " задач", Count(planner));
+                Ui.Find<Button>(planner, "Сбросить").PerformClick();
                 Ui.Find<Button>(planner, "С повторами").PerformClick();
+                Assert.Equal(tasks.Count(task => Static<bool>("IsRepeating", task)) + " из " + tasks.Length + " задач", Count(planner));
                 Ui.Find<Button>(planner, "Сбросить").PerformClick();
                 Assert.Equal(tasks.Length + " из " + tasks.Length + " задач", Count(planner));
             }

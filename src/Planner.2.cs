@@ -166,8 +166,8 @@ internal sealed partial class Planner : Form
         var box = new TextBox
         {
             MaxLength = max,
-            UseSystemPasswordChar = secret,
             Multiline = multiline,
+            UseSystemPasswordChar = secret,
             BorderStyle = BorderStyle.None,
             ForeColor = Palette.Ink,
             BackColor = Palette.White,

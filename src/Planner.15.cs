@@ -251,8 +251,8 @@ internal sealed partial class Planner : Form
             int read;
             while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
             {
-                // Reading stops one byte past the limit, so a larger file is refused without
-                // being downloaded whole.
+                // Reading is refused once the next chunk would pass the limit, so a larger file
+                // is not downloaded whole.
                 if (output.Length + read > limit) throw new InvalidDataException("Файл обновления больше допустимого размера.");
                 output.Write(buffer, 0, read);
             }

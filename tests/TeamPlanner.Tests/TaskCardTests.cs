@@ -158,7 +158,6 @@ public class TaskCardTests
                 await Ui.Until(() => !(bool)Ui.Get(planner, "openingTask"));
                 card = await Card(planner, task);
                 Assert.Contains("Повтор · Каждый день · Остановлен", Ui.Texts(card));
-                // "Чат задачи" is present; pressing it (EnterChats(id)) overflows the stack in BuildChats' fill, which the chats page owns.
                 Assert.Contains("Чат задачи", Ui.Texts(card));
                 Assert.Equal("Удалить задачу «" + title + "»?", await Modal.Message(() => Modal.Click(card, "Удалить задачу"), DialogResult.Yes));
                 await Ui.Until(() => !card.Visible);

@@ -112,7 +112,6 @@ internal sealed partial class Planner : Form
     // Листает календарь и подгоняет сетку; в месячном режиме — на месяц, а не на семь суток
     void AddMonthChrome(int weeks, BufferedPage scroll, BufferedLayout grid, ToolTip fullTitles, Action redraw)
     {
-        var today = Palette.Today();
         Action<int> shift = delegate(int direction)
         {
             // In week mode each step is seven days; in month mode AddMonths clamps the day, so Jan
@@ -124,9 +123,8 @@ internal sealed partial class Planner : Form
         var weekButton = Control("›", delegate { shift(1); });
         var todayButton = Control("Сегодня", delegate
         {
-            // The date for "today" is taken once when the buttons are built, not when the button
-            // is clicked.
-            calendarDate = today;
+            // The date for "today" is taken when the button is clicked, so it follows midnight.
+            calendarDate = Palette.Today();
             redraw();
         });
         var weekButton2 = Control("Неделя", delegate

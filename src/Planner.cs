@@ -384,7 +384,7 @@ internal sealed partial class Planner : Form {
                 Dictionary<string, object> response = Map(await ApiImmediate("POST", "/messages/create-message", new Dictionary<string, object> { { "user", session }, { "path", channelPath }, { "text", text }, { "key", submitNonce = Guid.NewGuid().ToString() } }, session));
                 // A negative or missing id means the server refused the message; the text and
                 // draft are left in place.
-                if (DotNetDecimal(response["id"], -1) < 0) return;
+                if (DotNetDecimal(response.ContainsKey("id") ? response["id"] : null, -1) < 0) return;
 
                 accepted = true;
                 input.Text = "";

@@ -647,7 +647,7 @@ internal sealed partial class Planner : Form {
     }
 
     private static string HistoryPeople(object value, IDictionary<int, string> people) {
-        return string.Join(", ", Enumerable.Cast<object>((System.Collections.IEnumerable)value)
+        return string.Join(", ", Enumerable.Cast<object>((System.Collections.IEnumerable)value ?? new object[0])
             .Select(person => { string name; return people.TryGetValue(Convert.ToInt32(person), out name) ? name : "Участник " + person; }));
     }
     private async Task ShowHistory(Form owner, string path) {
@@ -665,14 +665,15 @@ internal sealed partial class Planner : Form {
             // Rows for a task entity count as task updates; for drafts, ids on both sides mean an
             // edit and otherwise a creation.
             string summary = TextOf(row, "entity") == "task" ? "Задача обновлена" : (before.ContainsKey("id") && after.ContainsKey("id") ? "Черновик задачи обновлён" : "Создан черновик задачи");
-            if (Yes(before, "gos")) summary += ". Гособоронзаказ: нет";
-            if (Yes(after, "gos")) summary += ". Гособоронзаказ: да";
+            if (Yes(before, "gos") && !Yes(after, "gos")) summary += ". Гособоронзаказ: нет";
+            if (Yes(after, "gos") && !Yes(before, "gos")) summary += ". Гособоронзаказ: да";
             if (!Same(before, after, "title")) summary += ". Задача: " + TextOf(before, "title") + " → " + TextOf(after, "title");
             if (!Same(before, after, "description")) summary += ". Текст изменён";
-            if (!Same(before, after, "deadlineStart") || !Same(before, after, "deadlineEnd")) summary += ". Срок: " + DateLabel(DotNetDecimal(before["deadlineStart"]), DotNetDecimal(before["deadlineEnd"])) + " → " + DateLabel(DotNetDecimal(after["deadlineStart"]), DotNetDecimal(after["deadlineEnd"]));
+            if (!Same(before, after, "deadlineStart") || !Same(before, after, "deadlineEnd")) summary += ". Срок: " + DateLabel(DotNetDecimal(before.ContainsKey("deadlineStart") ? before["deadlineStart"] : null), DotNetDecimal(before.ContainsKey("deadlineEnd") ? before["deadlineEnd"] : null)) + " → " + DateLabel(DotNetDecimal(after.ContainsKey("deadlineStart") ? after["deadlineStart"] : null), DotNetDecimal(after.ContainsKey("deadlineEnd") ? after["deadlineEnd"] : null));
             if (!Same(before, after, "statusId")) summary += ". Статус: " + TextOf(before, "status") + " → " + TextOf(after, "status");
-            // Both author ids must be in the history's person list, or the indexer throws.
-            if (!Same(before, after, "userTypeId")) summary += ". Автор: " + people[Convert.ToInt32(before["userTypeId"])] + " → " + people[Convert.ToInt32(after["userTypeId"])];
+            // The author is compared only when both sides have one; both ids must be in the
+            // history's person list, or the indexer throws.
+            if (before.ContainsKey("userTypeId") && after.ContainsKey("userTypeId") && !Same(before, after, "userTypeId")) summary += ". Автор: " + people[Convert.ToInt32(before["userTypeId"])] + " → " + people[Convert.ToInt32(after["userTypeId"])];
             object beforeAssignees = before.ContainsKey("assignees") ? before["assignees"] : null;
             object afterAssignees = after.ContainsKey("assignees") ? after["assignees"] : null;
             // Assignee lists are compared as normalised JSON, so equal content counts as
@@ -693,6 +694,7 @@ internal sealed partial class Planner : Form {
             list.Controls.Add(text);
         }
         dialog.ShowDialog((IWin32Window)owner);
+        dialog.Dispose();
     }
 
     private void ShowWorkload() {
@@ -745,6 +747,7 @@ internal sealed partial class Planner : Form {
         }
         DialogResult result = dialog.ShowDialog((IWin32Window)owner);
         var picked = result == DialogResult.OK ? (Dictionary<string, object>)dialog.Tag : null;
+        dialog.Dispose();
         return picked;    
     }
     private static int FileAttachmentSize(long size) {

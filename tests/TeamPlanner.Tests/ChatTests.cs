@@ -104,6 +104,8 @@ public class ChatTests
                 var counter = Ui.Find<Label>(anna, "1950/2000");
                 Assert.Equal(Palette.Red, counter.ForeColor);
                 await Open(anna, "Игорь Петров");
+                // After the archived chat, another chat still loads its history.
+                await Ui.Until(() => History(anna).Controls.Count > 0);
                 Assert.Equal("", Input(anna).Text);
                 await Open(anna, "Вера Соколова");
                 Assert.Equal(1950, Input(anna).TextLength);

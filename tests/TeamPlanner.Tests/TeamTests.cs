@@ -114,6 +114,14 @@ public class TeamTests
                 Assert.False(Ui.Find<Button>(invite, "Скопировать ссылку").Enabled);
                 invite.Close();
                 await Session.Api(vera, "team/erase-member", new D { { "member_id", id } });
+                // A session that ends while the dialog is open leads to the login screen and closes the dialog.
+                team = await dialogs.Open(vera, "ShowTeam");
+                await Session.Api(vera, "logout", new D());
+                Type(team, "Имя сотрудника", "Поздно");
+                Type(team, "Логин латиницей", login);
+                Click(team, "Добавить сотрудника");
+                await Ui.Until(() => !team.Visible);
+                Assert.Contains("Сеанс завершился. Войдите в планер снова.", Ui.Texts(vera));
             }
         });
     }

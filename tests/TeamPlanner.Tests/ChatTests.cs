@@ -28,11 +28,14 @@ public class ChatTests
 
     static string[] Listed(Planner planner) { return Channels(planner).Items.Cast<object>().Select(item => item is D entry ? (string)entry["name"] : (string)item).ToArray(); }
 
-    /// <summary>Opens the chat page (once) and picks a chat by name, as a click on the list does.</summary>
+    /// <summary>
+    /// Opens the chat page (once) and picks a chat by name, as a click on the list does once the
+    /// list is enabled, that is, no load is running.
+    /// </summary>
     static async Task Open(Planner planner, string name, int taskId = 0)
     {
         Ui.Call(planner, "EnterChats", taskId);
-        await Ui.Until(() => Listed(planner).Contains(name));
+        await Ui.Until(() => Listed(planner).Contains(name) && Channels(planner).Enabled);
         var channels = Channels(planner);
         if (channels.SelectedIndex != Array.IndexOf(Listed(planner), name)) channels.SelectedIndex = Array.IndexOf(Listed(planner), name);
         await Ui.Until(() => Send(planner).Enabled && Ui.All(planner).OfType<Label>().Any(label => label.Text == name), 40);

@@ -8,97 +8,97 @@ using System.Windows.Forms;
 
 internal sealed partial class Planner : Form
 {
-    private sealed class dn
+    private sealed class InboxChoice
     {
         // Fields
-        public Planner aeq;
+        public Planner planner;
         public Dictionary<string, Object> selectedTask;
         public int? commentId;
     }
 
-    private sealed class dp
+    private sealed class InboxDialog
     {
         // Fields
         public Form modal;
     }
 
-    private sealed class dq
+    private sealed class InboxEntry
     {
         // Fields
         public Dictionary<string, Object> item;
     }
 
-    private sealed partial class dr
+    private sealed partial class InboxNotice
     {
         // Fields
-        public dq aer;
-        public dp aes;
-        public dn aet;
+        public InboxEntry entry;
+        public InboxDialog dialog;
+        public InboxChoice choice;
         public string type;
         public bool unread;
         // Methods
 
-        [AsyncStateMachine(typeof(Planner.dr.dt))]
+        [AsyncStateMachine(typeof(Planner.InboxNotice.OpenNoticeMachine))]
         [System.Diagnostics.DebuggerStepThrough]
-        public Task aeu()
+        public Task Open()
         {
-            Planner.dr.dt stateMachine = default(Planner.dr.dt);
-            stateMachine.afd = this;
-            stateMachine.afc = AsyncTaskMethodBuilder.Create();
-            stateMachine.afb = -1;
-            AsyncTaskMethodBuilder builder = stateMachine.afc;
-            builder.Start<Planner.dr.dt>(ref stateMachine);
-            return stateMachine.afc.Task;
+            Planner.InboxNotice.OpenNoticeMachine stateMachine = default(Planner.InboxNotice.OpenNoticeMachine);
+            stateMachine.notice = this;
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.state = -1;
+            AsyncTaskMethodBuilder builder = stateMachine.builder;
+            builder.Start<Planner.InboxNotice.OpenNoticeMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
 
-        internal sealed class ds
+        internal sealed class NoticeTask
         {
             // Fields
-            public dr aev;
-            public dq aew;
-            public dp aex;
-            public dn aey;
+            public InboxNotice notice;
+            public InboxEntry entry;
+            public InboxDialog dialog;
+            public InboxChoice choice;
             public int id;
             // Methods
 
-            internal bool aez(Dictionary<string, Object> task)
+            internal bool IsTask(Dictionary<string, Object> task)
             {
                 return Planner.Id(task) == id;
             }
 
-            internal bool afa(Dictionary<string, Object> task)
+            internal bool IsReloadedTask(Dictionary<string, Object> task)
             {
                 return Planner.Id(task) == id;
             }
         }
 
         [StructLayout(LayoutKind.Auto)]
-        internal partial struct dt
+        internal partial struct OpenNoticeMachine
         {
             // Fields
-            public int afb;
-            public AsyncTaskMethodBuilder afc;
-            public dr afd;
-            public Dictionary<string, Object> afe;
-            public int aff;
-            public Func<Dictionary<string, Object>, bool> afg;
-            public ds afh;
-            private TaskAwaiter<Dictionary<string, Object>> afi;
-            private TaskAwaiter afk;
+            public int state;
+            public AsyncTaskMethodBuilder builder;
+            public InboxNotice notice;
+            public Dictionary<string, Object> body;
+            public int commentId;
+            public Func<Dictionary<string, Object>, bool> findReloadedTask;
+            public NoticeTask noticeTask;
+            private TaskAwaiter<Dictionary<string, Object>> resultAwaiter;
+            private TaskAwaiter awaiter;
         }
     }
 
-    [AsyncStateMachine(typeof(Planner.du))]
+    [AsyncStateMachine(typeof(Planner.ShowInboxMachine))]
     [System.Diagnostics.DebuggerStepThrough]
     private Task ShowInbox()
     {
-        Planner.du stateMachine = default(Planner.du);
-        stateMachine.afn = this;
-        stateMachine.afm = AsyncTaskMethodBuilder.Create();
-        stateMachine.afl = -1;
-        AsyncTaskMethodBuilder builder = stateMachine.afm;
-        builder.Start<Planner.du>(ref stateMachine);
-        return stateMachine.afm.Task;
+        Planner.ShowInboxMachine stateMachine = default(Planner.ShowInboxMachine);
+        stateMachine.planner = this;
+        stateMachine.builder = AsyncTaskMethodBuilder.Create();
+        stateMachine.state = -1;
+        AsyncTaskMethodBuilder builder = stateMachine.builder;
+        builder.Start<Planner.ShowInboxMachine>(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
     [AsyncStateMachine(typeof(Planner.ea))]

@@ -9,9 +9,9 @@ using System.Windows.Forms;
 
 internal sealed partial class Planner : Form
 {
-    private sealed partial class dr
+    private sealed partial class InboxNotice
     {
-        internal partial struct dt : IAsyncStateMachine
+        internal partial struct OpenNoticeMachine : IAsyncStateMachine
         {
             // Methods
             
@@ -19,46 +19,46 @@ internal sealed partial class Planner : Form
             {
                 try
                 {
-                    int state = this.afb;
+                    int state = this.state;
                     TaskAwaiter<Dictionary<string, Object>> markAwaiter;
                     switch (state)
                     {
                         default:
-                            this.afg = null;
-                            this.afh = new Planner.dr.ds();
-                            this.afh.aev = this.afd;
-                            this.afh.aew = this.afd.aer;
-                            this.afh.aex = this.afd.aes;
-                            this.afh.aey = this.afd.aet;
-                            this.afh.id = Convert.ToInt32(this.afd.aer.item["task_id"]);
+                            this.findReloadedTask = null;
+                            this.noticeTask = new Planner.InboxNotice.NoticeTask();
+                            this.noticeTask.notice = this.notice;
+                            this.noticeTask.entry = this.notice.entry;
+                            this.noticeTask.dialog = this.notice.dialog;
+                            this.noticeTask.choice = this.notice.choice;
+                            this.noticeTask.id = Convert.ToInt32(this.notice.entry.item["task_id"]);
                             // Read entries skip the mark-as-read call and the inbox reload and go
                             // straight to finding the task.
-                            if (!this.afd.unread)
+                            if (!this.notice.unread)
                             {
                                 goto L2;
                             }
-                            Planner planner = this.afd.aet.aeq;
+                            Planner planner = this.notice.choice.planner;
                             string endpoint = "inbox";
-                            this.afe = new Dictionary<string, Object>();
-                            this.afe.Add("task_id", this.afh.id);
-                            this.afe.Add("event", this.afd.type);
-                            this.afe.Add("event_key", this.afd.aer.item["event_key"]);
+                            this.body = new Dictionary<string, Object>();
+                            this.body.Add("task_id", this.noticeTask.id);
+                            this.body.Add("event", this.notice.type);
+                            this.body.Add("event_key", this.notice.entry.item["event_key"]);
                             // The entry is marked read through the inbox endpoint using its task
                             // id, event type and event key before the inbox is read again.
-                            markAwaiter = planner.Api(endpoint, this.afe).GetAwaiter();
+                            markAwaiter = planner.Api(endpoint, this.body).GetAwaiter();
                             if (!markAwaiter.IsCompleted)
                             {
-                                this.afb = 0;
-                                this.afi = markAwaiter;
-                                this.afc.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.dr.dt>(ref markAwaiter, ref this);
+                                this.state = 0;
+                                this.resultAwaiter = markAwaiter;
+                                this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.InboxNotice.OpenNoticeMachine>(ref markAwaiter, ref this);
                                 return;
                             }
                             
                             break;
                         case 0:
-                            markAwaiter = this.afi;
-                            this.afi = default(TaskAwaiter<Dictionary<string, Object>>);
-                            this.afb = -1;
+                            markAwaiter = this.resultAwaiter;
+                            this.resultAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                            this.state = -1;
                             
                             break;
                         case 1:
@@ -69,59 +69,59 @@ internal sealed partial class Planner : Form
                     
                     markAwaiter.GetResult();
                     markAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
-                    TaskAwaiter<Dictionary<string, Object>> inboxAwaiter = this.afd.aet.aeq.ReadInbox().GetAwaiter();
+                    TaskAwaiter<Dictionary<string, Object>> inboxAwaiter = this.notice.choice.planner.ReadInbox().GetAwaiter();
                     if (inboxAwaiter.IsCompleted)
                     {
                         goto L1;
                     }
                     
-                    this.afb = 1;
-                    this.afi = inboxAwaiter;
-                    this.afc.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.dr.dt>(ref inboxAwaiter, ref this);
+                    this.state = 1;
+                    this.resultAwaiter = inboxAwaiter;
+                    this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.InboxNotice.OpenNoticeMachine>(ref inboxAwaiter, ref this);
                     return;
                     L0:
-                    inboxAwaiter = this.afi;
-                    this.afi = default(TaskAwaiter<Dictionary<string, Object>>);
-                    this.afb = -1;
+                    inboxAwaiter = this.resultAwaiter;
+                    this.resultAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                    this.state = -1;
                     L1:
                     inboxAwaiter.GetResult();
                     inboxAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
                     L2:
-                    this.afd.aet.selectedTask = this.afd.aet.aeq.tasks.FirstOrDefault<Dictionary<string, Object>>(this.afh.aez);
-                    if (this.afd.aet.selectedTask != null)
+                    this.notice.choice.selectedTask = this.notice.choice.planner.tasks.FirstOrDefault<Dictionary<string, Object>>(this.noticeTask.IsTask);
+                    if (this.notice.choice.selectedTask != null)
                     {
                         goto L5;
                     }
                     
-                    TaskAwaiter boardAwaiter = this.afd.aet.aeq.LoadBoard().GetAwaiter();
+                    TaskAwaiter boardAwaiter = this.notice.choice.planner.LoadBoard().GetAwaiter();
                     if (boardAwaiter.IsCompleted)
                     {
                         goto L4;
                     }
                     
-                    this.afb = 2;
-                    this.afk = boardAwaiter;
-                    this.afc.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.dr.dt>(ref boardAwaiter, ref this);
+                    this.state = 2;
+                    this.awaiter = boardAwaiter;
+                    this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.InboxNotice.OpenNoticeMachine>(ref boardAwaiter, ref this);
                     return;
                     L3:
-                    boardAwaiter = this.afk;
-                    this.afk = default(TaskAwaiter);
-                    this.afb = -1;
+                    boardAwaiter = this.awaiter;
+                    this.awaiter = default(TaskAwaiter);
+                    this.state = -1;
                     L4:
                     boardAwaiter.GetResult();
                     boardAwaiter = default(TaskAwaiter);
-                    var selection = this.afd.aet;
-                    Dictionary<string, Object>[] tasks = this.afd.aet.aeq.tasks;
+                    var selection = this.notice.choice;
+                    Dictionary<string, Object>[] tasks = this.notice.choice.planner.tasks;
                     // The lookup delegate is created once and kept in a field, so resuming this
                     // state machine reuses it.
-                    if (this.afg == null)
+                    if (this.findReloadedTask == null)
                     {
-                        this.afg = new Func<Dictionary<string, Object>, bool>(this.afh.afa);
+                        this.findReloadedTask = new Func<Dictionary<string, Object>, bool>(this.noticeTask.IsReloadedTask);
                     }
                     
-                    selection.selectedTask = tasks.FirstOrDefault<Dictionary<string, Object>>(this.afg);
+                    selection.selectedTask = tasks.FirstOrDefault<Dictionary<string, Object>>(this.findReloadedTask);
                     L5:
-                    if (this.afd.aet.selectedTask == null)
+                    if (this.notice.choice.selectedTask == null)
                     {
                         throw new InvalidOperationException("Задача недоступна.");
                     }
@@ -129,46 +129,46 @@ internal sealed partial class Planner : Form
                     // Only mention entries jump to a comment, and only when the event key parses
                     // as an integer; otherwise commentId stays as it was cleared to when the inbox
                     // opened.
-                    if (this.afd.type == "mention" && int.TryParse(Planner.TextOf(this.afd.aer.item, "event_key"), out this.aff))
+                    if (this.notice.type == "mention" && int.TryParse(Planner.TextOf(this.notice.entry.item, "event_key"), out this.commentId))
                     {
-                        this.afd.aet.commentId = new int?(this.aff);
+                        this.notice.choice.commentId = new int?(this.commentId);
                     }
                     
                     // Closing the inbox dialog lets the caller open the selected task after
                     // ShowDialog returns.
-                    this.afd.aes.modal.Close();
+                    this.notice.dialog.modal.Close();
                 }
                 catch (Exception e)
                 {
-                    this.afb = -2;
-                    this.afc.SetException(e);
+                    this.state = -2;
+                    this.builder.SetException(e);
                     return;
                 }
-                this.afb = -2;
-                this.afc.SetResult();
+                this.state = -2;
+                this.builder.SetResult();
             }
             
             [System.Diagnostics.DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
             {
-                this.afc.SetStateMachine(param0);
+                this.builder.SetStateMachine(param0);
             }
         }
     }
     
     [StructLayout(LayoutKind.Auto)]
-    private struct du : IAsyncStateMachine
+    private struct ShowInboxMachine : IAsyncStateMachine
     {
         // Fields
-        public int afl;
-        public AsyncTaskMethodBuilder afm;
-        public Planner afn;
-        public Dictionary<string, Object> afo;
-        public FlowLayoutPanel afp;
-        public Planner.dn afq;
-        private TaskAwaiter<Dictionary<string, Object>> afr;
-        private object afs;
-        private TaskAwaiter aft;
+        public int state;
+        public AsyncTaskMethodBuilder builder;
+        public Planner planner;
+        public Dictionary<string, Object> inbox;
+        public FlowLayoutPanel panel;
+        public Planner.InboxChoice choice;
+        private TaskAwaiter<Dictionary<string, Object>> resultAwaiter;
+        private object boxed;
+        private TaskAwaiter awaiter;
         // Methods
         
         void IAsyncStateMachine.MoveNext()
@@ -178,28 +178,28 @@ internal sealed partial class Planner : Form
                 // disposeDialog is cleared before each suspending return so the finally block does
                 // not dispose the dialog while the method is still awaiting.
                 bool disposeDialog = true;
-                int state = this.afl;
+                int state = this.state;
                 TaskAwaiter<Dictionary<string, Object>> inboxAwaiter;
                 switch (state)
                 {
                     default:
-                        this.afq = new Planner.dn();
-                        this.afq.aeq = this.afn;
-                        inboxAwaiter = this.afn.ReadInbox().GetAwaiter();
+                        this.choice = new Planner.InboxChoice();
+                        this.choice.planner = this.planner;
+                        inboxAwaiter = this.planner.ReadInbox().GetAwaiter();
                         if (!inboxAwaiter.IsCompleted)
                         {
-                            this.afl = 0;
-                            this.afr = inboxAwaiter;
-                            this.afm.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.du>(ref inboxAwaiter, ref this);
+                            this.state = 0;
+                            this.resultAwaiter = inboxAwaiter;
+                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ShowInboxMachine>(ref inboxAwaiter, ref this);
                             disposeDialog = false;
                             return;
                         }
                         
                         break;
                     case 0:
-                        inboxAwaiter = this.afr;
-                        this.afr = default(TaskAwaiter<Dictionary<string, Object>>);
-                        this.afl = -1;
+                        inboxAwaiter = this.resultAwaiter;
+                        this.resultAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                        this.state = -1;
                         
                         break;
                     case 1:
@@ -208,37 +208,37 @@ internal sealed partial class Planner : Form
                 
                 Dictionary<string, Object> inbox = inboxAwaiter.GetResult();
                 inboxAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
-                this.afo = inbox;
+                this.inbox = inbox;
                 // A null inbox response ends the method without showing a dialog.
-                if (this.afo == null)
+                if (this.inbox == null)
                 {
                     goto L4;
                 }
                 
                 // Selection is cleared before the dialog opens so a previous run cannot cause a
                 // task to be opened when the user closes the inbox without choosing an entry.
-                this.afq.selectedTask = null;
-                this.afq.commentId = null;
+                this.choice.selectedTask = null;
+                this.choice.commentId = null;
                 
-                var dialog = new Planner.dp();
-                dialog.modal = this.afn.Dialog("Уведомления", out this.afp, 510);
+                var dialog = new Planner.InboxDialog();
+                dialog.modal = this.planner.Dialog("Уведомления", out this.panel, 510);
                 try
                 {
-                    this.afp.Controls.Add(Planner.LabelFor("Уведомления", true));
-                    Dictionary<string, Object>[] messages = Planner.Items(this.afo, "messages");
+                    this.panel.Controls.Add(Planner.LabelFor("Уведомления", true));
+                    Dictionary<string, Object>[] messages = Planner.Items(this.inbox, "messages");
                     if (messages.Length == 0)
                     {
-                        this.afp.Controls.Add(Planner.LabelFor("Новых событий пока нет.", false));
+                        this.panel.Controls.Add(Planner.LabelFor("Новых событий пока нет.", false));
                     }
 
                     foreach (Dictionary<string, Object> message in messages)
                     {
-                        var entry = new Planner.dq();
+                        var entry = new Planner.InboxEntry();
                         entry.item = message;
-                        var notice = new Planner.dr();
-                        notice.aer = entry;
-                        notice.aes = dialog;
-                        notice.aet = this.afq;
+                        var notice = new Planner.InboxNotice();
+                        notice.entry = entry;
+                        notice.dialog = dialog;
+                        notice.choice = this.choice;
                         notice.type = Planner.TextOf(entry.item, "event");
                         string caption;
                         switch (notice.type)
@@ -268,13 +268,13 @@ internal sealed partial class Planner : Form
                         // An entry is unread only when is_read converts to 0; unread entries get a
                         // dot before their caption.
                         notice.unread = Convert.ToInt32(entry.item["is_read"]) == 0;
-                        var button = Planner.QuietButton(this.afp, (notice.unread ? "● " : "") + caption + " · " + Planner.TextOf(entry.item, "title"));
+                        var button = Planner.QuietButton(this.panel, (notice.unread ? "● " : "") + caption + " · " + Planner.TextOf(entry.item, "title"));
                         button.MaximumSize = new Size(510, 42);
                         button.AccessibleDescription = Planner.TextOf(entry.item, "title");
-                        this.afn.BindAction(button, new Func<Task>(notice.aeu));
+                        this.planner.BindAction(button, new Func<Task>(notice.Open));
                     }
 
-                    dialog.modal.ShowDialog(this.afn);
+                    dialog.modal.ShowDialog(this.planner);
                 }
                 finally
                 {
@@ -286,26 +286,26 @@ internal sealed partial class Planner : Form
                 
                 // The task opens only after the inbox dialog has closed and been disposed, and
                 // only if an entry set a selection.
-                if (this.afq.selectedTask == null)
+                if (this.choice.selectedTask == null)
                 {
                     goto L3;
                 }
                 
-                TaskAwaiter openAwaiter = this.afn.OpenTask(this.afq.selectedTask, this.afq.commentId).GetAwaiter();
+                TaskAwaiter openAwaiter = this.planner.OpenTask(this.choice.selectedTask, this.choice.commentId).GetAwaiter();
                 if (openAwaiter.IsCompleted)
                 {
                     goto L2;
                 }
                 
-                this.afl = 1;
-                this.aft = openAwaiter;
-                this.afm.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.du>(ref openAwaiter, ref this);
+                this.state = 1;
+                this.awaiter = openAwaiter;
+                this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.ShowInboxMachine>(ref openAwaiter, ref this);
                 disposeDialog = false;
                 return;
                 L1:
-                openAwaiter = this.aft;
-                this.aft = default(TaskAwaiter);
-                this.afl = -1;
+                openAwaiter = this.awaiter;
+                this.awaiter = default(TaskAwaiter);
+                this.state = -1;
                 L2:
                 openAwaiter.GetResult();
                 openAwaiter = default(TaskAwaiter);
@@ -314,20 +314,20 @@ internal sealed partial class Planner : Form
             }
             catch (Exception e)
             {
-                this.afl = -2;
-                this.afm.SetException(e);
+                this.state = -2;
+                this.builder.SetException(e);
                 return;
             }
             
             L4:
-            this.afl = -2;
-            this.afm.SetResult();
+            this.state = -2;
+            this.builder.SetResult();
         }
         
         [System.Diagnostics.DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
         {
-            this.afm.SetStateMachine(param0);
+            this.builder.SetStateMachine(param0);
         }
     }
     

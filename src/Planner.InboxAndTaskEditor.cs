@@ -101,33 +101,33 @@ internal sealed partial class Planner : Form
         return stateMachine.builder.Task;
     }
 
-    [AsyncStateMachine(typeof(Planner.ea))]
+    [AsyncStateMachine(typeof(Planner.ShowChecklistMachine))]
     [System.Diagnostics.DebuggerStepThrough]
     private Task ShowChecklist(Form owner, string path, bool editable)
     {
-        Planner.ea stateMachine = default(Planner.ea);
-        stateMachine.ags = this;
+        Planner.ShowChecklistMachine stateMachine = default(Planner.ShowChecklistMachine);
+        stateMachine.planner = this;
         stateMachine.owner = owner;
         stateMachine.path = path;
         stateMachine.editable = editable;
-        stateMachine.agr = AsyncTaskMethodBuilder.Create();
-        stateMachine.agq = -1;
-        AsyncTaskMethodBuilder builder = stateMachine.agr;
-        builder.Start<Planner.ea>(ref stateMachine);
-        return stateMachine.agr.Task;
+        stateMachine.builder = AsyncTaskMethodBuilder.Create();
+        stateMachine.state = -1;
+        AsyncTaskMethodBuilder builder = stateMachine.builder;
+        builder.Start<Planner.ShowChecklistMachine>(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
-    [AsyncStateMachine(typeof(Planner.ed))]
+    [AsyncStateMachine(typeof(Planner.NewTaskMachine))]
     [System.Diagnostics.DebuggerStepThrough]
     private Task ShowTaskDialog()
     {
-        Planner.ed stateMachine = default(Planner.ed);
-        stateMachine.ahv = this;
-        stateMachine.ahu = AsyncTaskMethodBuilder.Create();
-        stateMachine.aht = -1;
-        AsyncTaskMethodBuilder builder = stateMachine.ahu;
-        builder.Start<Planner.ed>(ref stateMachine);
-        return stateMachine.ahu.Task;
+        Planner.NewTaskMachine stateMachine = default(Planner.NewTaskMachine);
+        stateMachine.planner = this;
+        stateMachine.builder = AsyncTaskMethodBuilder.Create();
+        stateMachine.state = -1;
+        AsyncTaskMethodBuilder builder = stateMachine.builder;
+        builder.Start<Planner.NewTaskMachine>(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
     private sealed class bz

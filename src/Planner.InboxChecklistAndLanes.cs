@@ -331,89 +331,89 @@ internal sealed partial class Planner : Form
         }
     }
     
-    private sealed class dv
+    private sealed class ChecklistScope
     {
         // Fields
         public Dictionary<string, Object> result;
         public List<Dictionary<string, Object>> steps;
-        public Planner afu;
+        public Planner planner;
         public string path;
         public bool editable;
         // Constructors
         
-        public dv()
+        public ChecklistScope()
         {
         }
     }
     
-    private sealed class dw
+    private sealed class ChecklistDialog
     {
         // Fields
-        public dv afv;
+        public ChecklistScope checklist;
         public Form modal;
         // Constructors
         
-        public dw()
+        public ChecklistDialog()
         {
         }
         // Methods
 
-        [AsyncStateMachine(typeof(Planner.dw.dz))]
+        [AsyncStateMachine(typeof(Planner.ChecklistDialog.SaveChecklistMachine))]
         [System.Diagnostics.DebuggerStepThrough]
-        public Task afw()
+        public Task Save()
         {
-            Planner.dw.dz stateMachine = default(Planner.dw.dz);
-            stateMachine.agm = this;
-            stateMachine.agl = AsyncTaskMethodBuilder.Create();
-            stateMachine.agk = -1;
-            AsyncTaskMethodBuilder builder = stateMachine.agl;
-            builder.Start<Planner.dw.dz>(ref stateMachine);
-            return stateMachine.agl.Task;
+            Planner.ChecklistDialog.SaveChecklistMachine stateMachine = default(Planner.ChecklistDialog.SaveChecklistMachine);
+            stateMachine.dialog = this;
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.state = -1;
+            AsyncTaskMethodBuilder builder = stateMachine.builder;
+            builder.Start<Planner.ChecklistDialog.SaveChecklistMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
 
         [StructLayout(LayoutKind.Auto)]
-        internal struct dz : IAsyncStateMachine
+        internal struct SaveChecklistMachine : IAsyncStateMachine
         {
             // Fields
-            public int agk;
-            public AsyncTaskMethodBuilder agl;
-            public Planner.dw agm;
-            public Dictionary<string, Object> agn;
-            private TaskAwaiter<Dictionary<string, Object>> ago;
-            private Object agp;
+            public int state;
+            public AsyncTaskMethodBuilder builder;
+            public Planner.ChecklistDialog dialog;
+            public Dictionary<string, Object> body;
+            private TaskAwaiter<Dictionary<string, Object>> awaiter;
+            private Object boxed;
             // Methods
             
             void IAsyncStateMachine.MoveNext()
             {
                 try
                 {
-                    int state = this.agk;
+                    int state = this.state;
                     TaskAwaiter<Dictionary<string, Object>> saveAwaiter;
                     if (state != 0)
                     {
-                        Planner planner = this.agm.afv.afu;
-                        string endpoint = this.agm.afv.path + "/checklist";
-                        this.agn = new Dictionary<string, Object>();
+                        Planner planner = this.dialog.checklist.planner;
+                        string endpoint = this.dialog.checklist.path + "/checklist";
+                        this.body = new Dictionary<string, Object>();
                         // Revision comes from the result loaded when the dialog opened, not from
                         // the latest save, so a second save in the same dialog sends the same
                         // revision again.
-                        this.agn.Add("revision", this.agm.afv.result["revision"]);
-                        this.agn.Add("steps", this.agm.afv.steps.ToArray());
-                        saveAwaiter = planner.Api(endpoint, this.agn).GetAwaiter();
+                        this.body.Add("revision", this.dialog.checklist.result["revision"]);
+                        this.body.Add("steps", this.dialog.checklist.steps.ToArray());
+                        saveAwaiter = planner.Api(endpoint, this.body).GetAwaiter();
                         if (!saveAwaiter.IsCompleted)
                         {
-                            this.agk = 0;
-                            this.ago = saveAwaiter;
-                            this.agl.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.dw.dz>(ref saveAwaiter, ref this);
+                            this.state = 0;
+                            this.awaiter = saveAwaiter;
+                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ChecklistDialog.SaveChecklistMachine>(ref saveAwaiter, ref this);
                             return;
                         }
                         
                     }
                     else
                     {
-                        saveAwaiter = this.ago;
-                        this.ago = default(TaskAwaiter<Dictionary<string, Object>>);
-                        this.agk = -1;
+                        saveAwaiter = this.awaiter;
+                        this.awaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                        this.state = -1;
                     }
                     
                     saveAwaiter.GetResult();
@@ -421,52 +421,52 @@ internal sealed partial class Planner : Form
                     // The dialog closes only after the save call returns without throwing; a
                     // failed save faults the task and leaves the dialog open with the edits
                     // intact.
-                    this.agm.modal.Close();
+                    this.dialog.modal.Close();
                 }
                 catch (Exception e)
                 {
-                    this.agk = -2;
-                    this.agl.SetException(e);
+                    this.state = -2;
+                    this.builder.SetException(e);
                     return;
                 }
-                this.agk = -2;
-                this.agl.SetResult();
+                this.state = -2;
+                this.builder.SetResult();
             }
             
             [System.Diagnostics.DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
             {
-                this.agl.SetStateMachine(param0);
+                this.builder.SetStateMachine(param0);
             }
         }
     }
     
-    private sealed class dx
+    private sealed class ChecklistView
     {
         // Fields
-        public dw afx;
-        public dv afy;
+        public ChecklistDialog dialog;
+        public ChecklistScope checklist;
         public Label progress;
         public CheckedListBox items;
         public Action update;
         public Action render;
         // Methods
-        public void aga()
+        public void ShowProgress()
         {
             // Example: three steps with one done gives "1 из 3 выполнено"; an empty list gives "0
             // из 0 выполнено".
-            progress.Text = afy.steps.Count<Dictionary<string, Object>>(step =>
+            progress.Text = checklist.steps.Count<Dictionary<string, Object>>(step =>
             {
                 return Convert.ToBoolean(step["done"]);
-            }) + " из " + afy.steps.Count + " выполнено";
+            }) + " из " + checklist.steps.Count + " выполнено";
         }
         
-        public void agb()
+        public void Render()
         {
             // Rebuilds every row from steps; adding a row with a checked state does not raise
             // ItemCheck, so the done flags are not rewritten during render.
             items.Items.Clear();
-            foreach (var step in afy.steps)
+            foreach (var step in checklist.steps)
             {
                 items.Items.Add(Planner.TextOf(step, "title"), Convert.ToBoolean(step["done"]));
             }
@@ -474,23 +474,23 @@ internal sealed partial class Planner : Form
             update();
         }
         
-        public void agc(object sender, ItemCheckEventArgs args)
+        public void CheckStep(object sender, ItemCheckEventArgs args)
         {
-            if (!afy.editable)
+            if (!checklist.editable)
             {
                 // When the checklist is read-only, the requested check state is replaced by the
                 // stored done flag, so clicks never change what is shown or saved.
-                args.NewValue = Convert.ToBoolean(afy.steps[args.Index]["done"]) ? CheckState.Checked : CheckState.Unchecked;
+                args.NewValue = Convert.ToBoolean(checklist.steps[args.Index]["done"]) ? CheckState.Checked : CheckState.Unchecked;
                 return;
             }
             
             // ItemCheck fires before the box updates its own state, so the step is written from
             // NewValue rather than from the control.
-            afy.steps[args.Index]["done"] = args.NewValue == CheckState.Checked;
+            checklist.steps[args.Index]["done"] = args.NewValue == CheckState.Checked;
             update();
         }
         
-        public void agd(object sender, EventArgs args)
+        public void RemoveStep(object sender, EventArgs args)
         {
             if (items.SelectedIndex < 0)
             {
@@ -499,68 +499,68 @@ internal sealed partial class Planner : Form
             
             // The selected index matches the step index because render rebuilds the list in the
             // same order as steps.
-            afy.steps.RemoveAt(items.SelectedIndex);
+            checklist.steps.RemoveAt(items.SelectedIndex);
             render();
         }
     }
     
-    private sealed class dy
+    private sealed class ChecklistEditor
     {
         // Constructors
-        public dy()
+        public ChecklistEditor()
         {
         }
         
         // Fields
-        public dx agf;
-        public dw agg;
-        public dv agh;
+        public ChecklistView view;
+        public ChecklistDialog dialog;
+        public ChecklistScope checklist;
         public TextBox input;
         // Methods
-        public void agi(object sender, EventArgs args)
+        public void AddStep(object sender, EventArgs args)
         {
             // Blank or whitespace-only text is ignored, and adding stops at 30 steps; rename and
             // remove do not check this limit, so the count can only grow through this handler.
-            if (input.Text.Trim().Length == 0 || agh.steps.Count >= 30)
+            if (input.Text.Trim().Length == 0 || checklist.steps.Count >= 30)
             {
                 return;
             }
             
-            agh.steps.Add(new Dictionary<string, Object>
+            checklist.steps.Add(new Dictionary<string, Object>
             {{ "title", input.Text.Trim() }, { "done", false }});
             input.Clear();
-            agf.render();
+            view.render();
         }
         
-        public void agj(object sender, EventArgs args)
+        public void RenameStep(object sender, EventArgs args)
         {
-            if (agf.items.SelectedIndex < 0 || input.Text.Trim().Length == 0)
+            if (view.items.SelectedIndex < 0 || input.Text.Trim().Length == 0)
             {
                 return;
             }
             
             // Rename needs both a selected row and non-blank text; the title is stored trimmed,
             // and the done flag of the step is kept.
-            agh.steps[agf.items.SelectedIndex]["title"] = input.Text.Trim();
+            checklist.steps[view.items.SelectedIndex]["title"] = input.Text.Trim();
             input.Clear();
-            agf.render();
+            view.render();
         }
     }
     
     [StructLayout(LayoutKind.Auto)]
-    private struct ea : IAsyncStateMachine
+    private struct ShowChecklistMachine : IAsyncStateMachine
     {
         // Fields
-        public int agq;
-        public AsyncTaskMethodBuilder agr;
-        public Planner ags;
+        public int state;
+        public AsyncTaskMethodBuilder builder;
+        public Planner planner;
         public Form owner;
         public string path;
         public bool editable;
-        public FlowLayoutPanel agt;
-        public Planner.dv agu;
-        private TaskAwaiter<Dictionary<string, Object>> agv;
-        private object agw;
+        public FlowLayoutPanel panel;
+        public Planner.ChecklistScope checklist;
+        private TaskAwaiter<Dictionary<string, Object>> awaiter;
+        private object boxed;
         // Methods
         
         void IAsyncStateMachine.MoveNext()
@@ -568,23 +568,23 @@ internal sealed partial class Planner : Form
             try
             {
                 bool disposeDialog = true;
-                int state = this.agq;
+                int state = this.state;
                 TaskAwaiter<Dictionary<string, Object>> loadAwaiter;
-                Planner.dv checklist;
+                Planner.ChecklistScope checklist;
                 if (state != 0)
                 {
-                    this.agu = new Planner.dv();
-                    this.agu.path = this.path;
-                    this.agu.editable = this.editable;
-                    this.agu.afu = this.ags;
-                    checklist = this.agu;
-                    loadAwaiter = this.ags.Api(this.agu.path + "/checklist", null).GetAwaiter();
+                    this.checklist = new Planner.ChecklistScope();
+                    this.checklist.path = this.path;
+                    this.checklist.editable = this.editable;
+                    this.checklist.planner = this.planner;
+                    checklist = this.checklist;
+                    loadAwaiter = this.planner.Api(this.checklist.path + "/checklist", null).GetAwaiter();
                     if (!loadAwaiter.IsCompleted)
                     {
-                        this.agw = checklist;
-                        this.agq = 0;
-                        this.agv = loadAwaiter;
-                        this.agr.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ea>(ref loadAwaiter, ref this);
+                        this.boxed = checklist;
+                        this.state = 0;
+                        this.awaiter = loadAwaiter;
+                        this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ShowChecklistMachine>(ref loadAwaiter, ref this);
                         disposeDialog = false;
                         return;
                     }
@@ -592,11 +592,11 @@ internal sealed partial class Planner : Form
                 }
                 else
                 {
-                    checklist = (Planner.dv)this.agw;
-                    this.agw = null;
-                    loadAwaiter = this.agv;
-                    this.agv = default(TaskAwaiter<Dictionary<string, Object>>);
-                    this.agq = -1;
+                    checklist = (Planner.ChecklistScope)this.boxed;
+                    this.boxed = null;
+                    loadAwaiter = this.awaiter;
+                    this.awaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                    this.state = -1;
                 }
                 
                 Dictionary<string, Object> result = loadAwaiter.GetResult();
@@ -611,46 +611,46 @@ internal sealed partial class Planner : Form
                 
                 // Steps are copied into a new list so edits change only this dialog's copy until
                 // it is saved.
-                this.agu.steps = Planner.Items(this.agu.result, "steps").ToList<Dictionary<string, Object>>();
+                this.checklist.steps = Planner.Items(this.checklist.result, "steps").ToList<Dictionary<string, Object>>();
                 
-                var dialog = new Planner.dw();
-                dialog.afv = this.agu;
-                dialog.modal = this.ags.Dialog("Чек-лист", out this.agt, 535);
+                var dialog = new Planner.ChecklistDialog();
+                dialog.checklist = this.checklist;
+                dialog.modal = this.planner.Dialog("Чек-лист", out this.panel, 535);
                 try
                 {
-                    var view = new Planner.dx();
-                    view.afx = dialog;
-                    view.afy = this.agu;
-                    this.agt.Controls.Add(Planner.LabelFor("Чек-лист", true));
+                    var view = new Planner.ChecklistView();
+                    view.dialog = dialog;
+                    view.checklist = this.checklist;
+                    this.panel.Controls.Add(Planner.LabelFor("Чек-лист", true));
                     view.progress = Planner.LabelFor("", false);
-                    this.agt.Controls.Add(view.progress);
+                    this.panel.Controls.Add(view.progress);
                     view.items = new CheckedListBox
-                    {Width = 510, Height = 260, CheckOnClick = this.agu.editable, IntegralHeight = false, BackColor = Palette.White, ForeColor = Palette.Ink, HorizontalScrollbar = true};
+                    {Width = 510, Height = 260, CheckOnClick = this.checklist.editable, IntegralHeight = false, BackColor = Palette.White, ForeColor = Palette.Ink, HorizontalScrollbar = true};
                     
-                    this.agt.Controls.Add(view.items);
-                    view.update = view.aga;
-                    view.render = view.agb;
-                    view.items.ItemCheck += view.agc;
+                    this.panel.Controls.Add(view.items);
+                    view.update = view.ShowProgress;
+                    view.render = view.Render;
+                    view.items.ItemCheck += view.CheckStep;
                     view.render();
                     // Editing controls and the save action exist only for an editable checklist;
                     // otherwise the dialog only displays steps.
-                    if (this.agu.editable)
+                    if (this.checklist.editable)
                     {
-                        var editor = new Planner.dy();
-                        editor.agf = view;
-                        editor.agg = dialog;
-                        editor.agh = this.agu;
-                        editor.input = Planner.Field(this.agt, "Новый пункт или новое название выбранного", 510, 140, false, false);
+                        var editor = new Planner.ChecklistEditor();
+                        editor.view = view;
+                        editor.dialog = dialog;
+                        editor.checklist = this.checklist;
+                        editor.input = Planner.Field(this.panel, "Новый пункт или новое название выбранного", 510, 140, false, false);
                         
                         FlowLayoutPanel buttons = Planner.Row(new Padding(0));
-                        this.agt.Controls.Add(buttons);
+                        this.panel.Controls.Add(buttons);
                         var addButton = Planner.QuietButton(buttons, "Добавить");
                         var renameButton = Planner.QuietButton(buttons, "Переименовать");
                         var removeButton = Planner.QuietButton(buttons, "Удалить");
-                        addButton.Click += editor.agi;
-                        renameButton.Click += editor.agj;
-                        removeButton.Click += view.agd;
-                        this.ags.Action(this.agt, "Сохранить чек-лист", new Func<Task>(dialog.afw));
+                        addButton.Click += editor.AddStep;
+                        renameButton.Click += editor.RenameStep;
+                        removeButton.Click += view.RemoveStep;
+                        this.planner.Action(this.panel, "Сохранить чек-лист", new Func<Task>(dialog.Save));
                     }
                     
                     dialog.modal.ShowDialog(this.owner);
@@ -665,63 +665,63 @@ internal sealed partial class Planner : Form
             }
             catch (Exception e)
             {
-                this.agq = -2;
-                this.agr.SetException(e);
+                this.state = -2;
+                this.builder.SetException(e);
                 return;
             }
             
             L1:
-            this.agq = -2;
-            this.agr.SetResult();
+            this.state = -2;
+            this.builder.SetResult();
         }
         
         [System.Diagnostics.DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
         {
-            this.agr.SetStateMachine(param0);
+            this.builder.SetStateMachine(param0);
         }
     }
     
     [StructLayout(LayoutKind.Auto)]
-    private struct ed : IAsyncStateMachine
+    private struct NewTaskMachine : IAsyncStateMachine
     {
         // Fields
-        public int aht;
-        public AsyncTaskMethodBuilder ahu;
-        public Planner ahv;
-        private TaskAwaiter ahw;
-        private Object ahx;
+        public int state;
+        public AsyncTaskMethodBuilder builder;
+        public Planner planner;
+        private TaskAwaiter awaiter;
+        private Object boxed;
         // Methods
         
         void IAsyncStateMachine.MoveNext()
         {
             try
             {
-                int state = this.aht;
+                int state = this.state;
                 TaskAwaiter refreshAwaiter;
                 if (state != 0)
                 {
                     // The board is refreshed only when EditTask returns true.
-                    if (!this.ahv.EditTask(null, new int[0]))
+                    if (!this.planner.EditTask(null, new int[0]))
                     {
                         goto L1;
                     }
                     
-                    refreshAwaiter = this.ahv.RefreshBoard().GetAwaiter();
+                    refreshAwaiter = this.planner.RefreshBoard().GetAwaiter();
                     if (!refreshAwaiter.IsCompleted)
                     {
-                        this.aht = 0;
-                        this.ahw = refreshAwaiter;
-                        this.ahu.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.ed>(ref refreshAwaiter, ref this);
+                        this.state = 0;
+                        this.awaiter = refreshAwaiter;
+                        this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.NewTaskMachine>(ref refreshAwaiter, ref this);
                         return;
                     }
                     
                 }
                 else
                 {
-                    refreshAwaiter = this.ahw;
-                    this.ahw = default(TaskAwaiter);
-                    this.aht = -1;
+                    refreshAwaiter = this.awaiter;
+                    this.awaiter = default(TaskAwaiter);
+                    this.state = -1;
                 }
                 
                 refreshAwaiter.GetResult();
@@ -731,19 +731,19 @@ internal sealed partial class Planner : Form
             }
             catch (Exception e)
             {
-                this.aht = -2;
-                this.ahu.SetException(e);
+                this.state = -2;
+                this.builder.SetException(e);
                 return;
             }
             
-            this.aht = -2;
-            this.ahu.SetResult();
+            this.state = -2;
+            this.builder.SetResult();
         }
         
         [System.Diagnostics.DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
         {
-            this.ahu.SetStateMachine(param0);
+            this.builder.SetStateMachine(param0);
         }
     }
     

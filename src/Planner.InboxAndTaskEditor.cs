@@ -130,27 +130,27 @@ internal sealed partial class Planner : Form
         return stateMachine.builder.Task;
     }
 
-    private sealed class bz
+    private sealed class TaskEditorScope
     {
         // Fields
-        public Planner wl;
+        public Planner planner;
         public Dictionary<string, Object> task;
         public int[] assigned;
     }
 
-    private sealed class ca
+    private sealed class TaskEditorDialog
     {
         // Fields
-        public bz wm;
+        public TaskEditorScope scope;
         public Form modal;
         public FlowLayoutPanel panel;
     }
 
-    private sealed partial class cb
+    private sealed partial class TaskEditorForm
     {
         // Fields
-        public ca wn;
-        public bz wo;
+        public TaskEditorDialog dialog;
+        public TaskEditorScope scope;
         public TextBox title;
         public TextBox description;
         public FilterSelector priority;
@@ -161,36 +161,36 @@ internal sealed partial class Planner : Form
         public Dictionary<string, Object> chosenTemplate;
         // Methods
 
-        internal int wt(int index)
+        internal int PersonId(int index)
         {
             // Rows of people are built from choices in the same order.
             return Planner.Id(choices[index]);
         }
 
-        [AsyncStateMachine(typeof(Planner.cb.ce))]
+        [AsyncStateMachine(typeof(Planner.TaskEditorForm.SaveTaskMachine))]
         [System.Diagnostics.DebuggerStepThrough]
-        public Task wu()
+        public Task Save()
         {
-            Planner.cb.ce stateMachine = default(Planner.cb.ce);
-            stateMachine.xg = this;
-            stateMachine.xf = AsyncTaskMethodBuilder.Create();
-            stateMachine.xe = -1;
-            AsyncTaskMethodBuilder builder = stateMachine.xf;
-            builder.Start<Planner.cb.ce>(ref stateMachine);
-            return stateMachine.xf.Task;
+            Planner.TaskEditorForm.SaveTaskMachine stateMachine = default(Planner.TaskEditorForm.SaveTaskMachine);
+            stateMachine.form = this;
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.state = -1;
+            AsyncTaskMethodBuilder builder = stateMachine.builder;
+            builder.Start<Planner.TaskEditorForm.SaveTaskMachine>(ref stateMachine);
+            return stateMachine.builder.Task;
         }
 
         [StructLayout(LayoutKind.Auto)]
-        internal partial struct ce
+        internal partial struct SaveTaskMachine
         {
             // Fields
-            public int xe;
-            public AsyncTaskMethodBuilder xf;
-            public cb xg;
-            public string xh;
-            public Dictionary<string, Object> xi;
-            public Dictionary<string, Object> xj;
-            private TaskAwaiter<Dictionary<string, Object>> xk;
+            public int state;
+            public AsyncTaskMethodBuilder builder;
+            public TaskEditorForm form;
+            public string repeat;
+            public Dictionary<string, Object> body;
+            public Dictionary<string, Object> newBody;
+            private TaskAwaiter<Dictionary<string, Object>> savedAwaiter;
         }
     }
 
@@ -199,9 +199,9 @@ internal sealed partial class Planner : Form
     /// </summary>
     private bool EditTask(Dictionary<string, object> task, int[] assigned)
     {
-        var rootScope = new bz { wl = this, task = task, assigned = assigned };
-        var outerScope = new ca { wm = rootScope };
-        var form = new cb { wn = outerScope, wo = rootScope, choices = assignable };
+        var rootScope = new TaskEditorScope { planner = this, task = task, assigned = assigned };
+        var outerScope = new TaskEditorDialog { scope = rootScope };
+        var form = new TaskEditorForm { dialog = outerScope, scope = rootScope, choices = assignable };
         string caption = task == null ? "Новая задача" : "Редактирование задачи";
         using (outerScope.modal = Dialog(caption, out outerScope.panel, 650))
         {
@@ -252,14 +252,14 @@ internal sealed partial class Planner : Form
                 form.title.Text = TextOf(task, "title");
                 form.description.Text = TextOf(task, "description");
             }
-            Action(panel, "Сохранить задачу", form.wu);
+            Action(panel, "Сохранить задачу", form.Save);
             return outerScope.modal.ShowDialog(this) == DialogResult.OK;
         }
     }
 
-    private sealed partial class cl
+    private sealed partial class ReviewScope
     {
-        internal partial struct cr
+        internal partial struct ReviewMachine
         {
             void IAsyncStateMachine.MoveNext()
             {
@@ -270,10 +270,10 @@ internal sealed partial class Planner : Form
                     {
                         body = new Dictionary<string, object>();
                         body.Add("decision", decision);
-                        body.Add("note", owner.note.Text);
+                        body.Add("note", review.note.Text);
                         // The decision carries the version the card was loaded with.
-                        body.Add("version", owner.taskScope.task["version"]);
-                        reviewAwaiter = owner.taskScope.owner.Api(owner.taskScope.path + "/review", body).GetAwaiter();
+                        body.Add("version", review.taskScope.task["version"]);
+                        reviewAwaiter = review.taskScope.planner.Api(review.taskScope.path + "/review", body).GetAwaiter();
                         if (!reviewAwaiter.IsCompleted)
                         {
                             state = 0;
@@ -289,7 +289,7 @@ internal sealed partial class Planner : Form
                         state = -1;
                     }
                     reviewAwaiter.GetResult();
-                    owner.dialogScope.modal.Close();
+                    review.dialogScope.modal.Close();
                 }
                 catch (Exception e)
                 {

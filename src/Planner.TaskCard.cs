@@ -20,7 +20,7 @@ internal sealed partial class Planner : Form
         var canEdit = Manager || assigned.Contains(Id(profile));
         var dialog = Dialog(TextOf(task, "title"), out var panel, 650);
         // The card's actions run through these scopes, as the compiler would build them.
-        var taskScope = new TaskScope { owner = this, path = path, result = result, task = task, assigned = assigned, canUpdate = canEdit, panel = panel };
+        var taskScope = new TaskScope { planner = this, path = path, result = result, task = task, assigned = assigned, canUpdate = canEdit, panel = panel };
         var dialogScope = new TaskDialogScope { taskScope = taskScope, modal = dialog };
         try
         {
@@ -87,7 +87,7 @@ internal sealed partial class Planner : Form
                 panel.Controls.Add(LabelFor("На проверке", false));
                 if (Manager)
                 {
-                    var review = new cl { dialogScope = dialogScope, taskScope = taskScope };
+                    var review = new ReviewScope { dialogScope = dialogScope, taskScope = taskScope };
                     review.note = Field(panel, "Комментарий к решению", 510, 3000, false, true);
                     review.decide = review.Decide;
                     var buttons = Row(new Padding(0, 4, 0, 8));

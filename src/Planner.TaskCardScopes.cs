@@ -8,110 +8,110 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 internal sealed partial class Planner : Form {
-  private sealed partial class cb {
-  internal partial struct ce : IAsyncStateMachine {
+  private sealed partial class TaskEditorForm {
+  internal partial struct SaveTaskMachine : IAsyncStateMachine {
     /// <summary>
     /// Resumes the task-save state machine: state 0 means the API call was pending and its awaiter
-    /// is parked in xk; any other state runs the validation and builds the request.
+    /// is parked in savedAwaiter; any other state runs the validation and builds the request.
     /// </summary>
     void IAsyncStateMachine.MoveNext()
     {
       try
       {
         TaskAwaiter<Dictionary<string, object>> awaiter;
-        if (xe != 0)
+        if (state != 0)
         {
           // An empty string means no repeat; a null repeat control is treated the same way.
-          xh = xg.repeat == null ? "" : Planner.RepeatIds[xg.repeat.SelectedIndex];
+          repeat = form.repeat == null ? "" : Planner.RepeatIds[form.repeat.SelectedIndex];
           // The repeat check compares against today's date at UTC+5, the same shift the due
           // shortcuts and comment times use. A repeating task with no due date or a past due date
           // is rejected before any request is sent.
-          if (xh.Length != 0 && (!xg.due.Checked || xg.due.Value.Date < DateTime.UtcNow.AddHours(5.0).Date))
+          if (repeat.Length != 0 && (!form.due.Checked || form.due.Value.Date < DateTime.UtcNow.AddHours(5.0).Date))
           {
             throw new InvalidOperationException("Для повтора выберите сегодняшний или будущий срок.");
           }
           // A weekday series must start on a weekday, so a Saturday or Sunday due date is refused.
-          if (xh == "weekdays" && (xg.due.Value.DayOfWeek == DayOfWeek.Saturday || xg.due.Value.DayOfWeek == DayOfWeek.Sunday))
+          if (repeat == "weekdays" && (form.due.Value.DayOfWeek == DayOfWeek.Saturday || form.due.Value.DayOfWeek == DayOfWeek.Sunday))
           {
             throw new InvalidOperationException("Для повтора по будням выберите срок с понедельника по пятницу.");
           }
-          xj = new Dictionary<string, object>();
-          xj.Add("title", xg.title.Text);
-          xj.Add("description", xg.description.Text);
-          xj.Add("priority", Planner.PriorityIds[xg.priority.SelectedIndex]);
+          newBody = new Dictionary<string, object>();
+          newBody.Add("title", form.title.Text);
+          newBody.Add("description", form.description.Text);
+          newBody.Add("priority", Planner.PriorityIds[form.priority.SelectedIndex]);
           // The due date is sent as invariant yyyy-MM-dd, for example 2024-03-07, and as an empty
           // string when the picker is unchecked.
-          xj.Add("due", xg.due.Checked ? xg.due.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "");
-          xi = xj;
+          newBody.Add("due", form.due.Checked ? form.due.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "");
+          body = newBody;
           // At least one assignee is required; the check runs after the base fields are built but
           // before any network call.
-          if (xg.people.CheckedIndices.Count == 0)
+          if (form.people.CheckedIndices.Count == 0)
           {
             throw new InvalidOperationException("Выберите хотя бы одного исполнителя.");
           }
-          // Checked list positions are mapped through wt into the ids sent as "people".
-          xi["people"] = xg.people.CheckedIndices.Cast<int>().Select(new Func<int, int>(xg.wt)).ToArray<int>();
-          if (xh.Length != 0)
+          // Checked list positions are mapped through PersonId into the ids sent as "people".
+          body["people"] = form.people.CheckedIndices.Cast<int>().Select(new Func<int, int>(form.PersonId)).ToArray<int>();
+          if (repeat.Length != 0)
           {
-            xi["repeat"] = xh;
+            body["repeat"] = repeat;
           }
           // Editing an existing task sends its stored version so the server can detect a
           // concurrent change.
-          if (xg.wo.task != null)
+          if (form.scope.task != null)
           {
-            xi["version"] = xg.wo.task["version"];
+            body["version"] = form.scope.task["version"];
           }
-          if (xg.chosenTemplate != null)
+          if (form.chosenTemplate != null)
           {
-            xi["template_id"] = Planner.Id(xg.chosenTemplate);
+            body["template_id"] = Planner.Id(form.chosenTemplate);
           }
           // A new task posts to "tasks"; an existing one posts to "tasks/{id}/edit".
-          awaiter = xg.wo.wl.Api(xg.wo.task == null ? "tasks" : "tasks/" + Planner.Id(xg.wo.task) + "/edit", xi).GetAwaiter();
+          awaiter = form.scope.planner.Api(form.scope.task == null ? "tasks" : "tasks/" + Planner.Id(form.scope.task) + "/edit", body).GetAwaiter();
           if (!awaiter.IsCompleted)
           {
-            // State 0 with the awaiter saved in xk tells the next MoveNext call to resume at
+            // State 0 with the awaiter saved in savedAwaiter tells the next MoveNext call to resume at
             // GetResult.
-            xe = 0;
-            xk = awaiter;
-            xf.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+            state = 0;
+            savedAwaiter = awaiter;
+            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
             return;
           }
         }
         else
         {
-          awaiter = xk;
-          xk = default(TaskAwaiter<Dictionary<string, object>>);
-          xe = -1;
+          awaiter = savedAwaiter;
+          savedAwaiter = default(TaskAwaiter<Dictionary<string, object>>);
+          state = -1;
         }
         // GetResult rethrows any API failure into the catch block, so the dialog is marked OK only
         // after a successful save.
         awaiter.GetResult();
-        xg.wn.modal.DialogResult = DialogResult.OK;
+        form.dialog.modal.DialogResult = DialogResult.OK;
       }
       catch (Exception e)
       {
         // State -2 marks the machine finished, both on failure and on success.
-        xe = -2;
-        xf.SetException(e);
+        state = -2;
+        builder.SetException(e);
         return;
       }
-      xe = -2;
-      xf.SetResult();
+      state = -2;
+      builder.SetResult();
     }
     [System.Diagnostics.DebuggerHidden]
     void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
     {
-      xf.SetStateMachine(stateMachine);
+      builder.SetStateMachine(stateMachine);
     }
   }
   }
 
   private sealed class DueShortcutScope {
-    public Planner.cb form;
+    public Planner.TaskEditorForm form;
 
-    public Planner.ca outerScope;
+    public Planner.TaskEditorDialog outerScope;
 
-    public Planner.bz rootScope;
+    public Planner.TaskEditorScope rootScope;
 
     public int days;
 
@@ -137,7 +137,7 @@ internal sealed partial class Planner : Form {
 
     public FlowLayoutPanel panel;
 
-    public Planner owner;
+    public Planner planner;
   }
 
   private sealed class TaskDialogScope {
@@ -149,7 +149,7 @@ internal sealed partial class Planner : Form {
   {
     if (MessageBox.Show(this.modal, "Остановить будущие повторы этой серии?", "Повторение задачи", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
     {
-      await this.taskScope.owner.Api(this.taskScope.path + "/stop-repeat", new Dictionary<string, object>());
+      await this.taskScope.planner.Api(this.taskScope.path + "/stop-repeat", new Dictionary<string, object>());
       this.modal.Close();
     }
   }
@@ -162,7 +162,7 @@ internal sealed partial class Planner : Form {
     if (MessageBox.Show(this.modal, question, "Удаление задачи", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
     {
       // The delete carries the version, as the edit does.
-      await this.taskScope.owner.Api(this.taskScope.path + "/delete", new Dictionary<string, object>
+      await this.taskScope.planner.Api(this.taskScope.path + "/delete", new Dictionary<string, object>
       {
         { "version", this.taskScope.task["version"] }
       });
@@ -174,22 +174,22 @@ internal sealed partial class Planner : Form {
   {
     // The modal closes before the chats open.
     this.modal.Close();
-    this.taskScope.owner.EnterChats(Planner.Id(this.taskScope.task));
+    this.taskScope.planner.EnterChats(Planner.Id(this.taskScope.task));
   }
 
   public Task ShowChecklist()
   {
-    return this.taskScope.owner.ShowChecklist(this.modal, this.taskScope.path, this.taskScope.canUpdate);
+    return this.taskScope.planner.ShowChecklist(this.modal, this.taskScope.path, this.taskScope.canUpdate);
   }
 
   public Task ShowHistory()
   {
-    return this.taskScope.owner.History(this.modal, this.taskScope.path);
+    return this.taskScope.planner.History(this.modal, this.taskScope.path);
   }
 
   public async Task SaveTemplate()
   {
-    await this.taskScope.owner.Api("templates", new Dictionary<string, object>
+    await this.taskScope.planner.Api("templates", new Dictionary<string, object>
     {
       { "task_id", Planner.Id(this.taskScope.task) },
       { "title", Planner.TextOf(this.taskScope.task, "title") },
@@ -201,7 +201,7 @@ internal sealed partial class Planner : Form {
   public Task Edit()
   {
     // The dialog closes only when EditTask reports true.
-    if (this.taskScope.owner.EditTask(this.taskScope.task, this.taskScope.assigned))
+    if (this.taskScope.planner.EditTask(this.taskScope.task, this.taskScope.assigned))
     {
       this.modal.Close();
     }
@@ -210,7 +210,7 @@ internal sealed partial class Planner : Form {
 
   public async Task DownloadAttachment()
   {
-    Dictionary<string, object> attachment = await this.taskScope.owner.Api(this.taskScope.path + "/attachment", null);
+    Dictionary<string, object> attachment = await this.taskScope.planner.Api(this.taskScope.path + "/attachment", null);
     using (SaveFileDialog dialog = new SaveFileDialog
     {
       FileName = Path.GetFileName(Planner.TextOf(attachment, "name")),
@@ -219,7 +219,7 @@ internal sealed partial class Planner : Form {
     {
       if (dialog.ShowDialog(this.modal) == DialogResult.OK)
       {
-        await this.taskScope.owner.DownloadAttachment(this.taskScope.path, attachment, dialog.FileName);
+        await this.taskScope.planner.DownloadAttachment(this.taskScope.path, attachment, dialog.FileName);
       }
     }
   }
@@ -243,9 +243,9 @@ internal sealed partial class Planner : Form {
     // become CRLF so the TextBox breaks lines.
     string[] paragraphs = entries.Select((Dictionary<string, object> c) => Planner.TextOf(c, "name") + " · " + DateTimeOffset.Parse(Planner.TextOf(c, "created"), CultureInfo.InvariantCulture).ToOffset(TimeSpan.FromHours(5.0)).ToString("dd.MM.yyyy HH:mm") + "\r\n" + Planner.TextOf(c, "body").Replace("\n", "\r\n")).ToArray<string>();
     this.comments.Text = ((paragraphs.Length == 0) ? "Комментариев пока нет." : string.Join("\r\n\r\n", paragraphs));
-    if (this.taskScope.owner.focusedComment.HasValue)
+    if (this.taskScope.planner.focusedComment.HasValue)
     {
-      int index = Array.FindIndex<Dictionary<string, object>>(entries, (Dictionary<string, object> entry) => entry.ContainsKey("id") && Planner.Id(entry) == this.taskScope.owner.focusedComment.Value);
+      int index = Array.FindIndex<Dictionary<string, object>>(entries, (Dictionary<string, object> entry) => entry.ContainsKey("id") && Planner.Id(entry) == this.taskScope.planner.focusedComment.Value);
       if (index >= 0)
       {
         Planner.TaskScope scope = this.taskScope;
@@ -267,24 +267,24 @@ internal sealed partial class Planner : Form {
 
   public Task Mention()
   {
-    return this.taskScope.owner.InsertMention(this.dialogScope.modal, this.taskScope.path, this.comment);
+    return this.taskScope.planner.InsertMention(this.dialogScope.modal, this.taskScope.path, this.comment);
   }
 
   public async Task PostComment()
   {
-    await this.taskScope.owner.Api(this.taskScope.path + "/comments", new Dictionary<string, object>
+    await this.taskScope.planner.Api(this.taskScope.path + "/comments", new Dictionary<string, object>
     {
       { "body", this.comment.Text }
     });
     // After posting, the whole task is re-read so the comment list reflects the server. The input
     // is cleared only after the refresh succeeds, so a failure keeps the text.
-    this.taskScope.result = await this.taskScope.owner.Api(this.taskScope.path, null);
+    this.taskScope.result = await this.taskScope.planner.Api(this.taskScope.path, null);
     this.update();
     this.comment.Clear();
   }
   }
 
-  private sealed partial class cl {
+  private sealed partial class ReviewScope {
     public Planner.CommentsScope commentsScope;
     public Planner.TaskDialogScope dialogScope;
     public Planner.TaskScope taskScope;
@@ -294,15 +294,15 @@ internal sealed partial class Planner : Form {
   [System.Diagnostics.DebuggerStepThrough]
   public Task Decide(string decision)
   {
-    Planner.cl.cr machine = default(Planner.cl.cr);
-    machine.owner = this;
+    Planner.ReviewScope.ReviewMachine machine = default(Planner.ReviewScope.ReviewMachine);
+    machine.review = this;
     machine.decision = decision;
     machine.builder = AsyncTaskMethodBuilder.Create();
     // State -1 means not started; Start runs MoveNext synchronously until the first await that is
     // not complete.
     machine.state = -1;
     AsyncTaskMethodBuilder builder = machine.builder;
-    builder.Start<Planner.cl.cr>(ref machine);
+    builder.Start<Planner.ReviewScope.ReviewMachine>(ref machine);
     return machine.builder.Task;
   }
 
@@ -317,10 +317,10 @@ internal sealed partial class Planner : Form {
   }
 
   [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-  internal partial struct cr : IAsyncStateMachine {
+  internal partial struct ReviewMachine : IAsyncStateMachine {
   public int state;
   public AsyncTaskMethodBuilder builder;
-  public Planner.cl owner;
+  public Planner.ReviewScope review;
   public string decision;
   public Dictionary<string, object> body;
   private TaskAwaiter<Dictionary<string, object>> awaiter;

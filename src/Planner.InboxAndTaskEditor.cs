@@ -309,25 +309,25 @@ internal sealed partial class Planner : Form
         }
     }
 
-    private sealed partial class en
+    private sealed partial class LaneDrop
     {
-        internal partial struct eo
+        internal partial struct DropMachine
         {
             void IAsyncStateMachine.MoveNext()
             {
-                int state = this.aiz;
+                int state = this.state;
                 try
                 {
                     if ((uint)state > 1u)
                     {
-                        if (!this.ajb.aiw.CanDropTask(this.args, this.ajb.status))
+                        if (!this.drop.planner.CanDropTask(this.args, this.drop.status))
                         {
                             goto L2;
                         }
                         // A local copy is kept because draggedTask may change while the request is
                         // awaited.
-                        this.ajc = this.ajb.aiw.draggedTask;
-                        this.ajb.aiw.movingTask = true;
+                        this.moved = this.drop.planner.draggedTask;
+                        this.drop.planner.movingTask = true;
                     }
                     try
                     {
@@ -335,38 +335,38 @@ internal sealed partial class Planner : Form
                         TaskAwaiter refreshAwaiter;
                         if (state == 1)
                         {
-                            refreshAwaiter = this.ajg;
-                            this.ajg = default(TaskAwaiter);
-                            this.aiz = state = -1;
+                            refreshAwaiter = this.awaiter;
+                            this.awaiter = default(TaskAwaiter);
+                            this.state = state = -1;
                             goto L1;
                         }
                         if (state == 0)
                         {
-                            statusAwaiter = this.aje;
-                            this.aje = default(TaskAwaiter<Dictionary<string, Object>>);
-                            this.aiz = state = -1;
+                            statusAwaiter = this.resultAwaiter;
+                            this.resultAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
+                            this.state = state = -1;
                         }
                         else
                         {
-                            this.ajd = new Dictionary<string, Object>();
-                            this.ajd.Add("status", Planner.StatusIds[this.ajb.status]);
-                            this.ajd.Add("version", this.ajc["version"]);
-                            statusAwaiter = this.ajb.aiw.Api("tasks/" + Planner.Id(this.ajc) + "/status", this.ajd).GetAwaiter();
+                            this.body = new Dictionary<string, Object>();
+                            this.body.Add("status", Planner.StatusIds[this.drop.status]);
+                            this.body.Add("version", this.moved["version"]);
+                            statusAwaiter = this.drop.planner.Api("tasks/" + Planner.Id(this.moved) + "/status", this.body).GetAwaiter();
                             if (!statusAwaiter.IsCompleted)
                             {
-                                this.aiz = state = 0;
-                                this.aje = statusAwaiter;
-                                this.aja.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.en.eo>(ref statusAwaiter, ref this);
+                                this.state = state = 0;
+                                this.resultAwaiter = statusAwaiter;
+                                this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.LaneDrop.DropMachine>(ref statusAwaiter, ref this);
                                 return;
                             }
                         }
                         statusAwaiter.GetResult();
-                        refreshAwaiter = this.ajb.aiw.RefreshBoard().GetAwaiter();
+                        refreshAwaiter = this.drop.planner.RefreshBoard().GetAwaiter();
                         if (!refreshAwaiter.IsCompleted)
                         {
-                            this.aiz = state = 1;
-                            this.ajg = refreshAwaiter;
-                            this.aja.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.en.eo>(ref refreshAwaiter, ref this);
+                            this.state = state = 1;
+                            this.awaiter = refreshAwaiter;
+                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.LaneDrop.DropMachine>(ref refreshAwaiter, ref this);
                             return;
                         }
                         L1:
@@ -374,32 +374,32 @@ internal sealed partial class Planner : Form
                     }
                     catch (Exception exception)
                     {
-                        this.ajb.aiw.ReportActionError(exception, this.ajb.aiw);
+                        this.drop.planner.ReportActionError(exception, this.drop.planner);
                     }
                     finally
                     {
                         // A suspended machine keeps the move in flight.
                         if (state < 0)
                         {
-                            this.ajb.aiw.movingTask = false;
+                            this.drop.planner.movingTask = false;
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    this.aiz = -2;
-                    this.aja.SetException(e);
+                    this.state = -2;
+                    this.builder.SetException(e);
                     return;
                 }
                 L2:
-                this.aiz = -2;
-                this.aja.SetResult();
+                this.state = -2;
+                this.builder.SetResult();
             }
 
             [System.Diagnostics.DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
             {
-                this.aja.SetStateMachine(param0);
+                this.builder.SetStateMachine(param0);
             }
         }
     }

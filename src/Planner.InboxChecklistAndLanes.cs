@@ -747,14 +747,14 @@ internal sealed partial class Planner : Form
         }
     }
     
-    private sealed class eh
+    private sealed class BoardSizer
     {
         // Fields
         public Panel scroll;
         public TableLayoutPanel board;
         public Action sizeBoard;
         // Methods
-        public void aid()
+        public void SizeBoard()
         {
             // The board is at least 758 wide and fills the scroll panel when it is wider; when the
             // panel is narrower, a horizontal scrollbar will appear, so its height is taken from
@@ -764,41 +764,41 @@ internal sealed partial class Planner : Form
             board.Size = new Size(width, Math.Max(90, scroll.ClientSize.Height - scrollBar));
         }
         
-        public void aie(object sender, EventArgs args)
+        public void ScrollResized(object sender, EventArgs args)
         {
             sizeBoard();
         }
     }
     
-    private sealed class ei
+    private sealed class LaneFilter
     {
         // Fields
-        public eh aif;
+        public BoardSizer sizer;
         
-        public int i;
+        public int status;
         // Constructors
         
-        public ei()
+        public LaneFilter()
         {
         }
         // Methods
         
-        public bool aig(Dictionary<string, Object> task)
+        public bool InLane(Dictionary<string, Object> task)
         {
             // Matches tasks whose status index equals this column's index.
-            return Planner.StatusIndex(task) == i;
+            return Planner.StatusIndex(task) == status;
         }
     }
     
-    private sealed class ej
+    private sealed class LaneCards
     {
         // Fields
         public FlowLayoutPanel cards;
         public List<TaskTile> taskCards;
         public Action fit;
-        public Planner aih;
+        public Planner planner;
         // Methods
-        public void aij()
+        public void Fit()
         {
             int total = taskCards.Sum<TaskTile>(card =>
             {
@@ -822,68 +822,68 @@ internal sealed partial class Planner : Form
             }
         }
         
-        public void aik(object sender, EventArgs args)
+        public void CardsResized(object sender, EventArgs args)
         {
             fit();
         }
     }
 
-    private sealed class ek
+    private sealed class LaneTask
     {
         // Fields
-        public ej aim;
+        public LaneCards lane;
         public Dictionary<string, Object> task;
         // Constructors
-        public ek()
+        public LaneTask()
         {
         }
         // Methods
-        [AsyncStateMachine(typeof(Planner.ek.em))]
+        [AsyncStateMachine(typeof(Planner.LaneTask.OpenTaskMachine))]
         [System.Diagnostics.DebuggerStepThrough]
-        public void ain(object sender, EventArgs args)
+        public void Open(object sender, EventArgs args)
         {
-            Planner.ek.em stateMachine = default(Planner.ek.em);
-            stateMachine.ait = this;
-            stateMachine.ais = AsyncVoidMethodBuilder.Create();
-            stateMachine.air = -1;
-            AsyncVoidMethodBuilder builder = stateMachine.ais;
-            builder.Start<Planner.ek.em>(ref stateMachine);
+            Planner.LaneTask.OpenTaskMachine stateMachine = default(Planner.LaneTask.OpenTaskMachine);
+            stateMachine.laneTask = this;
+            stateMachine.builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.state = -1;
+            AsyncVoidMethodBuilder builder = stateMachine.builder;
+            builder.Start<Planner.LaneTask.OpenTaskMachine>(ref stateMachine);
         }
 
         [StructLayout(LayoutKind.Auto)]
-        internal struct em : IAsyncStateMachine
+        internal struct OpenTaskMachine : IAsyncStateMachine
         {
             // Fields
-            public int air;
-            public AsyncVoidMethodBuilder ais;
-            public ek ait;
-            private TaskAwaiter aiu;
-            private object aiv;
+            public int state;
+            public AsyncVoidMethodBuilder builder;
+            public LaneTask laneTask;
+            private TaskAwaiter awaiter;
+            private object boxed;
             // Methods
             
             void IAsyncStateMachine.MoveNext()
             {
                 try
                 {
-                    int state = this.air;
+                    int state = this.state;
                     TaskAwaiter openAwaiter;
                     if (state != 0)
                     {
-                        openAwaiter = this.ait.aim.aih.OpenTask(this.ait.task, null).GetAwaiter();
+                        openAwaiter = this.laneTask.lane.planner.OpenTask(this.laneTask.task, null).GetAwaiter();
                         if (!openAwaiter.IsCompleted)
                         {
-                            this.air = 0;
-                            this.aiu = openAwaiter;
-                            this.ais.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.ek.em>(ref openAwaiter, ref this);
+                            this.state = 0;
+                            this.awaiter = openAwaiter;
+                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.LaneTask.OpenTaskMachine>(ref openAwaiter, ref this);
                             return;
                         }
                         
                     }
                     else
                     {
-                        openAwaiter = this.aiu;
-                        this.aiu = default(TaskAwaiter);
-                        this.air = -1;
+                        openAwaiter = this.awaiter;
+                        this.awaiter = default(TaskAwaiter);
+                        this.state = -1;
                     }
                     
                     openAwaiter.GetResult();
@@ -891,46 +891,46 @@ internal sealed partial class Planner : Form
                 }
                 catch (Exception e)
                 {
-                    this.air = -2;
-                    this.ais.SetException(e);
+                    this.state = -2;
+                    this.builder.SetException(e);
                     return;
                 }
-                this.air = -2;
-                this.ais.SetResult();
+                this.state = -2;
+                this.builder.SetResult();
             }
             
             [System.Diagnostics.DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine param0)
             {
-                this.ais.SetStateMachine(param0);
+                this.builder.SetStateMachine(param0);
             }
         }
     }
     
-    private sealed class el
+    private sealed class TileDrag
     {
         // Fields
-        public ek aio;
-        public ej aip;
+        public LaneTask laneTask;
+        public LaneCards lane;
         public TaskTile tile;
         // Constructors
-        public el()
+        public TileDrag()
         {
         }
         // Methods
         
-        public void aiq(object sender, EventArgs args)
+        public void Begin(object sender, EventArgs args)
         {
             // No drag starts while a move or an open is in progress, or when the task cannot be
             // updated.
-            if (aip.aih.movingTask || aip.aih.openingTask || !aip.aih.CanUpdateTask(aio.task))
+            if (lane.planner.movingTask || lane.planner.openingTask || !lane.planner.CanUpdateTask(laneTask.task))
             {
                 return;
             }
             
             // draggedTask is set for the duration of DoDragDrop, which blocks until the drop
             // finishes, and is cleared in finally even if the drop throws.
-            aip.aih.draggedTask = aio.task;
+            lane.planner.draggedTask = laneTask.task;
             try
             {
                 // The data object carries only a marker string; the drop side reads the task from
@@ -939,56 +939,56 @@ internal sealed partial class Planner : Form
             }
             finally
             {
-                aip.aih.draggedTask = null;
+                lane.planner.draggedTask = null;
             }
         }
     }
     
-    private sealed partial class en
+    private sealed partial class LaneDrop
     {
         // Constructors
-        public en()
+        public LaneDrop()
         {
         }
         // Fields
-        public Planner aiw;
+        public Planner planner;
         public int status;
         
         // Methods
         
-        public void aix(object sender, DragEventArgs args)
+        public void ShowDropEffect(object sender, DragEventArgs args)
         {
             // Move is allowed only where CanDropTask accepts this column's status; otherwise the
             // cursor shows no drop.
-            args.Effect = aiw.CanDropTask(args, status) ? DragDropEffects.Move : DragDropEffects.None;
+            args.Effect = planner.CanDropTask(args, status) ? DragDropEffects.Move : DragDropEffects.None;
         }
 
-        [AsyncStateMachine(typeof(Planner.en.eo))]
+        [AsyncStateMachine(typeof(Planner.LaneDrop.DropMachine))]
         [System.Diagnostics.DebuggerStepThrough]
-        public void aiy(object sender, DragEventArgs args)
+        public void Drop(object sender, DragEventArgs args)
         {
-            Planner.en.eo stateMachine = default(Planner.en.eo);
-            stateMachine.ajb = this;
+            Planner.LaneDrop.DropMachine stateMachine = default(Planner.LaneDrop.DropMachine);
+            stateMachine.drop = this;
             stateMachine.args = args;
-            stateMachine.aja = AsyncVoidMethodBuilder.Create();
-            stateMachine.aiz = -1;
-            AsyncVoidMethodBuilder builder = stateMachine.aja;
-            builder.Start<Planner.en.eo>(ref stateMachine);
+            stateMachine.builder = AsyncVoidMethodBuilder.Create();
+            stateMachine.state = -1;
+            AsyncVoidMethodBuilder builder = stateMachine.builder;
+            builder.Start<Planner.LaneDrop.DropMachine>(ref stateMachine);
         }
         
         [StructLayout(LayoutKind.Auto)]
-        internal partial struct eo : IAsyncStateMachine
+        internal partial struct DropMachine : IAsyncStateMachine
         {
             // Fields
-            public int aiz;
-            public AsyncVoidMethodBuilder aja;
-            public en ajb;
+            public int state;
+            public AsyncVoidMethodBuilder builder;
+            public LaneDrop drop;
             public DragEventArgs args;
-            public Dictionary<string, Object> ajc;
-            public Dictionary<string, Object> ajd;
-            private TaskAwaiter<Dictionary<string, Object>> aje;
-            private Object ajf;
-            private TaskAwaiter ajg;
+            public Dictionary<string, Object> moved;
+            public Dictionary<string, Object> body;
+            private TaskAwaiter<Dictionary<string, Object>> resultAwaiter;
+            private Object boxed;
+            private TaskAwaiter awaiter;
         }
     }
 }

@@ -216,8 +216,8 @@ internal sealed partial class Planner : Form
     void BeginTileTaskDrag(TaskTile tile, Dictionary<string, object> task, int status)
     {
         // The drag runs through the closure classes the lanes were compiled with.
-        var drag = new el { aio = new ek { task = task }, aip = new ej { aih = this }, tile = tile };
-        drag.aiq(tile, EventArgs.Empty);
+        var drag = new TileDrag { laneTask = new LaneTask { task = task }, lane = new LaneCards { planner = this }, tile = tile };
+        drag.Begin(tile, EventArgs.Empty);
     }
 
     void CancelTileTaskDrag()

@@ -16,20 +16,20 @@ internal sealed partial class Planner : Form
 {
 	private sealed partial class ChatPage
 	{
-		internal sealed partial class b
+		internal sealed partial class MessageRequest
 		{
-			public void finish()
+			public void Finish()
 			{
-				jk.loading = false;
-				jk.setState();
+				chat.loading = false;
+				chat.setState();
 			}
 
 		}
 
-		public async Task loadMessages(bool earlier)
+		public async Task LoadMessages(bool earlier)
 		{
-			b request = new b();
-			request.jk = this;
+			MessageRequest request = new MessageRequest();
+			request.chat = this;
 			request.earlier = earlier;
 			if ((path == null) || loading || page.IsDisposed)
 			{
@@ -141,16 +141,16 @@ internal sealed partial class Planner : Form
 				}
 				catch (Exception)
 				{
-					onPage(request.jl);
+					onPage(request.ShowLoadError);
 				}
 			}
 			finally
 			{
-				onPage(request.finish);
+				onPage(request.Finish);
 			}
 		}
 
-		public async Task selectChannel()
+		public async Task SelectChannel()
 		{
 			if (filling || page.IsDisposed)
 			{
@@ -183,14 +183,14 @@ internal sealed partial class Planner : Form
 			await load(false);
 		}
 
-		public async Task showSection(int preferred)
+		public async Task ShowSection(int preferred)
 		{
 			int tab = section;
 			for (int index = 0; index < tabButtons.Length; index++)
 			{
 				Planner.MarkSelected(tabButtons[index], index == tab);
 			}
-			// Rebuilding the list raises selection changes; the flag makes selectChannel ignore
+			// Rebuilding the list raises selection changes; the flag makes SelectChannel ignore
 			// them until the list is complete.
 			filling = true;
 			try
@@ -221,7 +221,7 @@ internal sealed partial class Planner : Form
 			await select();
 		}
 
-		public async Task sendMessage()
+		public async Task SendMessage()
 		{
 			string channel = path;
 			string body = input.Text.Trim();
@@ -285,22 +285,22 @@ internal sealed partial class Planner : Form
 			}
 		}
 
-		public async void channelChanged(object sender, EventArgs e)
+		public async void ChannelChanged(object sender, EventArgs e)
 		{
 			await select();
 		}
 
-		public async void earlierClicked(object sender, EventArgs e)
+		public async void EarlierClicked(object sender, EventArgs e)
 		{
 			await load(true);
 		}
 
-		public async void sendClicked(object sender, EventArgs e)
+		public async void SendClicked(object sender, EventArgs e)
 		{
 			await submit();
 		}
 
-		public async void inputKeyDown(object sender, KeyEventArgs args)
+		public async void InputKeyDown(object sender, KeyEventArgs args)
 		{
 			// Only Ctrl+Enter sends; a plain Enter still types a new line.
 			if (!args.Control || args.KeyCode != Keys.Return)

@@ -50,18 +50,18 @@ internal sealed partial class Planner : Form
         public Func<Task> submit;
         public Func<int, Task> fill;
 
-        internal sealed partial class b
+        internal sealed partial class MessageRequest
         {
             // Fields
-            public ChatPage jk;
+            public ChatPage chat;
             public bool earlier;
             public string requested;
             public long cursor;
             // Methods
 
-            public void jl()
+            public void ShowLoadError()
             {
-                jk.status.Text = "Не удалось загрузить сообщения";
+                chat.status.Text = "Не удалось загрузить сообщения";
             }
         }
     }

@@ -382,16 +382,16 @@ internal sealed class MetricTile : Control
             Palette.Glyph(e.Graphics, new Rectangle(chip.X + s(6), chip.Y + s(6), s(19), s(19)), glyph, color);
             valueWidth -= s(35);
         }
-        int caption_top = s(13);
-        int caption_height = TextRenderer.MeasureText(e.Graphics, caption, Palette.SmallStrong).Height;
+        int captionTop = s(13);
+        int captionHeight = TextRenderer.MeasureText(e.Graphics, caption, Palette.SmallStrong).Height;
         TextRenderer.DrawText(e.Graphics, caption, Palette.SmallStrong,
-            new Rectangle(s(14), caption_top, Width - s(28), caption_height), Palette.Muted,
+            new Rectangle(s(14), captionTop, Width - s(28), captionHeight), Palette.Muted,
             TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         // The value is placed 2 pixels below the measured caption height, so it follows the
         // caption font's actual size.
-        int value_top = caption_top + caption_height + s(2);
+        int valueTop = captionTop + captionHeight + s(2);
         TextRenderer.DrawText(e.Graphics, value, Palette.Number,
-            new Rectangle(s(13), value_top, Math.Max(1, valueWidth), Height - value_top - s(9)), color,
+            new Rectangle(s(13), valueTop, Math.Max(1, valueWidth), Height - valueTop - s(9)), color,
             TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
     }
 }

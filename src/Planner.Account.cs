@@ -82,7 +82,7 @@ internal sealed partial class Planner : Form
         Controls.Add(root);
         FormClosed += delegate { presenceTimer.Dispose(); };
         presenceTimer.Tick += async delegate { await RefreshPresence(); };
-        presenceTimer.Tick += pollInbox;
+        presenceTimer.Tick += PollInbox;
     }
 
     static string TextOf(Dictionary<string, object> data, string key)

@@ -143,7 +143,7 @@ internal sealed partial class Planner : Form
         return data.TryGetValue(key, out value) && value != null && Convert.ToBoolean(value, CultureInfo.InvariantCulture);
     }
 
-    static long DotNetDecimal(object value, long fallback = 0)
+    static long ToLong(object value, long fallback = 0)
     {
         return value == null ? fallback : Convert.ToInt64(value, CultureInfo.InvariantCulture);
     }
@@ -234,7 +234,7 @@ internal sealed partial class Planner : Form
     /// <summary>
     /// True while the history is shorter than the view, so an earlier page would still fit.
     /// </summary>
-    static bool scrollerFillsHistory(FlowLayoutPanel scroller)
+    static bool HistoryShorterThanView(FlowLayoutPanel scroller)
     {
         return !scroller.VerticalScroll.Visible;
     }

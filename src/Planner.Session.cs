@@ -78,26 +78,26 @@ internal sealed partial class Planner : Form
         CookieContainer currentCookies = cookies;
         Dictionary<string, object> result = await Task.Run(delegate
         {
-            HttpWebRequest api = (HttpWebRequest)WebRequest.Create(address);
-            api.CookieContainer = currentCookies;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
+            request.CookieContainer = currentCookies;
             // Redirects are not followed, so a redirect reaches the content-type check as a
             // non-JSON answer.
-            api.AllowAutoRedirect = false;
-            api.Timeout = 12000;
-            api.ReadWriteTimeout = 12000;
-            api.Accept = "application/json";
+            request.AllowAutoRedirect = false;
+            request.Timeout = 12000;
+            request.ReadWriteTimeout = 12000;
+            request.Accept = "application/json";
             if (data != null)
             {
                 byte[] body = Encoding.UTF8.GetBytes(json.Serialize(data));
-                api.Method = "POST";
-                api.Headers["X-Planner-Request"] = "1";
-                api.ContentType = "application/json";
-                api.ContentLength = body.Length;
-                try { using (Stream output = api.GetRequestStream()) { output.Write(body, 0, body.Length); } }
+                request.Method = "POST";
+                request.Headers["X-Planner-Request"] = "1";
+                request.ContentType = "application/json";
+                request.ContentLength = body.Length;
+                try { using (Stream output = request.GetRequestStream()) { output.Write(body, 0, body.Length); } }
                 catch (WebException) { throw new InvalidOperationException("Не удалось связаться с сервером. Проверьте адрес и интернет."); }
             }
             HttpWebResponse response;
-            try { response = (HttpWebResponse)api.GetResponse(); }
+            try { response = (HttpWebResponse)request.GetResponse(); }
             catch (WebException failed) { response = failed.Response as HttpWebResponse; if (response == null) throw new InvalidOperationException("Не удалось связаться с сервером. Проверьте адрес и интернет."); }
             using (response)
             using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
@@ -144,13 +144,13 @@ internal sealed partial class Planner : Form
 
     async Task SignOut()
     {
-        bool logout_sent = ForgetRememberedSession();
+        bool forgotten = ForgetRememberedSession();
         // The logout request is started before the login panel is shown, so it still uses the
         // session's server and cookies.
         Task<Dictionary<string, object>> logout = Api("logout", new Dictionary<string, object>());
         Login(null);
         try { await logout; }
         catch (SessionExpiredException) { }
-        catch (InvalidOperationException) { if (!logout_sent) throw new InvalidOperationException("Не удалось удалить сохранённый вход. Проверьте подключение к серверу."); }
+        catch (InvalidOperationException) { if (!forgotten) throw new InvalidOperationException("Не удалось удалить сохранённый вход. Проверьте подключение к серверу."); }
     }
 }

@@ -263,7 +263,7 @@ internal sealed partial class Planner : Form
         }
     }
 
-    PlannerButton Control(string text, EventHandler handler)
+    PlannerButton CalendarButton(string text, EventHandler handler)
     {
         var button = new PlannerButton(Palette.White, Palette.AccentWash, Palette.Ink, Palette.Border) { Text = text };
         button.Click += handler;
@@ -333,7 +333,7 @@ internal sealed partial class Planner : Form
         return page;
     }
 
-    void fillTaskCards(FlowLayoutPanel items, Dictionary<string, object>[] near, bool withPeople, DateTime today)
+    void FillTaskCards(FlowLayoutPanel items, Dictionary<string, object>[] near, bool withPeople, DateTime today)
     {
         foreach (var task in near)
         {

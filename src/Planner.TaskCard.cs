@@ -205,7 +205,7 @@ internal sealed partial class Planner : Form
         // Only one presence request runs at a time; the flag is cleared in the finally block, so a
         // failed request does not block later refreshes.
         if (profile == null || presenceFetching || IsDisposed) return;
-        var client = cookies;
+        var session = cookies;
         presenceFetching = true;
         try
         {
@@ -213,7 +213,7 @@ internal sealed partial class Planner : Form
             // The session may have changed while the request was in flight; the cookie container
             // is compared by reference so a reply from the old session never overwrites presence
             // for the new one.
-            if (IsDisposed || !ReferenceEquals(client, cookies)) return;
+            if (IsDisposed || !ReferenceEquals(session, cookies)) return;
             colleagues = Items(result, "colleagues");
             presenceAvailable = true;
             DrawPresence();
@@ -222,7 +222,7 @@ internal sealed partial class Planner : Form
         {
             // A failure marks presence as unavailable only when the form still exists and the
             // session has not changed in the meantime.
-            if (!IsDisposed && ReferenceEquals(client, cookies))
+            if (!IsDisposed && ReferenceEquals(session, cookies))
             {
                 presenceAvailable = false;
                 DrawPresence();

@@ -119,20 +119,20 @@ internal sealed partial class Planner : Form
             calendarDate = monthCalendar ? calendarDate.AddMonths(direction) : calendarDate.AddDays(7 * direction);
             redraw();
         };
-        var prevButton = Control("‹", delegate { shift(-1); });
-        var weekButton = Control("›", delegate { shift(1); });
-        var todayButton = Control("Сегодня", delegate
+        var prevButton = CalendarButton("‹", delegate { shift(-1); });
+        var nextButton = CalendarButton("›", delegate { shift(1); });
+        var todayButton = CalendarButton("Сегодня", delegate
         {
             // The date for "today" is taken when the button is clicked, so it follows midnight.
             calendarDate = Palette.Today();
             redraw();
         });
-        var weekButton2 = Control("Неделя", delegate
+        var weekButton = CalendarButton("Неделя", delegate
         {
             monthCalendar = false;
             redraw();
         });
-        var monthButton = Control("Месяц", delegate
+        var monthButton = CalendarButton("Месяц", delegate
         {
             monthCalendar = true;
             redraw();
@@ -140,14 +140,14 @@ internal sealed partial class Planner : Form
         prevButton.Left = 12;
         prevButton.Top = 8;
         prevButton.Width = 34;
-        weekButton.Left = 48;
-        weekButton.Top = 8;
-        weekButton.Width = 34;
+        nextButton.Left = 48;
+        nextButton.Top = 8;
+        nextButton.Width = 34;
         todayButton.Left = 88;
         todayButton.Top = 8;
         todayButton.Width = 92;
-        weekButton2.Left = 188;
-        weekButton2.Top = 8;
+        weekButton.Left = 188;
+        weekButton.Top = 8;
         monthButton.Left = 284;
         monthButton.Top = 8;
         monthButton.Width = 78;
@@ -157,9 +157,9 @@ internal sealed partial class Planner : Form
             fullTitles.Dispose();
         };
         content.Add(prevButton);
-        content.Add(weekButton);
+        content.Add(nextButton);
         content.Add(todayButton);
-        content.Add(weekButton2);
+        content.Add(weekButton);
         content.Add(monthButton);
         Action resize = delegate
         {
@@ -177,7 +177,7 @@ internal sealed partial class Planner : Form
 
     void FillBoardPage(FlowLayoutPanel items, Dictionary<string, object>[] near, DateTime today)
     {
-        fillTaskCards(items, near, false, today);
+        FillTaskCards(items, near, false, today);
         Action fit = delegate
         {
             // Each card is taken to be 40 px tall; once the stack is taller than the panel, room
@@ -190,7 +190,7 @@ internal sealed partial class Planner : Form
             }
         };
         items.Resize += delegate { fit(); };
-        // Cards are matched to tasks by position, so this relies on fillTaskCards adding one card
+        // Cards are matched to tasks by position, so this relies on FillTaskCards adding one card
         // per task in order.
         for (var index = 0; index < near.Length && index < items.Controls.Count; index++)
         {
@@ -256,11 +256,11 @@ internal sealed partial class Planner : Form
 
     async Task<Dictionary<string, object>> ReadInbox()
     {
-        var request = cookies;
+        var session = cookies;
         var inboxData = await Api("inbox", null);
         // If the session cookies were replaced while the request was pending, the reply belongs to
         // an old session and is dropped.
-        if (!object.ReferenceEquals(cookies, request) || IsDisposed)
+        if (!object.ReferenceEquals(cookies, session) || IsDisposed)
         {
             return null;
         }
@@ -300,7 +300,7 @@ internal sealed partial class Planner : Form
         }
     }
 
-    async void pollInbox(object sender, EventArgs args)
+    async void PollInbox(object sender, EventArgs args)
     {
         await RefreshInbox();
     }

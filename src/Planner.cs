@@ -227,7 +227,7 @@ internal sealed partial class Planner : Form {
                             string itemPath = channelPath ?? TextOf(item, "path");
                             // A requested task chat is matched among the section's task paths
                             // longer than the bare prefix, by groupId.
-                            if (itemPath.StartsWith(prefix, StringComparison.Ordinal) && itemPath.Length > prefix.Length && DotNetDecimal(item["groupId"]) == requestedChat) {
+                            if (itemPath.StartsWith(prefix, StringComparison.Ordinal) && itemPath.Length > prefix.Length && ToLong(item["groupId"]) == requestedChat) {
                                 selected = i;
                                 break;
                             }
@@ -355,7 +355,7 @@ internal sealed partial class Planner : Form {
             if (filling || sending || loading || archived || channelPath == null) return;
             filling = true;
             try {
-                for (int attempt = 0; attempt < attempts && scrollerFillsHistory(messageScroller); attempt++)
+                for (int attempt = 0; attempt < attempts && HistoryShorterThanView(messageScroller); attempt++)
                     await load(true);
             } finally { filling = false; }
         };
@@ -384,7 +384,7 @@ internal sealed partial class Planner : Form {
                 Dictionary<string, object> response = Map(await ApiImmediate("POST", "/messages/create-message", new Dictionary<string, object> { { "user", session }, { "path", channelPath }, { "text", text }, { "key", submitNonce = Guid.NewGuid().ToString() } }, session));
                 // A negative or missing id means the server refused the message; the text and
                 // draft are left in place.
-                if (DotNetDecimal(response.ContainsKey("id") ? response["id"] : null, -1) < 0) return;
+                if (ToLong(response.ContainsKey("id") ? response["id"] : null, -1) < 0) return;
 
                 accepted = true;
                 input.Text = "";
@@ -669,7 +669,7 @@ internal sealed partial class Planner : Form {
             if (Yes(after, "gos") && !Yes(before, "gos")) summary += ". Гособоронзаказ: да";
             if (!Same(before, after, "title")) summary += ". Задача: " + TextOf(before, "title") + " → " + TextOf(after, "title");
             if (!Same(before, after, "description")) summary += ". Текст изменён";
-            if (!Same(before, after, "deadlineStart") || !Same(before, after, "deadlineEnd")) summary += ". Срок: " + DateLabel(DotNetDecimal(before.ContainsKey("deadlineStart") ? before["deadlineStart"] : null), DotNetDecimal(before.ContainsKey("deadlineEnd") ? before["deadlineEnd"] : null)) + " → " + DateLabel(DotNetDecimal(after.ContainsKey("deadlineStart") ? after["deadlineStart"] : null), DotNetDecimal(after.ContainsKey("deadlineEnd") ? after["deadlineEnd"] : null));
+            if (!Same(before, after, "deadlineStart") || !Same(before, after, "deadlineEnd")) summary += ". Срок: " + DateLabel(ToLong(before.ContainsKey("deadlineStart") ? before["deadlineStart"] : null), ToLong(before.ContainsKey("deadlineEnd") ? before["deadlineEnd"] : null)) + " → " + DateLabel(ToLong(after.ContainsKey("deadlineStart") ? after["deadlineStart"] : null), ToLong(after.ContainsKey("deadlineEnd") ? after["deadlineEnd"] : null));
             if (!Same(before, after, "statusId")) summary += ". Статус: " + TextOf(before, "status") + " → " + TextOf(after, "status");
             // The author is compared only when both sides have one; both ids must be in the
             // history's person list, or the indexer throws.

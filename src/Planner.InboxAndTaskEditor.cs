@@ -46,8 +46,7 @@ internal sealed partial class Planner : Form
             stateMachine.notice = this;
             stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.state = -1;
-            AsyncTaskMethodBuilder builder = stateMachine.builder;
-            builder.Start<Planner.InboxNotice.OpenNoticeMachine>(ref stateMachine);
+            stateMachine.builder.Start(ref stateMachine);
             return stateMachine.builder.Task;
         }
 
@@ -96,8 +95,7 @@ internal sealed partial class Planner : Form
         stateMachine.planner = this;
         stateMachine.builder = AsyncTaskMethodBuilder.Create();
         stateMachine.state = -1;
-        AsyncTaskMethodBuilder builder = stateMachine.builder;
-        builder.Start<Planner.ShowInboxMachine>(ref stateMachine);
+        stateMachine.builder.Start(ref stateMachine);
         return stateMachine.builder.Task;
     }
 
@@ -112,8 +110,7 @@ internal sealed partial class Planner : Form
         stateMachine.editable = editable;
         stateMachine.builder = AsyncTaskMethodBuilder.Create();
         stateMachine.state = -1;
-        AsyncTaskMethodBuilder builder = stateMachine.builder;
-        builder.Start<Planner.ShowChecklistMachine>(ref stateMachine);
+        stateMachine.builder.Start(ref stateMachine);
         return stateMachine.builder.Task;
     }
 
@@ -125,8 +122,7 @@ internal sealed partial class Planner : Form
         stateMachine.planner = this;
         stateMachine.builder = AsyncTaskMethodBuilder.Create();
         stateMachine.state = -1;
-        AsyncTaskMethodBuilder builder = stateMachine.builder;
-        builder.Start<Planner.NewTaskMachine>(ref stateMachine);
+        stateMachine.builder.Start(ref stateMachine);
         return stateMachine.builder.Task;
     }
 
@@ -175,8 +171,7 @@ internal sealed partial class Planner : Form
             stateMachine.form = this;
             stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.state = -1;
-            AsyncTaskMethodBuilder builder = stateMachine.builder;
-            builder.Start<Planner.TaskEditorForm.SaveTaskMachine>(ref stateMachine);
+            stateMachine.builder.Start(ref stateMachine);
             return stateMachine.builder.Task;
         }
 
@@ -189,7 +184,6 @@ internal sealed partial class Planner : Form
             public TaskEditorForm form;
             public string repeat;
             public Dictionary<string, Object> body;
-            public Dictionary<string, Object> newBody;
             private TaskAwaiter<Dictionary<string, Object>> savedAwaiter;
         }
     }
@@ -356,7 +350,7 @@ internal sealed partial class Planner : Form
                             {
                                 this.state = state = 0;
                                 this.resultAwaiter = statusAwaiter;
-                                this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.LaneDrop.DropMachine>(ref statusAwaiter, ref this);
+                                this.builder.AwaitUnsafeOnCompleted(ref statusAwaiter, ref this);
                                 return;
                             }
                         }
@@ -366,7 +360,7 @@ internal sealed partial class Planner : Form
                         {
                             this.state = state = 1;
                             this.awaiter = refreshAwaiter;
-                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.LaneDrop.DropMachine>(ref refreshAwaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted(ref refreshAwaiter, ref this);
                             return;
                         }
                         L1:

@@ -37,20 +37,18 @@ internal sealed partial class Planner : Form
                             {
                                 goto L2;
                             }
-                            Planner planner = this.notice.choice.planner;
-                            string endpoint = "inbox";
                             this.body = new Dictionary<string, Object>();
                             this.body.Add("task_id", this.noticeTask.id);
                             this.body.Add("event", this.notice.type);
                             this.body.Add("event_key", this.notice.entry.item["event_key"]);
                             // The entry is marked read through the inbox endpoint using its task
                             // id, event type and event key before the inbox is read again.
-                            markAwaiter = planner.Api(endpoint, this.body).GetAwaiter();
+                            markAwaiter = this.notice.choice.planner.Api("inbox", this.body).GetAwaiter();
                             if (!markAwaiter.IsCompleted)
                             {
                                 this.state = 0;
                                 this.resultAwaiter = markAwaiter;
-                                this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.InboxNotice.OpenNoticeMachine>(ref markAwaiter, ref this);
+                                this.builder.AwaitUnsafeOnCompleted(ref markAwaiter, ref this);
                                 return;
                             }
                             
@@ -77,7 +75,7 @@ internal sealed partial class Planner : Form
                     
                     this.state = 1;
                     this.resultAwaiter = inboxAwaiter;
-                    this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.InboxNotice.OpenNoticeMachine>(ref inboxAwaiter, ref this);
+                    this.builder.AwaitUnsafeOnCompleted(ref inboxAwaiter, ref this);
                     return;
                     L0:
                     inboxAwaiter = this.resultAwaiter;
@@ -87,7 +85,7 @@ internal sealed partial class Planner : Form
                     inboxAwaiter.GetResult();
                     inboxAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
                     L2:
-                    this.notice.choice.selectedTask = this.notice.choice.planner.tasks.FirstOrDefault<Dictionary<string, Object>>(this.noticeTask.IsTask);
+                    this.notice.choice.selectedTask = this.notice.choice.planner.tasks.FirstOrDefault(this.noticeTask.IsTask);
                     if (this.notice.choice.selectedTask != null)
                     {
                         goto L5;
@@ -101,7 +99,7 @@ internal sealed partial class Planner : Form
                     
                     this.state = 2;
                     this.awaiter = boardAwaiter;
-                    this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.InboxNotice.OpenNoticeMachine>(ref boardAwaiter, ref this);
+                    this.builder.AwaitUnsafeOnCompleted(ref boardAwaiter, ref this);
                     return;
                     L3:
                     boardAwaiter = this.awaiter;
@@ -110,16 +108,14 @@ internal sealed partial class Planner : Form
                     L4:
                     boardAwaiter.GetResult();
                     boardAwaiter = default(TaskAwaiter);
-                    var selection = this.notice.choice;
-                    Dictionary<string, Object>[] tasks = this.notice.choice.planner.tasks;
                     // The lookup delegate is created once and kept in a field, so resuming this
                     // state machine reuses it.
                     if (this.findReloadedTask == null)
                     {
-                        this.findReloadedTask = new Func<Dictionary<string, Object>, bool>(this.noticeTask.IsReloadedTask);
+                        this.findReloadedTask = this.noticeTask.IsReloadedTask;
                     }
                     
-                    selection.selectedTask = tasks.FirstOrDefault<Dictionary<string, Object>>(this.findReloadedTask);
+                    this.notice.choice.selectedTask = this.notice.choice.planner.tasks.FirstOrDefault(this.findReloadedTask);
                     L5:
                     if (this.notice.choice.selectedTask == null)
                     {
@@ -131,7 +127,7 @@ internal sealed partial class Planner : Form
                     // opened.
                     if (this.notice.type == "mention" && int.TryParse(Planner.TextOf(this.notice.entry.item, "event_key"), out this.commentId))
                     {
-                        this.notice.choice.commentId = new int?(this.commentId);
+                        this.notice.choice.commentId = this.commentId;
                     }
                     
                     // Closing the inbox dialog lets the caller open the selected task after
@@ -190,7 +186,7 @@ internal sealed partial class Planner : Form
                         {
                             this.state = 0;
                             this.resultAwaiter = inboxAwaiter;
-                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ShowInboxMachine>(ref inboxAwaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted(ref inboxAwaiter, ref this);
                             disposeDialog = false;
                             return;
                         }
@@ -206,9 +202,8 @@ internal sealed partial class Planner : Form
                         goto L1;
                 }
                 
-                Dictionary<string, Object> inbox = inboxAwaiter.GetResult();
+                this.inbox = inboxAwaiter.GetResult();
                 inboxAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
-                this.inbox = inbox;
                 // A null inbox response ends the method without showing a dialog.
                 if (this.inbox == null)
                 {
@@ -271,7 +266,7 @@ internal sealed partial class Planner : Form
                         var button = Planner.QuietButton(this.panel, (notice.unread ? "● " : "") + caption + " · " + Planner.TextOf(entry.item, "title"));
                         button.MaximumSize = new Size(510, 42);
                         button.AccessibleDescription = Planner.TextOf(entry.item, "title");
-                        this.planner.BindAction(button, new Func<Task>(notice.Open));
+                        this.planner.BindAction(button, notice.Open);
                     }
 
                     dialog.modal.ShowDialog(this.planner);
@@ -280,7 +275,7 @@ internal sealed partial class Planner : Form
                 {
                     if (disposeDialog && dialog.modal != null)
                     {
-                        ((IDisposable)dialog.modal).Dispose();
+                        dialog.modal.Dispose();
                     }
                 }
                 
@@ -299,7 +294,7 @@ internal sealed partial class Planner : Form
                 
                 this.state = 1;
                 this.awaiter = openAwaiter;
-                this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.ShowInboxMachine>(ref openAwaiter, ref this);
+                this.builder.AwaitUnsafeOnCompleted(ref openAwaiter, ref this);
                 disposeDialog = false;
                 return;
                 L1:
@@ -366,8 +361,7 @@ internal sealed partial class Planner : Form
             stateMachine.dialog = this;
             stateMachine.builder = AsyncTaskMethodBuilder.Create();
             stateMachine.state = -1;
-            AsyncTaskMethodBuilder builder = stateMachine.builder;
-            builder.Start<Planner.ChecklistDialog.SaveChecklistMachine>(ref stateMachine);
+            stateMachine.builder.Start(ref stateMachine);
             return stateMachine.builder.Task;
         }
 
@@ -391,20 +385,18 @@ internal sealed partial class Planner : Form
                     TaskAwaiter<Dictionary<string, Object>> saveAwaiter;
                     if (state != 0)
                     {
-                        Planner planner = this.dialog.checklist.planner;
-                        string endpoint = this.dialog.checklist.path + "/checklist";
                         this.body = new Dictionary<string, Object>();
                         // Revision comes from the result loaded when the dialog opened, not from
                         // the latest save, so a second save in the same dialog sends the same
                         // revision again.
                         this.body.Add("revision", this.dialog.checklist.result["revision"]);
                         this.body.Add("steps", this.dialog.checklist.steps.ToArray());
-                        saveAwaiter = planner.Api(endpoint, this.body).GetAwaiter();
+                        saveAwaiter = this.dialog.checklist.planner.Api(this.dialog.checklist.path + "/checklist", this.body).GetAwaiter();
                         if (!saveAwaiter.IsCompleted)
                         {
                             this.state = 0;
                             this.awaiter = saveAwaiter;
-                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ChecklistDialog.SaveChecklistMachine>(ref saveAwaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted(ref saveAwaiter, ref this);
                             return;
                         }
                         
@@ -455,7 +447,7 @@ internal sealed partial class Planner : Form
         {
             // Example: three steps with one done gives "1 из 3 выполнено"; an empty list gives "0
             // из 0 выполнено".
-            progress.Text = checklist.steps.Count<Dictionary<string, Object>>(step =>
+            progress.Text = checklist.steps.Count(step =>
             {
                 return Convert.ToBoolean(step["done"]);
             }) + " из " + checklist.steps.Count + " выполнено";
@@ -584,7 +576,7 @@ internal sealed partial class Planner : Form
                         this.boxed = checklist;
                         this.state = 0;
                         this.awaiter = loadAwaiter;
-                        this.builder.AwaitUnsafeOnCompleted<TaskAwaiter<Dictionary<string, Object>>, Planner.ShowChecklistMachine>(ref loadAwaiter, ref this);
+                        this.builder.AwaitUnsafeOnCompleted(ref loadAwaiter, ref this);
                         disposeDialog = false;
                         return;
                     }
@@ -599,9 +591,8 @@ internal sealed partial class Planner : Form
                     this.state = -1;
                 }
                 
-                Dictionary<string, Object> result = loadAwaiter.GetResult();
+                checklist.result = loadAwaiter.GetResult();
                 loadAwaiter = default(TaskAwaiter<Dictionary<string, Object>>);
-                checklist.result = result;
                 // If the owner form was closed while the checklist was loading, no dialog is shown
                 // and the method completes normally.
                 if (this.owner.IsDisposed)
@@ -611,7 +602,7 @@ internal sealed partial class Planner : Form
                 
                 // Steps are copied into a new list so edits change only this dialog's copy until
                 // it is saved.
-                this.checklist.steps = Planner.Items(this.checklist.result, "steps").ToList<Dictionary<string, Object>>();
+                this.checklist.steps = Planner.Items(this.checklist.result, "steps").ToList();
                 
                 var dialog = new Planner.ChecklistDialog();
                 dialog.checklist = this.checklist;
@@ -650,7 +641,7 @@ internal sealed partial class Planner : Form
                         addButton.Click += editor.AddStep;
                         renameButton.Click += editor.RenameStep;
                         removeButton.Click += view.RemoveStep;
-                        this.planner.Action(this.panel, "Сохранить чек-лист", new Func<Task>(dialog.Save));
+                        this.planner.Action(this.panel, "Сохранить чек-лист", dialog.Save);
                     }
                     
                     dialog.modal.ShowDialog(this.owner);
@@ -659,7 +650,7 @@ internal sealed partial class Planner : Form
                 {
                     if (disposeDialog && dialog.modal != null)
                     {
-                        ((IDisposable)dialog.modal).Dispose();
+                        dialog.modal.Dispose();
                     }
                 }
             }
@@ -712,7 +703,7 @@ internal sealed partial class Planner : Form
                     {
                         this.state = 0;
                         this.awaiter = refreshAwaiter;
-                        this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.NewTaskMachine>(ref refreshAwaiter, ref this);
+                        this.builder.AwaitUnsafeOnCompleted(ref refreshAwaiter, ref this);
                         return;
                     }
                     
@@ -800,7 +791,7 @@ internal sealed partial class Planner : Form
         // Methods
         public void Fit()
         {
-            int total = taskCards.Sum<TaskTile>(card =>
+            int total = taskCards.Sum(card =>
             {
                 return card.Height + card.Margin.Vertical;
             });
@@ -846,8 +837,7 @@ internal sealed partial class Planner : Form
             stateMachine.laneTask = this;
             stateMachine.builder = AsyncVoidMethodBuilder.Create();
             stateMachine.state = -1;
-            AsyncVoidMethodBuilder builder = stateMachine.builder;
-            builder.Start<Planner.LaneTask.OpenTaskMachine>(ref stateMachine);
+            stateMachine.builder.Start(ref stateMachine);
         }
 
         [StructLayout(LayoutKind.Auto)]
@@ -874,7 +864,7 @@ internal sealed partial class Planner : Form
                         {
                             this.state = 0;
                             this.awaiter = openAwaiter;
-                            this.builder.AwaitUnsafeOnCompleted<TaskAwaiter, Planner.LaneTask.OpenTaskMachine>(ref openAwaiter, ref this);
+                            this.builder.AwaitUnsafeOnCompleted(ref openAwaiter, ref this);
                             return;
                         }
                         
@@ -972,8 +962,7 @@ internal sealed partial class Planner : Form
             stateMachine.args = args;
             stateMachine.builder = AsyncVoidMethodBuilder.Create();
             stateMachine.state = -1;
-            AsyncVoidMethodBuilder builder = stateMachine.builder;
-            builder.Start<Planner.LaneDrop.DropMachine>(ref stateMachine);
+            stateMachine.builder.Start(ref stateMachine);
         }
         
         [StructLayout(LayoutKind.Auto)]

@@ -76,7 +76,7 @@ internal sealed partial class Planner : Form
         // The container is captured before the background task so that a later sign-in or sign-out
         // cannot change which session this request uses.
         CookieContainer currentCookies = cookies;
-        Dictionary<string, object> result = await Task.Run(delegate
+        return await Task.Run(delegate
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
             request.CookieContainer = currentCookies;
@@ -113,7 +113,6 @@ internal sealed partial class Planner : Form
                 return answer;
             }
         });
-        return result;
     }
 
     async Task RefreshBoard()

@@ -35,14 +35,13 @@ internal sealed partial class Planner : Form {
           {
             throw new InvalidOperationException("Для повтора по будням выберите срок с понедельника по пятницу.");
           }
-          newBody = new Dictionary<string, object>();
-          newBody.Add("title", form.title.Text);
-          newBody.Add("description", form.description.Text);
-          newBody.Add("priority", Planner.PriorityIds[form.priority.SelectedIndex]);
+          body = new Dictionary<string, object>();
+          body.Add("title", form.title.Text);
+          body.Add("description", form.description.Text);
+          body.Add("priority", Planner.PriorityIds[form.priority.SelectedIndex]);
           // The due date is sent as invariant yyyy-MM-dd, for example 2024-03-07, and as an empty
           // string when the picker is unchecked.
-          newBody.Add("due", form.due.Checked ? form.due.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "");
-          body = newBody;
+          body.Add("due", form.due.Checked ? form.due.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "");
           // At least one assignee is required; the check runs after the base fields are built but
           // before any network call.
           if (form.people.CheckedIndices.Count == 0)
@@ -50,7 +49,7 @@ internal sealed partial class Planner : Form {
             throw new InvalidOperationException("Выберите хотя бы одного исполнителя.");
           }
           // Checked list positions are mapped through PersonId into the ids sent as "people".
-          body["people"] = form.people.CheckedIndices.Cast<int>().Select(new Func<int, int>(form.PersonId)).ToArray<int>();
+          body["people"] = form.people.CheckedIndices.Cast<int>().Select(form.PersonId).ToArray();
           if (repeat.Length != 0)
           {
             body["repeat"] = repeat;
@@ -119,7 +118,7 @@ internal sealed partial class Planner : Form {
     {
       // The shortcut sets the due date to today at UTC+5 plus days; days = 1 gives tomorrow. The
       // picker is checked so the date counts as set.
-      this.form.due.Value = DateTime.UtcNow.AddHours(5.0).Date.AddDays((double)this.days);
+      this.form.due.Value = DateTime.UtcNow.AddHours(5.0).Date.AddDays(this.days);
       this.form.due.Checked = true;
     }
   }
@@ -241,11 +240,11 @@ internal sealed partial class Planner : Form {
     Dictionary<string, object>[] entries = Planner.Items(this.taskScope.result, "comments");
     // Comment times are parsed invariantly and shown at UTC+5 as dd.MM.yyyy HH:mm. Server newlines
     // become CRLF so the TextBox breaks lines.
-    string[] paragraphs = entries.Select((Dictionary<string, object> c) => Planner.TextOf(c, "name") + " · " + DateTimeOffset.Parse(Planner.TextOf(c, "created"), CultureInfo.InvariantCulture).ToOffset(TimeSpan.FromHours(5.0)).ToString("dd.MM.yyyy HH:mm") + "\r\n" + Planner.TextOf(c, "body").Replace("\n", "\r\n")).ToArray<string>();
+    string[] paragraphs = entries.Select((Dictionary<string, object> c) => Planner.TextOf(c, "name") + " · " + DateTimeOffset.Parse(Planner.TextOf(c, "created"), CultureInfo.InvariantCulture).ToOffset(TimeSpan.FromHours(5.0)).ToString("dd.MM.yyyy HH:mm") + "\r\n" + Planner.TextOf(c, "body").Replace("\n", "\r\n")).ToArray();
     this.comments.Text = ((paragraphs.Length == 0) ? "Комментариев пока нет." : string.Join("\r\n\r\n", paragraphs));
     if (this.taskScope.planner.focusedComment.HasValue)
     {
-      int index = Array.FindIndex<Dictionary<string, object>>(entries, (Dictionary<string, object> entry) => entry.ContainsKey("id") && Planner.Id(entry) == this.taskScope.planner.focusedComment.Value);
+      int index = Array.FindIndex(entries, (Dictionary<string, object> entry) => entry.ContainsKey("id") && Planner.Id(entry) == this.taskScope.planner.focusedComment.Value);
       if (index >= 0)
       {
         Planner.TaskScope scope = this.taskScope;
@@ -301,8 +300,7 @@ internal sealed partial class Planner : Form {
     // State -1 means not started; Start runs MoveNext synchronously until the first await that is
     // not complete.
     machine.state = -1;
-    AsyncTaskMethodBuilder builder = machine.builder;
-    builder.Start<Planner.ReviewScope.ReviewMachine>(ref machine);
+    machine.builder.Start(ref machine);
     return machine.builder.Task;
   }
 

@@ -100,7 +100,7 @@ async Task ShowTrash() {
 	using(Form modal = Dialog("Корзина", out panel, 520)) {
 		panel.Controls.Add(LabelFor("Корзина", true));
 		var trashed = Items(data, "tasks");
-		if(((object[])trashed).Length == 0) panel.Controls.Add(LabelFor("Удалённых задач пока нет.", false));
+		if(trashed.Length == 0) panel.Controls.Add(LabelFor("Удалённых задач пока нет.", false));
 		foreach(var task in trashed) {
 			FlowLayoutPanel row = Stack(510);
 			panel.Controls.Add(row);

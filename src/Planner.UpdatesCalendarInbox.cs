@@ -30,12 +30,10 @@ internal sealed partial class Planner : Form
         var offered = false;
         try
         {
-            var serializer = json;
-            var encoding = Encoding.UTF8;
             // The manifest is read off the UI thread and capped at 8 KB; the await resumes on the
             // form's thread, so the form may have been closed meanwhile.
             var info = await Task.Run(delegate { return ReadReleaseFile("latest.json", 8 * 1024); });
-            var data = serializer.Deserialize<Dictionary<string, object>>(encoding.GetString(info));
+            var data = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(info));
             if (IsDisposed)
             {
                 return;
@@ -67,12 +65,11 @@ internal sealed partial class Planner : Form
             // From here on a failure is reported even for a background check, because the user
             // already agreed to the download.
             offered = true;
-            var installed = await Task.Run(delegate { return ReadReleaseFile("PlanerCommand.exe", 50 * 1024 * 1024); });
+            var bytes = await Task.Run(delegate { return ReadReleaseFile("PlanerCommand.exe", 50 * 1024 * 1024); });
             if (IsDisposed)
             {
                 return;
             }
-            byte[] bytes = installed;
             using (var check = SHA256.Create())
             {
                 var actual = BitConverter.ToString(check.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
@@ -211,9 +208,8 @@ internal sealed partial class Planner : Form
             tasks.Where(task => DueDate(task) == today).ToArray(),
             tasks.Where(task => DueDate(task) > today && DueDate(task) <= today.AddDays(7d)).ToArray()
         };
-        foreach (var group in groups)
+        foreach (var rows in groups)
         {
-            var rows = group;
             // Empty groups add no list at all instead of an empty box.
             if (rows.Length == 0)
             {

@@ -221,13 +221,12 @@ internal sealed partial class Planner : Form {
                 if (channelPath == null && !initialized) {
                     initialized = true;
                     if (requestedChat != 0) {
-                        string prefix = onlyPath;
                         for (int i = 0; i < filtered.Length; i++) {
                             Dictionary<string, object> item = filtered[i];
                             string itemPath = channelPath ?? TextOf(item, "path");
                             // A requested task chat is matched among the section's task paths
                             // longer than the bare prefix, by groupId.
-                            if (itemPath.StartsWith(prefix, StringComparison.Ordinal) && itemPath.Length > prefix.Length && ToLong(item["groupId"]) == requestedChat) {
+                            if (itemPath.StartsWith(onlyPath, StringComparison.Ordinal) && itemPath.Length > onlyPath.Length && ToLong(item["groupId"]) == requestedChat) {
                                 selected = i;
                                 break;
                             }
@@ -243,9 +242,8 @@ internal sealed partial class Planner : Form {
                     channelPath = null;
                     history.Visible = false;
                 } else {
-                    int restoredIndex = selected;
                     channels.SelectedIndex = selected;
-                    channelPath = TextOf(filtered[restoredIndex], "path");
+                    channelPath = TextOf(filtered[selected], "path");
                     // Only task chats show the row with "Ранее" and the status notice.
                     history.Visible = channelPath.StartsWith("/planner/finalFrom/task/", StringComparison.Ordinal);
                 }
@@ -277,8 +275,7 @@ internal sealed partial class Planner : Form {
             // Leave enough room for ledger padding, borders and the scrollbar.
             int width = Math.Max(260, messageScroller.ClientSize.Width - 74);
             foreach (Control bubble in messageScroller.Controls) {
-                int maximum = width;
-                bubble.MaximumSize = new Size(maximum, 0);
+                bubble.MaximumSize = new Size(width, 0);
                 bubble.Margin = new Padding(0, 0, 0, 18);
             }
         };
@@ -437,7 +434,6 @@ internal sealed partial class Planner : Form {
         });
         channels.SelectedIndexChanged += async (sender, args) => {
             if (refilling) return;
-            int index = channels.SelectedIndex;
             filling = false;
             setState();
             try {
@@ -640,7 +636,7 @@ internal sealed partial class Planner : Form {
         try {
             // After a restore the dialog opens again, so the list shows what is still in the
             // trash.
-            if (dialog.ShowDialog((IWin32Window)this) == DialogResult.OK) await ShowRecentlyDeleted();
+            if (dialog.ShowDialog(this) == DialogResult.OK) await ShowRecentlyDeleted();
         } finally {
             dialog.Dispose();
         }
@@ -693,7 +689,7 @@ internal sealed partial class Planner : Form {
             list.Controls.Add(date);
             list.Controls.Add(text);
         }
-        dialog.ShowDialog((IWin32Window)owner);
+        dialog.ShowDialog(owner);
         dialog.Dispose();
     }
 
@@ -730,7 +726,7 @@ internal sealed partial class Planner : Form {
                 table.Rows.Add(TextOf(person, "name"), checks.Count(task => StatusIndex(task) == 1 || StatusIndex(task) == 2), checks.Count(task => Overdue(task, today)), checks.Count(task => DueDate(task) >= monday && DueDate(task) <= sunday));
             }
             list.Controls.Add(table);
-            dialog.ShowDialog((IWin32Window)this);
+            dialog.ShowDialog(this);
         }
     }
 
@@ -745,7 +741,7 @@ internal sealed partial class Planner : Form {
             button.Width = 370;
             button.Click += (sender, args) => { dialog.Tag = template; dialog.DialogResult = DialogResult.OK; dialog.Close(); };
         }
-        DialogResult result = dialog.ShowDialog((IWin32Window)owner);
+        DialogResult result = dialog.ShowDialog(owner);
         var picked = result == DialogResult.OK ? (Dictionary<string, object>)dialog.Tag : null;
         dialog.Dispose();
         return picked;    

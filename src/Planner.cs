@@ -768,9 +768,8 @@ internal sealed partial class Planner : Form {
         var hashes = new List<string>();
         int parts = Convert.ToInt32(file["partCount"]);
         using (var input = File.OpenRead(source)) {
-            byte[] buffer = new byte[512 * 1024];
-            // Each part goes as one request body of partSize bytes, so the buffer must hold a full
-            // AttachmentPartSize part; 512 * 1024 equals 524288.
+            byte[] buffer = new byte[AttachmentPartSize];
+            // Each part goes as one request body of partSize bytes, so the buffer holds a full part.
             for (int part = 1; part <= parts; part++) {
                 int offset = 0;
                 // A single Read may return fewer bytes than asked, so keep reading until the

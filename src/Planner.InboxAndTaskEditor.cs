@@ -10,7 +10,6 @@ internal sealed partial class Planner : Form
 {
     private sealed class InboxChoice
     {
-        // Fields
         public Planner planner;
         public Dictionary<string, Object> selectedTask;
         public int? commentId;
@@ -18,25 +17,21 @@ internal sealed partial class Planner : Form
 
     private sealed class InboxDialog
     {
-        // Fields
         public Form modal;
     }
 
     private sealed class InboxEntry
     {
-        // Fields
         public Dictionary<string, Object> item;
     }
 
     private sealed partial class InboxNotice
     {
-        // Fields
         public InboxEntry entry;
         public InboxDialog dialog;
         public InboxChoice choice;
         public string type;
         public bool unread;
-        // Methods
 
         [AsyncStateMachine(typeof(Planner.InboxNotice.OpenNoticeMachine))]
         [System.Diagnostics.DebuggerStepThrough]
@@ -52,13 +47,11 @@ internal sealed partial class Planner : Form
 
         internal sealed class NoticeTask
         {
-            // Fields
             public InboxNotice notice;
             public InboxEntry entry;
             public InboxDialog dialog;
             public InboxChoice choice;
             public int id;
-            // Methods
 
             internal bool IsTask(Dictionary<string, Object> task)
             {
@@ -74,7 +67,6 @@ internal sealed partial class Planner : Form
         [StructLayout(LayoutKind.Auto)]
         internal partial struct OpenNoticeMachine
         {
-            // Fields
             public int state;
             public AsyncTaskMethodBuilder builder;
             public InboxNotice notice;
@@ -128,7 +120,6 @@ internal sealed partial class Planner : Form
 
     private sealed class TaskEditorScope
     {
-        // Fields
         public Planner planner;
         public Dictionary<string, Object> task;
         public int[] assigned;
@@ -136,7 +127,6 @@ internal sealed partial class Planner : Form
 
     private sealed class TaskEditorDialog
     {
-        // Fields
         public TaskEditorScope scope;
         public Form modal;
         public FlowLayoutPanel panel;
@@ -144,7 +134,6 @@ internal sealed partial class Planner : Form
 
     private sealed partial class TaskEditorForm
     {
-        // Fields
         public TaskEditorDialog dialog;
         public TaskEditorScope scope;
         public TextBox title;
@@ -155,7 +144,6 @@ internal sealed partial class Planner : Form
         public CheckedListBox people;
         public Dictionary<string, Object>[] choices;
         public Dictionary<string, Object> chosenTemplate;
-        // Methods
 
         internal int PersonId(int index)
         {
@@ -178,7 +166,6 @@ internal sealed partial class Planner : Form
         [StructLayout(LayoutKind.Auto)]
         internal partial struct SaveTaskMachine
         {
-            // Fields
             public int state;
             public AsyncTaskMethodBuilder builder;
             public TaskEditorForm form;

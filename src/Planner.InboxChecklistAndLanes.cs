@@ -13,8 +13,6 @@ internal sealed partial class Planner : Form
     {
         internal partial struct OpenNoticeMachine : IAsyncStateMachine
         {
-            // Methods
-            
             void IAsyncStateMachine.MoveNext()
             {
                 try
@@ -155,7 +153,6 @@ internal sealed partial class Planner : Form
     [StructLayout(LayoutKind.Auto)]
     private struct ShowInboxMachine : IAsyncStateMachine
     {
-        // Fields
         public int state;
         public AsyncTaskMethodBuilder builder;
         public Planner planner;
@@ -165,7 +162,6 @@ internal sealed partial class Planner : Form
         private TaskAwaiter<Dictionary<string, Object>> resultAwaiter;
         private object boxed;
         private TaskAwaiter awaiter;
-        // Methods
         
         void IAsyncStateMachine.MoveNext()
         {
@@ -328,31 +324,18 @@ internal sealed partial class Planner : Form
     
     private sealed class ChecklistScope
     {
-        // Fields
         public Dictionary<string, Object> result;
         public List<Dictionary<string, Object>> steps;
         public Planner planner;
         public string path;
         public bool editable;
-        // Constructors
-        
-        public ChecklistScope()
-        {
-        }
     }
     
     private sealed class ChecklistDialog
     {
-        // Fields
         public ChecklistScope checklist;
         public Form modal;
-        // Constructors
         
-        public ChecklistDialog()
-        {
-        }
-        // Methods
-
         [AsyncStateMachine(typeof(Planner.ChecklistDialog.SaveChecklistMachine))]
         [System.Diagnostics.DebuggerStepThrough]
         public Task Save()
@@ -368,14 +351,12 @@ internal sealed partial class Planner : Form
         [StructLayout(LayoutKind.Auto)]
         internal struct SaveChecklistMachine : IAsyncStateMachine
         {
-            // Fields
             public int state;
             public AsyncTaskMethodBuilder builder;
             public Planner.ChecklistDialog dialog;
             public Dictionary<string, Object> body;
             private TaskAwaiter<Dictionary<string, Object>> awaiter;
             private Object boxed;
-            // Methods
             
             void IAsyncStateMachine.MoveNext()
             {
@@ -435,14 +416,12 @@ internal sealed partial class Planner : Form
     
     private sealed class ChecklistView
     {
-        // Fields
         public ChecklistDialog dialog;
         public ChecklistScope checklist;
         public Label progress;
         public CheckedListBox items;
         public Action update;
         public Action render;
-        // Methods
         public void ShowProgress()
         {
             // Example: three steps with one done gives "1 из 3 выполнено"; an empty list gives "0
@@ -498,17 +477,10 @@ internal sealed partial class Planner : Form
     
     private sealed class ChecklistEditor
     {
-        // Constructors
-        public ChecklistEditor()
-        {
-        }
-        
-        // Fields
         public ChecklistView view;
         public ChecklistDialog dialog;
         public ChecklistScope checklist;
         public TextBox input;
-        // Methods
         public void AddStep(object sender, EventArgs args)
         {
             // Blank or whitespace-only text is ignored, and adding stops at 30 steps; rename and
@@ -542,7 +514,6 @@ internal sealed partial class Planner : Form
     [StructLayout(LayoutKind.Auto)]
     private struct ShowChecklistMachine : IAsyncStateMachine
     {
-        // Fields
         public int state;
         public AsyncTaskMethodBuilder builder;
         public Planner planner;
@@ -553,7 +524,6 @@ internal sealed partial class Planner : Form
         public Planner.ChecklistScope checklist;
         private TaskAwaiter<Dictionary<string, Object>> awaiter;
         private object boxed;
-        // Methods
         
         void IAsyncStateMachine.MoveNext()
         {
@@ -676,13 +646,11 @@ internal sealed partial class Planner : Form
     [StructLayout(LayoutKind.Auto)]
     private struct NewTaskMachine : IAsyncStateMachine
     {
-        // Fields
         public int state;
         public AsyncTaskMethodBuilder builder;
         public Planner planner;
         private TaskAwaiter awaiter;
         private Object boxed;
-        // Methods
         
         void IAsyncStateMachine.MoveNext()
         {
@@ -740,11 +708,9 @@ internal sealed partial class Planner : Form
     
     private sealed class BoardSizer
     {
-        // Fields
         public Panel scroll;
         public TableLayoutPanel board;
         public Action sizeBoard;
-        // Methods
         public void SizeBoard()
         {
             // The board is at least 758 wide and fills the scroll panel when it is wider; when the
@@ -763,16 +729,9 @@ internal sealed partial class Planner : Form
     
     private sealed class LaneFilter
     {
-        // Fields
         public BoardSizer sizer;
         
         public int status;
-        // Constructors
-        
-        public LaneFilter()
-        {
-        }
-        // Methods
         
         public bool InLane(Dictionary<string, Object> task)
         {
@@ -783,12 +742,10 @@ internal sealed partial class Planner : Form
     
     private sealed class LaneCards
     {
-        // Fields
         public FlowLayoutPanel cards;
         public List<TaskTile> taskCards;
         public Action fit;
         public Planner planner;
-        // Methods
         public void Fit()
         {
             int total = taskCards.Sum(card =>
@@ -821,14 +778,8 @@ internal sealed partial class Planner : Form
 
     private sealed class LaneTask
     {
-        // Fields
         public LaneCards lane;
         public Dictionary<string, Object> task;
-        // Constructors
-        public LaneTask()
-        {
-        }
-        // Methods
         [AsyncStateMachine(typeof(Planner.LaneTask.OpenTaskMachine))]
         [System.Diagnostics.DebuggerStepThrough]
         public void Open(object sender, EventArgs args)
@@ -843,13 +794,11 @@ internal sealed partial class Planner : Form
         [StructLayout(LayoutKind.Auto)]
         internal struct OpenTaskMachine : IAsyncStateMachine
         {
-            // Fields
             public int state;
             public AsyncVoidMethodBuilder builder;
             public LaneTask laneTask;
             private TaskAwaiter awaiter;
             private object boxed;
-            // Methods
             
             void IAsyncStateMachine.MoveNext()
             {
@@ -899,15 +848,9 @@ internal sealed partial class Planner : Form
     
     private sealed class TileDrag
     {
-        // Fields
         public LaneTask laneTask;
         public LaneCards lane;
         public TaskTile tile;
-        // Constructors
-        public TileDrag()
-        {
-        }
-        // Methods
         
         public void Begin(object sender, EventArgs args)
         {
@@ -936,15 +879,8 @@ internal sealed partial class Planner : Form
     
     private sealed partial class LaneDrop
     {
-        // Constructors
-        public LaneDrop()
-        {
-        }
-        // Fields
         public Planner planner;
         public int status;
-        
-        // Methods
         
         public void ShowDropEffect(object sender, DragEventArgs args)
         {
@@ -968,7 +904,6 @@ internal sealed partial class Planner : Form
         [StructLayout(LayoutKind.Auto)]
         internal partial struct DropMachine : IAsyncStateMachine
         {
-            // Fields
             public int state;
             public AsyncVoidMethodBuilder builder;
             public LaneDrop drop;

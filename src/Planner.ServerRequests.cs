@@ -15,7 +15,6 @@ internal sealed partial class Planner : Form
 {
     private sealed partial class ChatPage
     {
-        // Fields
         public Planner planner;
         public Control page;
         public CookieContainer session;
@@ -52,12 +51,10 @@ internal sealed partial class Planner : Form
 
         internal sealed partial class MessageRequest
         {
-            // Fields
             public ChatPage chat;
             public bool earlier;
             public string requested;
             public long cursor;
-            // Methods
 
             public void ShowLoadError()
             {

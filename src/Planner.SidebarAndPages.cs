@@ -215,7 +215,6 @@ internal sealed partial class Planner : Form
 
     void BeginTileTaskDrag(TaskTile tile, Dictionary<string, object> task, int status)
     {
-        // The drag runs through the closure classes the lanes were compiled with.
         var drag = new TileDrag { laneTask = new LaneTask { task = task }, lane = new LaneCards { planner = this }, tile = tile };
         drag.Begin(tile, EventArgs.Empty);
     }

@@ -19,7 +19,6 @@ internal sealed partial class Planner : Form
         // gets a read-only status line.
         var canEdit = Manager || assigned.Contains(Id(profile));
         var dialog = Dialog(TextOf(task, "title"), out var panel, 650);
-        // The card's actions run through these scopes, as the compiler would build them.
         var taskScope = new TaskScope { planner = this, path = path, result = result, task = task, assigned = assigned, canUpdate = canEdit, panel = panel };
         var dialogScope = new TaskDialogScope { taskScope = taskScope, modal = dialog };
         try

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 internal sealed partial class Planner : Form
 {
-    private Control.ControlCollection content;
+    private Control.ControlCollection calendarControls;
     private readonly TaskOperations taskOperations;
 
     static Label StyledLabel(string text, Font font, Color color, Padding margin)
@@ -305,7 +305,7 @@ internal sealed partial class Planner : Form
             cell.Controls.Add(new Label { Text = day.Day.ToString(Russian), Dock = DockStyle.Top, Height = 22, Font = Palette.SmallStrong, ForeColor = outside ? Palette.Faint : Palette.Ink });
             grid.Controls.Add(cell, index % 7, index / 7 + 1);
         }
-        content = scroll.Controls;
+        calendarControls = scroll.Controls;
         AddMonthChrome(weeks, scroll, grid, fullTitles, redraw);
         var range = StyledLabel(monthCalendar ? first.ToString("MMMM yyyy", Russian) : start.ToString("d MMMM", Russian) + " — " + start.AddDays(6).ToString("d MMMM yyyy", Russian), Palette.Strong, Palette.Ink, new Padding(0));
         range.Location = new Point(380, 16);

@@ -153,11 +153,11 @@ internal sealed partial class Planner : Form
         {
             fullTitles.Dispose();
         };
-        content.Add(prevButton);
-        content.Add(nextButton);
-        content.Add(todayButton);
-        content.Add(weekButton);
-        content.Add(monthButton);
+        calendarControls.Add(prevButton);
+        calendarControls.Add(nextButton);
+        calendarControls.Add(todayButton);
+        calendarControls.Add(weekButton);
+        calendarControls.Add(monthButton);
         Action resize = delegate
         {
             // The grid keeps a minimum of 760 px wide and 30 px of header plus 105 px per week in

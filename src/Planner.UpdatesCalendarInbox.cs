@@ -32,7 +32,7 @@ internal sealed partial class Planner : Form
         {
             // The manifest is read off the UI thread and capped at 8 KB; the await resumes on the
             // form's thread, so the form may have been closed meanwhile.
-            var info = await Task.Run(delegate { return ReadReleaseFile("latest.json", 8 * 1024); });
+            var info = await Task.Run(ReadLatestRelease);
             var data = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(info));
             if (IsDisposed)
             {

@@ -1,6 +1,6 @@
-// Stand-in for the planner's server ("Планер команды"), written from the client's calls
-// (shared/PROTOCOL.md and the client code). Not the real server. This file: dialect A,
-// https://host/api/{path}, answered from the in-memory state in State.cs.
+// Stand-in for the planner's server ("Планер команды"), written from the client's calls. Not the
+// real server. This file: the requests under https://host/api/{path}, answered from the in-memory
+// state in State.cs.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;

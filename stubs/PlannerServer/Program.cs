@@ -1,6 +1,6 @@
-// Stand-in for the planner's server ("Планер команды"), written from the client's calls
-// (shared/PROTOCOL.md and the client code). It is not the real server: state lives in memory and
-// is seeded at start (State.cs); dialect A is in Api.cs; chats and update files are here.
+// Stand-in for the planner's server ("Планер команды"), written from the client's calls. It is
+// not the real server: state lives in memory and is seeded at start (State.cs); the requests under
+// /api/ are answered in Api.cs; chats and update files are here.
 //
 // Accounts (login / password):
 //   vera / admin-pass-2026    id 1 Вера Соколова, admin

@@ -1,6 +1,6 @@
-// Stand-in for the planner's server ("Планер команды"), written from the client's calls
-// (shared/PROTOCOL.md and the client code). Not the real server. This file: the in-memory state
-// and the seed data made at start; every answer is computed from this state.
+// Stand-in for the planner's server ("Планер команды"), written from the client's calls. Not the
+// real server. This file: the in-memory state and the seed data made at start; every answer is
+// computed from this state.
 using System.Text.Json;
 
 class Fail(int code, string message) : Exception(message) { public int Code = code; }

@@ -57,11 +57,6 @@ internal sealed partial class Planner : Form
             {
                 return Planner.Id(task) == id;
             }
-
-            internal bool IsReloadedTask(Dictionary<string, Object> task)
-            {
-                return Planner.Id(task) == id;
-            }
         }
 
         [StructLayout(LayoutKind.Auto)]

@@ -110,7 +110,7 @@ internal sealed partial class Planner : Form
                     // state machine reuses it.
                     if (this.findReloadedTask == null)
                     {
-                        this.findReloadedTask = this.noticeTask.IsReloadedTask;
+                        this.findReloadedTask = this.noticeTask.IsTask;
                     }
                     
                     this.notice.choice.selectedTask = this.notice.choice.planner.tasks.FirstOrDefault(this.findReloadedTask);
